@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+
+namespace CyreDor.UI.Views;
+
+/// <summary>
+/// Interaction logic for AdvisoryMobileAccountsView.xaml
+/// </summary>
+public partial class AdvisoryMobileAccountsView : UserControl
+{
+    /// <summary>
+    /// This view only loads its XAML, and the markup declares no content.
+    /// </summary>
+    public AdvisoryMobileAccountsView()
+    {
+        InitializeComponent();
+    }
+}
