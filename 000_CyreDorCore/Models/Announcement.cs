@@ -1,0 +1,6 @@
+namespace CyreDor.Core.Models;
+
+public class Announcement
+{
+    public int Id { get; set; }
+}
