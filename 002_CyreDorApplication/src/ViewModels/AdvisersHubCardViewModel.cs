@@ -20,14 +20,14 @@ public sealed class AdvisersHubCardViewModel : ObservableObject
         string buttonText,
         IRelayCommand openCommand,
         string tag,
-        bool isPremiumOnly = false,
-        Func<bool>? isAvailableProvider = null,
-        string iconImagePath = "")
+        bool showPremiumBadge = false,
+        Func<bool>? premiumOnlyRequirement = null,
+        string imagePath = "")
     {
         Title = title;
         Description = description;
         IconText = iconText;
-        IconImagePath = iconImagePath;
+        IconImagePath = imagePath;
 
         // All four brushes come from the same accent string, so a card's colours stay consistent
         // with each other.
@@ -39,9 +39,9 @@ public sealed class AdvisersHubCardViewModel : ObservableObject
         ButtonText = buttonText.ToUpperInvariant();
         OpenCommand = openCommand;
         Tag = tag;
-        IsPremiumOnly = isPremiumOnly;
+        IsPremiumOnly = showPremiumBadge;
 
-        this.isAvailableProvider = isAvailableProvider;
+        this.isAvailableProvider = premiumOnlyRequirement;
     }
     public string Title { get; }
 

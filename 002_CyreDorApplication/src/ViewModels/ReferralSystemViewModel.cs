@@ -93,7 +93,7 @@ public partial class ReferralSystemViewModel : ObservableObject
         OnPropertyChanged(nameof(ReferralShareScript));
     }
 
-    public async Task<(bool IsSuccess, string Message)> TryUnlockPremiumAccountAsync()
+    public async Task<(bool Unlocked, string Message)> TryUnlockPremiumAccountAsync()
     {
         // An account that is already unlocked reports success and spends nothing.
         if (IsPremiumAccountUnlocked)

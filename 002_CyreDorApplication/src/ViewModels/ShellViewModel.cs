@@ -552,7 +552,7 @@ namespace CyreDor.Application.ViewModels
             _ = RefreshUserNotifications();
             if (LoginSecurityService.IsCurrentUserAdmin)
             {
-                _ = _userManagementVM.RefreshOnlineUserAccountsAsync(force: false);
+                _ = _userManagementVM.RefreshOnlineUserAccountsAsync(showErrors: false);
                 _ = RefreshAdminMessageBadgeAsync();
             }
             // Set last, because OnCurrentViewChanged raises every selection property and those
@@ -1024,7 +1024,7 @@ namespace CyreDor.Application.ViewModels
             CollapseSidebarGroups();
             if (LoginSecurityService.IsCurrentUserAdmin)
             {
-                _ = _userManagementVM.RefreshOnlineUserAccountsAsync(force: false);
+                _ = _userManagementVM.RefreshOnlineUserAccountsAsync(showErrors: false);
                 CurrentView = _userManagementVM;
                 return;
             }
@@ -2017,7 +2017,7 @@ namespace CyreDor.Application.ViewModels
             ExpandSidebarForNavigation();
             CollapseSidebarGroups();
             // Not awaited; the account list fills in after the view is shown.
-            _ = _userManagementVM.RefreshOnlineUserAccountsAsync(force: false);
+            _ = _userManagementVM.RefreshOnlineUserAccountsAsync(showErrors: false);
             CurrentView = _userManagementVM;
         }
 

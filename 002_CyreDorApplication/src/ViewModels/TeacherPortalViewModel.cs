@@ -128,10 +128,10 @@ public sealed class TeacherPortalCardViewModel : ObservableObject
         string buttonText,
         IRelayCommand openCommand,
         string tag,
-        bool isPremiumOnly = false,
-        Func<bool>? isAvailableProvider = null,
-        string? iconImagePath = null,
-        Thickness? iconImageMargin = null)
+        bool showPremiumBadge = false,
+        Func<bool>? premiumOnlyRequirement = null,
+        string? imagePath = null,
+        Thickness? imagePadding = null)
     {
         Title = title;
         Description = description;
@@ -142,10 +142,10 @@ public sealed class TeacherPortalCardViewModel : ObservableObject
         ButtonText = buttonText.ToUpperInvariant();
         OpenCommand = openCommand;
         Tag = tag;
-        IsPremiumOnly = isPremiumOnly;
-        this.isAvailableProvider = isAvailableProvider;
-        IconImagePath = iconImagePath ?? string.Empty;
-        IconImageMargin = iconImageMargin ?? new Thickness(0);
+        IsPremiumOnly = showPremiumBadge;
+        this.isAvailableProvider = premiumOnlyRequirement;
+        IconImagePath = imagePath ?? string.Empty;
+        IconImageMargin = imagePadding ?? new Thickness(0);
     }
 
     public string Title { get; }
