@@ -3,7 +3,6 @@ using System.Windows;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CyreDor.Application.Helpers;
 using CyreDor.Application.Services;
 using CyreDor.Core.Interfaces;
 

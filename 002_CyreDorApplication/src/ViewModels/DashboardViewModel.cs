@@ -1,29 +1,217 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Runtime.CompilerServices;
-using System.Windows.Shapes;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Media.Animation;
-using Microsoft.Win32;
-using System.Windows.Threading;
-using CyreDor.Application.Services;
-using CyreDor.Application.ViewModels;
-using System.Security.Cryptography;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
-using DocumentFormat.OpenXml.Vml;
-using DocumentFormat.OpenXml.Vml.Office;
-using ClosedXML.Excel;
+using CyreDor.Application.Services;
 using CyreDor.Core.Models;
-using Path = System.IO.Path;
 
 namespace CyreDor.Application.ViewModels
 {
+    /// <summary>
+    /// The landing page. Six KPI cards (advisory learners, male, female, subject classes handled,
+    /// events today, upcoming events this month), a list of learners for the card shown, the
+    /// final-grade breakdown of the advisory class, and today's events for the carousel. Every
+    /// value is recomputed by Refresh from the screens passed in; nothing is stored here.
+    /// </summary>
+    public partial class DashboardViewModel : ObservableObject
+    {
+        private const int KpiStudentRowLimit = 5;
+
+        private static readonly string[] AvatarColors = { "#5B4D8F", "#1E6D78", "#2B917F", "#B5651D", "#8F3B4A", "#3F6FB5" };
+
+        private readonly MainViewModel _mainViewModel;
+        private readonly EventsViewModel _eventsViewModel;
+        private readonly MainViewModel _classRecordViewModel;
+
+        [ObservableProperty]
+        private string kpiCard1Value = "0";
+
+        [ObservableProperty]
+        private string kpiCard2Value = "0";
+
+        [ObservableProperty]
+        private string kpiCard3Value = "0";
+
+        [ObservableProperty]
+        private string kpiCard4Value = "0";
+
+        [ObservableProperty]
+        private string kpiCard5Value = "0";
+
+        [ObservableProperty]
+        private string kpiCard6Value = "0";
+
+        [ObservableProperty]
+        private string dynamicKpiTitle = string.Empty;
+
+        [ObservableProperty]
+        private IReadOnlyList<KpiStudentRow> kpiStudentRows = Array.Empty<KpiStudentRow>();
+
+        [ObservableProperty]
+        private IReadOnlyList<DashboardPieSlice> breakdownSlices = Array.Empty<DashboardPieSlice>();
+
+        [ObservableProperty]
+        private string greetingName = string.Empty;
+
+        [ObservableProperty]
+        private bool isPremiumPriceIncreaseBannerVisible;
+
+        public DashboardViewModel(
+            MainViewModel mainViewModel,
+            EventsViewModel eventsViewModel,
+            Action showEvents,
+            ClassProgramViewModel classProgramViewModel,
+            TeacherProgramViewModel teacherProgramViewModel,
+            ClassAttendanceViewModel classAttendanceViewModel,
+            MainViewModel classRecordViewModel,
+            ProfileViewModel profileViewModel)
+        {
+            _mainViewModel = mainViewModel;
+            _eventsViewModel = eventsViewModel;
+            _classRecordViewModel = classRecordViewModel;
+
+            _mainViewModel.AdvisoryStudentRosterChanged += (_, _) => Refresh();
+            _eventsViewModel.TodayEvents.CollectionChanged += (_, _) => RefreshCurrentEvents();
+            Refresh();
+            RefreshPremiumPriceIncreaseBannerVisibility();
+        }
+
+        /// <summary>
+        /// Today's events, in the order the Events screen lists them. The view's carousel keeps
+        /// its own position.
+        /// </summary>
+        public ObservableCollection<EventScheduleItem> CurrentEvents { get; } = new();
+
+        public void Refresh()
+        {
+            var learners = _mainViewModel.Students
+                .Where(student => !string.IsNullOrWhiteSpace(student.Name))
+                .ToList();
+
+            KpiCard1Value = learners.Count.ToString(CultureInfo.InvariantCulture);
+            KpiCard2Value = learners.Count(student => !student.IsFemale).ToString(CultureInfo.InvariantCulture);
+            KpiCard3Value = learners.Count(student => student.IsFemale).ToString(CultureInfo.InvariantCulture);
+            KpiCard4Value = _classRecordViewModel.ConfiguredClassRecordEntries.Count.ToString(CultureInfo.InvariantCulture);
+            KpiCard5Value = _eventsViewModel.TodayEvents.Count.ToString(CultureInfo.InvariantCulture);
+            KpiCard6Value = _eventsViewModel.UpcomingMonthEvents.Count.ToString(CultureInfo.InvariantCulture);
+
+            RefreshKpiStudents(learners);
+            BreakdownSlices = BuildBreakdownSlices(learners);
+            RefreshCurrentEvents();
+        }
+
+        public void UpdateNickname(string? nickname)
+        {
+            GreetingName = string.IsNullOrWhiteSpace(nickname) ? "Teacher" : nickname.Trim();
+        }
+
+        /// <summary>
+        /// The notice of the coming Premium price increase is for free teacher accounts only.
+        /// </summary>
+        public void RefreshPremiumPriceIncreaseBannerVisibility()
+        {
+            IsPremiumPriceIncreaseBannerVisible = !LoginSecurityService.IsCurrentUserAdmin && !OnlineActivationService.IsActivated;
+        }
+
+        /// <summary>
+        /// With final grades, the top five learners by final grade; before any grade, the first
+        /// five learners of the roster.
+        /// </summary>
+        private void RefreshKpiStudents(IReadOnlyList<Student> learners)
+        {
+            var graded = learners.Where(student => student.Final > 0).ToList();
+            IEnumerable<(Student Student, string Detail)> rows;
+            if (graded.Count > 0)
+            {
+                DynamicKpiTitle = "Top Learners";
+                rows = graded
+                    .OrderByDescending(student => student.Final)
+                    .ThenBy(student => student.Name, StringComparer.CurrentCultureIgnoreCase)
+                    .Select(student => (student, student.Final.ToString("0.00", CultureInfo.InvariantCulture)));
+            }
+            else
+            {
+                DynamicKpiTitle = "Advisory Learners";
+                rows = learners.Select(student => (student, student.IsFemale ? "Female" : "Male"));
+            }
+
+            KpiStudentRows = rows
+                .Take(KpiStudentRowLimit)
+                .Select((row, index) => new KpiStudentRow
+                {
+                    No = index + 1,
+                    Name = row.Student.Name.Trim(),
+                    Initials = BuildInitials(row.Student.Name),
+                    AvatarColorHex = AvatarColors[index % AvatarColors.Length],
+                    KpiDetail = row.Detail,
+                    IsKpiDetailRightAligned = graded.Count > 0
+                })
+                .ToList();
+        }
+
+        /// <summary>
+        /// Learners with a final grade, counted by the grade bands of the progress chart. Each
+        /// slice carries its share of the graded learners.
+        /// </summary>
+        private static IReadOnlyList<DashboardPieSlice> BuildBreakdownSlices(IReadOnlyList<Student> learners)
+        {
+            var bands = new (string Label, double Min, double Max, string Fill)[]
+            {
+                ("90-100", 90, 100, "#1E6D78"),
+                ("81-89", 81, 89.99, "#2B917F"),
+                ("75-80", 75, 80.99, "#E0A526"),
+                ("60-74", 60, 74.99, "#8F3B4A")
+            };
+            var grades = learners
+                .Where(student => student.Final > 0)
+                .Select(student => Math.Round(student.Final, 2))
+                .ToList();
+            var total = grades.Count;
+
+            return bands.Select(band =>
+            {
+                var count = grades.Count(grade => grade >= band.Min && grade <= band.Max);
+                var percentage = total == 0 ? 0 : Math.Round(count * 100.0 / total, 1);
+                return new DashboardPieSlice
+                {
+                    Label = band.Label,
+                    Value = count,
+                    PercentageValue = percentage,
+                    PercentageText = percentage.ToString("0.#", CultureInfo.InvariantCulture) + "%",
+                    BarFillValue = percentage,
+                    Fill = band.Fill
+                };
+            }).ToList();
+        }
+
+        private void RefreshCurrentEvents()
+        {
+            CurrentEvents.Clear();
+            foreach (var item in _eventsViewModel.TodayEvents)
+            {
+                CurrentEvents.Add(item);
+            }
+        }
+
+        /// <summary>
+        /// "Dela Cruz, Juan" gives "JD": the first letter after the comma, then the first letter
+        /// of the surname. A name without a comma takes its first two words.
+        /// </summary>
+        private static string BuildInitials(string name)
+        {
+            var trimmed = (name ?? string.Empty).Trim();
+            var commaIndex = trimmed.IndexOf(',');
+            var words = commaIndex > 0
+                ? trimmed[(commaIndex + 1)..].Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(1)
+                    .Concat(trimmed[..commaIndex].Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(1))
+                : trimmed.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2);
+            var initials = new string(words.Select(word => char.ToUpperInvariant(word[0])).ToArray());
+            return string.IsNullOrEmpty(initials) ? "NA" : initials;
+        }
+    }
+
     /// <summary>
     /// Plain properties with no change notification: edits made after a row is bound do not appear
     /// until the row object is replaced.
