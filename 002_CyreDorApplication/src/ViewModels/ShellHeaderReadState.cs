@@ -1,12 +1,16 @@
+using System.Text.Json.Serialization;
+
 namespace CyreDor.Application.ViewModels;
 
 /// <summary>
 /// The header badge read state kept in header-read-state.json: one entry per username. Usernames
-/// are matched without regard to case.
+/// are matched without regard to case, also after the file is read back, because reading fills
+/// this dictionary instead of replacing it.
 /// </summary>
 public sealed class ShellHeaderReadStateStore
 {
-    public Dictionary<string, ShellHeaderUserReadState> Users { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
+    public Dictionary<string, ShellHeaderUserReadState> Users { get; } = new(StringComparer.OrdinalIgnoreCase);
 }
 
 /// <summary>
