@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CyreDor.Core.Enums;
 using CyreDor.Core.Models;
 using System.Collections.ObjectModel;
 using System.Globalization;

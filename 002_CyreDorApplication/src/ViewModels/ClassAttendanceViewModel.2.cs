@@ -5,7 +5,6 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ClosedXML.Excel;
 using CyreDor.Application.Services;
-using CyreDor.Core.Extensions;
 
 namespace CyreDor.Application.ViewModels;
 

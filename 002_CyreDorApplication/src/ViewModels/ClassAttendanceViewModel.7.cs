@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CyreDor.Core.Services;
 
 namespace CyreDor.Application.ViewModels
 {

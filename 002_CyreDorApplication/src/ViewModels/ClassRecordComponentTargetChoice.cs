@@ -1,14 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CyreDor.Core.Configuration;
-using CyreDor.Core.Contracts;
-using CyreDor.Core.Extraction;
-using CyreDor.Core.Grading;
-using CyreDor.Core.Logging;
-using CyreDor.Core.Mapping;
 using CyreDor.Core.Models;
-using CyreDor.Core.Reports;
-using CyreDor.Core.Workflow;
 
 namespace CyreDor.Application.ViewModels;
 

@@ -30,7 +30,6 @@ using DragEventArgs = System.Windows.DragEventArgs;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
 using Window = System.Windows.Window;
-using CyreDor.Core.Enums;
 using CyreDor.Application.Services;
 using CyreDor.Application.Collections;
 

@@ -16,9 +16,7 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using CyreDor.Application.Collections;
 using CyreDor.Application.Services;
-using CyreDor.Core.Constants;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 using ClosedXML.Excel;
 using OpenXmlA = DocumentFormat.OpenXml.Drawing;
 

@@ -21,7 +21,6 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using CyreDor.Application.Collections;
 using CyreDor.Core.Interfaces;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 using IndexedColors = DocumentFormat.OpenXml.Spreadsheet.IndexedColors;

@@ -14,7 +14,6 @@ using CyreDor.Application.Exporters;
 using CyreDor.Application.Models;
 using CyreDor.Application.Services;
 using CyreDor.Application.Collections;
-using CyreDor.Core.Data;
 using CyreDor.Core.Models;
 using Microsoft.Win32;
 using Application = System.Windows.Application;

@@ -5,7 +5,6 @@ using CyreDor.Application.Collections;
 using CyreDor.Application.Services;
 using CyreDor.Core.Interfaces;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Net.Http;

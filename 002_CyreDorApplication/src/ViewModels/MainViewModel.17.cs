@@ -16,7 +16,6 @@ using DocumentFormat.OpenXml.Packaging;
 using CyreDor.Application.Commands;
 using CyreDor.Application.Exporting;
 using CyreDor.Core.Models;
-using CyreDor.Core.Validation;
 
 namespace CyreDor.Application.ViewModels;
 

@@ -15,7 +15,6 @@ using CyreDor.Application.Providers;
 using CyreDor.Application.Services;
 using CyreDor.Core;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 using Microsoft.Win32;
 
 namespace CyreDor.Application.ViewModels;

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using CyreDor.Application.Collections;
 using CyreDor.Application.Messages;
-using CyreDor.Core.Calculations;
 using CyreDor.Core.Interfaces;
 using CyreDor.Core.Models;
 

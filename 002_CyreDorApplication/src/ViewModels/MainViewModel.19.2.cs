@@ -6,8 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Application.Services;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
-using CyreDor.Core.Utilities;
 namespace CyreDor.Application.ViewModels
 {
     public partial class MainViewModel : ObservableObject

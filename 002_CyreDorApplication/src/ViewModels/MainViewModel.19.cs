@@ -2,7 +2,6 @@ using System.Runtime.Versioning;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using CyreDor.Core.Services;
 
 namespace CyreDor.Application.ViewModels;
 

@@ -11,10 +11,7 @@ using CyreDor.Application.Commands;
 using CyreDor.Application.Models;
 using CyreDor.Application.Services;
 using CyreDor.Application.Views.Dialogs;
-using CyreDor.Core.Grading;
-using CyreDor.Core.Parsing;
 using CyreDor.Core.Models;
-using CyreDor.Core.Processing;
 using ClosedXML.Excel;
 using IOPath = System.IO.Path;
 

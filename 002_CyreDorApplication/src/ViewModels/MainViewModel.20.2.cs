@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CyreDor.Core.Constants;
 using CyreDor.Core.Interfaces;
 using CyreDor.Core.Models;
 using System.Windows.Threading;

@@ -1,9 +1,6 @@
 using System.Timers;
 using System.Windows;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
-using CyreDor.Core.Security;
-using CyreDor.Core.Validation;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ClosedXML.Excel;

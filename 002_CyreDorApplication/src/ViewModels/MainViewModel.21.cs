@@ -7,9 +7,7 @@ using System.Windows.Threading;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CyreDor.Core.Analysis;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 
 namespace CyreDor.Application.ViewModels
 {

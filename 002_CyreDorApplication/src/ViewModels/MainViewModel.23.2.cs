@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Windows;
 using CyreDor.Application.Collections;
 using CyreDor.Core.Models;
-using CyreDor.Core.Parsers;
 using Brushes = System.Windows.Media.Brushes;
 using CyreDor.Application.UpdateServices;
 

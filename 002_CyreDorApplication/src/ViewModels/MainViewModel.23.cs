@@ -8,13 +8,10 @@ using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Application.Collections;
-using CyreDor.Core.Enums;
 using CyreDor.Core.Models;
-using CyreDor.Core.Utilities;
 using CyreDor.Application.DialogWindows;
 using CyreDor.Application.ExportWindows;
 using CyreDor.Application.Services;
-using CyreDor.Core.Schema;
 using Microsoft.Win32;
 namespace CyreDor.Application.ViewModels;
 

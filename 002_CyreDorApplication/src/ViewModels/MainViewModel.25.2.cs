@@ -19,11 +19,8 @@ using CyreDor.Application.Services.Shell;
 using CyreDor.Application.Services.Updates;
 using CyreDor.Application.Services.Validation;
 using CyreDor.Application.Utilities;
-using CyreDor.Core.Presentation;
 using CyreDor.Application.Views;
 using CyreDor.Core.Models;
-using CyreDor.Core.Parsing;
-using CyreDor.Core.Utilities;
 using Microsoft.Win32;
 
 namespace CyreDor.Application.ViewModels

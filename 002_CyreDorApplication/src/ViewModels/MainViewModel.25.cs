@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Application.Services;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 using System.Windows.Controls;
 using System.Windows.Threading;
 

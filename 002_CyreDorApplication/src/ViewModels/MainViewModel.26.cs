@@ -26,8 +26,6 @@ using WpfDataGrid = System.Windows.Controls.DataGrid;
 using OpenXmlXDR = DocumentFormat.OpenXml.Drawing.Spreadsheet;
 using WpfDataGridCellInfo = System.Windows.Controls.DataGridCellInfo;
 using Point = System.Windows.Point;
-using CyreDor.Core.Enums;
-using SubjectCatalog = CyreDor.Core.Services.SubjectCatalog;
 
 namespace CyreDor.Application.ViewModels
 {

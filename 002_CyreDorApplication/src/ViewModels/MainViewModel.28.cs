@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Core.Interfaces;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 using CyreDor.Application.Utilities;
 using System.CodeDom.Compiler;
 using System.IO;

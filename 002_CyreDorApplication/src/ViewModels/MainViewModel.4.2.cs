@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using CyreDor.Application.Collections;
 using CyreDor.Application.Services;
 using CyreDor.Core.Interfaces;
-using CyreDor.Core.Services;
 using CyreDor.Core.Models;
 namespace CyreDor.Application.ViewModels;
 

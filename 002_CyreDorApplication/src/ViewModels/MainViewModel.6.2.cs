@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using DocumentFormat.OpenXml;
 using OpenXmlPackaging = DocumentFormat.OpenXml.Packaging;
 using CyreDor.Core.Models;
-using CyreDor.Core.Constants;
 using CyreDor.Application.ViewModels.Profiles;
 using ClosedXML;
 using ClosedXML.Excel;

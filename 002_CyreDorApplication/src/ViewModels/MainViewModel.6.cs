@@ -30,7 +30,6 @@ using CommunityToolkit.Mvvm.Input;
 using DocumentFormat.OpenXml.Spreadsheet;
 using CyreDor.Application.Collections;
 using CyreDor.Application.Services;
-using CyreDor.Core.Enums;
 using CyreDor.Core.Models;
 using Microsoft.Win32;
 using FloatingToolWindow = CyreDor.Application.Views.FloatingToolWindow;

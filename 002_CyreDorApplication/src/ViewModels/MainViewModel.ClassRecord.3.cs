@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
 using CyreDor.Application.Collections;
 using CyreDor.Application.Services;
-using CyreDor.Core.Helpers;
 using CyreDor.Core.Models;
 
 namespace CyreDor.Application.ViewModels;

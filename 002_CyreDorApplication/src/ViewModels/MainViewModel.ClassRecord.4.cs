@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Xml.Linq;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 using CyreDor.Application.Helpers;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml;

@@ -6,7 +6,6 @@ using ClosedXML.Excel;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using CyreDor.Core.Rules;
 
 namespace CyreDor.Application.ViewModels;
 

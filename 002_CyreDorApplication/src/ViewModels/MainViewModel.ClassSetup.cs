@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using CyreDor.Core.Enums;
 using CyreDor.Core.Models;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;

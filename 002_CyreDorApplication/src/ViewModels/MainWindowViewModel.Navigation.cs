@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Application.Views;
-using CyreDor.Core.Shell;
 
 namespace CyreDor.Application.ViewModels;
 

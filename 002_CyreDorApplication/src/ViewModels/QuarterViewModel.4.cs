@@ -7,9 +7,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using CyreDor.Application.Services;
-using CyreDor.Core.FinalGrades;
 using CyreDor.Core.Models;
-using CyreDor.Core.Quarters;
 using Microsoft.Win32;
 
 namespace CyreDor.Application.ViewModels;

@@ -13,8 +13,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing.Spreadsheet;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using CyreDor.Core.Calculation;
-using CyreDor.Core.Entities;
 using CyreDor.Core.Interfaces;
 using CyreDor.Core.Models;
 using Picture = DocumentFormat.OpenXml.Drawing.Spreadsheet.Picture;

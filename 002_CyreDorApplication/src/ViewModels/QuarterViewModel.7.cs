@@ -18,7 +18,6 @@ using CyreDor.Application.UpdateManagement;
 using CyreDor.Application.ViewModels;
 using CyreDor.Application.ViewModels.Educators;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 
 namespace CyreDor.Application.ViewModels;
 

@@ -8,7 +8,6 @@ using DocumentFormat.OpenXml;
 
 using CyreDor.Application.Services;
 using CyreDor.Core.Models;
-using CyreDor.Core.Utilities;
 
 namespace CyreDor.Application.ViewModels
 {

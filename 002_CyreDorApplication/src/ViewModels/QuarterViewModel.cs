@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Application.Services;
 using CyreDor.Core.Models;
-using CyreDor.Core.Utilities;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

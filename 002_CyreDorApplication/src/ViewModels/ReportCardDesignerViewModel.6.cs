@@ -13,7 +13,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CyreDor.Application.Interfaces;
 using CyreDor.Application.Services;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 using FontFamily = System.Windows.Media.FontFamily;
 
 namespace CyreDor.Application.ViewModels

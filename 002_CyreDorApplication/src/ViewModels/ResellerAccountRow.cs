@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 
 namespace CyreDor.Application.ViewModels;
 

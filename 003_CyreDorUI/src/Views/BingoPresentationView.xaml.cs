@@ -6,7 +6,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using CyreDor.Application.Services;
 using CyreDor.Application.ViewModels;
-using CyreDor.Core.Entities;
 using WpfFontFamily = System.Windows.Media.FontFamily;
 
 namespace CyreDor.UI.Views

@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using CyreDor.Application.Services;
 using CyreDor.Application.ViewModels;
-using CyreDor.Core.Entities;
 using CyreDor.UI.Services;
 using CyreDor.UI.Views;
 using WpfApplication = System.Windows.Application;

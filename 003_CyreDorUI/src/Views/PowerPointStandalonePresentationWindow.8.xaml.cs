@@ -19,7 +19,6 @@ using CyreDor.Application.Services.Facades;
 using CyreDor.Application.Students;
 using CyreDor.Application.Tasks;
 using CyreDor.Application.ViewModels;
-using CyreDor.Core.Entities;
 using CyreDor.Infrastructure.Services;
 using CyreDor.UI.ViewModels;
 using CyreDor.UI.Services;

@@ -1,7 +1,5 @@
 using CyreDor.Application.Services;
 using CyreDor.Application.ViewModels;
-using CyreDor.Core.Entities;
-using CyreDor.Core.Enums;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -24,7 +24,6 @@ using iText.Layout.Properties;
 using Microsoft.Win32;
 using Application = System.Windows.Application;
 using Binding = System.Windows.Data.Binding;
-using CyreDor.Core.Constants;
 using Brushes = System.Windows.Media.Brushes;
 using Cell = iText.Layout.Element.Cell;
 using Cursors = System.Windows.Input.Cursors;

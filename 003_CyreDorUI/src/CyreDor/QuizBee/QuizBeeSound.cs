@@ -1,4 +1,3 @@
-using CyreDor.Core.Entities;
 
 namespace CyreDor.QuizBee;
 
