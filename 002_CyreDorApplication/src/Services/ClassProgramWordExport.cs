@@ -1,16 +1,12 @@
 using System.IO.Packaging;
 using ClosedXML.Excel;
-using ColorType = DocumentFormat.OpenXml.Wordprocessing.ColorType;
-using DataValues = DocumentFormat.OpenXml.Wordprocessing.DataValues;
 using Color = DocumentFormat.OpenXml.Wordprocessing.Color;
-using ListValues = DocumentFormat.OpenXml.Wordprocessing.ListValues;
 using SectionProperties = DocumentFormat.OpenXml.Wordprocessing.SectionProperties;
 using Table = DocumentFormat.OpenXml.Wordprocessing.Table;
 using TableCell = DocumentFormat.OpenXml.Wordprocessing.TableCell;
 using TableCellMargin = DocumentFormat.OpenXml.Wordprocessing.TableCellMargin;
 using TableCellProperties = DocumentFormat.OpenXml.Wordprocessing.TableCellProperties;
 using TableGrid = DocumentFormat.OpenXml.Wordprocessing.TableGrid;
-using TableGridColumn = DocumentFormat.OpenXml.Wordprocessing.TableGridColumn;
 using TableLayoutValues = DocumentFormat.OpenXml.Wordprocessing.TableLayoutValues;
 using TableProperties = DocumentFormat.OpenXml.Wordprocessing.TableProperties;
 using OxA = DocumentFormat.OpenXml.Drawing;

@@ -1,3 +1,4 @@
+using System.IO;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -240,7 +241,7 @@ public static class HrptaAttendanceWordExportService
     /// The extension decides the image part type; any other extension stops the export, and by then
     /// the copy has already been written.
     /// </summary>
-    private static ImagePartType GetImagePartType(string path)
+    private static PartTypeInfo GetImagePartType(string path)
     {
         return Path.GetExtension(path).ToLowerInvariant() switch
         {

@@ -211,7 +211,7 @@ public static class OfficialListWordExportService
         blip.Embed = mainPart.GetIdOfPart(imagePart);
     }
 
-    private static ImagePartType? GetImagePartType(string imagePath)
+    private static PartTypeInfo? GetImagePartType(string imagePath)
     {
         return Path.GetExtension(imagePath).ToLowerInvariant() switch
         {

@@ -166,7 +166,7 @@ public static class ProgramWordExportService
         var table = new Table(
             new TableProperties(
                 new TableWidth { Type = TableWidthUnitValues.Dxa, Width = 10169.ToString(CultureInfo.InvariantCulture) },
-                new TableJustification { Val = JustificationValues.Center },
+                new TableJustification { Val = TableRowAlignmentValues.Center },
                 new TableLayout { Type = TableLayoutValues.Fixed },
                 new TableBorders(
                     new TopBorder { Val = BorderValues.Nil },
@@ -292,7 +292,7 @@ public static class ProgramWordExportService
         return CreateImageDrawing(relationshipId, 640080, 640080, Path.GetFileName(imagePath), drawingId);
     }
 
-    private static ImagePartType? GetImagePartType(string imagePath)
+    private static PartTypeInfo? GetImagePartType(string imagePath)
     {
         return Path.GetExtension(imagePath).ToLowerInvariant() switch
         {
@@ -847,7 +847,7 @@ public static class ProgramWordExportService
         return tableRow;
     }
 
-    private static TableCell CreateCell(string? text, int columnSpan, int width, string fill, string textColor, bool isBold = false, JustificationValues justification = JustificationValues.Left)
+    private static TableCell CreateCell(string? text, int columnSpan, int width, string fill, string textColor, bool isBold = false, JustificationValues? justification = null)
     {
         var properties = new TableCellProperties(
             new TableCellWidth { Type = TableWidthUnitValues.Dxa, Width = width.ToString(CultureInfo.InvariantCulture) },
@@ -861,7 +861,7 @@ public static class ProgramWordExportService
 
         return new TableCell(
             properties,
-            CreateParagraph(text, textColor, 19, isBold, justification, 0));
+            CreateParagraph(text, textColor, 19, isBold, justification ?? JustificationValues.Left, 0));
     }
 
     private static void SetParagraphText(Paragraph paragraph, string text)
