@@ -122,7 +122,7 @@ public partial class MainViewModel : ObservableObject
         worksheetDrawing.Save();
     }
 
-    private static bool TryGetClassRecordImagePartType(string imagePath, out ImagePartType imagePartType)
+    private static bool TryGetClassRecordImagePartType(string imagePath, out PartTypeInfo imagePartType)
     {
         // The out value must be assigned even when the extension is rejected. Png is then only a
         // placeholder and is not used.

@@ -19,18 +19,6 @@ namespace CyreDor.Application.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private string subject17TeacherName = "None";
-
-    [ObservableProperty]
-    private string subject18TeacherName = "None";
-
-    [ObservableProperty]
-    private string subject19TeacherName = "None";
-
-    [ObservableProperty]
-    private string subject20TeacherName = "None";
-
     partial void OnCurrentClassRecordStudentsChanged(
         BulkObservableCollection<Student>? oldValue,
         BulkObservableCollection<Student> newValue)

@@ -98,4 +98,13 @@ public partial class MainViewModel : ObservableObject
         IReadOnlyList<double?> Q4MaleGroupRow,
         IReadOnlyList<double?> Q4FemaleGroupRow,
         IReadOnlyList<ClassRecordItemAnalysisResult> ItemAnalyses);
+
+    /// <summary>
+    /// One custom HPS hover label, keyed by class tab, quarter prefix and absolute column index.
+    /// </summary>
+    public sealed record ClassRecordHpsLabelSnapshot(
+        int ClassIndex,
+        string QuarterPrefix,
+        int AbsoluteIndex,
+        string Label);
 }

@@ -7,26 +7,6 @@ namespace CyreDor.Application.ViewModels
     public partial class MainViewModel : ObservableObject
     {
         /// <summary>
-        /// Ties a score, by its position in the source list, to the worksheet column it is written
-        /// to.
-        /// </summary>
-        private sealed record ClassRecordTemplateScoreColumn(
-            int SourceIndex,
-            int TargetColumn,
-            string Label);
-
-        /// <summary>
-        /// Column positions for one grade component, holding its score columns, its total column
-        /// and the PS and WS columns.
-        /// </summary>
-        private sealed record ClassRecordTemplateComponentLayout(
-            IReadOnlyList<ClassRecordTemplateScoreColumn> ScoreColumns,
-            IReadOnlyList<int> AllScoreColumns,
-            int TotalColumn,
-            int PsColumn,
-            int WsColumn);
-
-        /// <summary>
         /// Holds one layout for each of the three components: written work, performance tasks and
         /// assessment.
         /// </summary>

@@ -30,6 +30,26 @@ namespace CyreDor.Application.ViewModels
 {
     public partial class MainViewModel : ObservableObject
     {
+        /// <summary>
+        /// Ties a score, by its position in the source list, to the worksheet column it is written
+        /// to.
+        /// </summary>
+        private sealed record ClassRecordTemplateScoreColumn(
+            int SourceIndex,
+            int TargetColumn,
+            string Label);
+
+        /// <summary>
+        /// Column positions for one grade component, holding its score columns, its total column
+        /// and the PS and WS columns.
+        /// </summary>
+        private sealed partial record ClassRecordTemplateComponentLayout(
+            IReadOnlyList<ClassRecordTemplateScoreColumn> ScoreColumns,
+            IReadOnlyList<int> AllScoreColumns,
+            int TotalColumn,
+            int PsColumn,
+            int WsColumn);
+
         private sealed partial record ClassRecordTemplateComponentLayout
         {
         }

@@ -123,4 +123,34 @@ namespace CyreDor.Application.ViewModels
             }
         }
     }
+
+    public sealed class SubjectTeacherRecordLinkCodeRow
+    {
+        public SubjectTeacherRecordLinkCodeRow(string subjectName, string gradeLevel, string sectionName, string teacherName, string linkCode, DateTime updatedAt)
+        {
+            SubjectName = subjectName;
+            GradeLevel = gradeLevel;
+            SectionName = sectionName;
+            TeacherName = teacherName;
+            LinkCode = linkCode;
+            UpdatedAt = updatedAt;
+        }
+
+        public string SubjectName { get; }
+        public string GradeLevel { get; }
+        public string SectionName { get; }
+        public string TeacherName { get; }
+        public string LinkCode { get; }
+        public DateTime UpdatedAt { get; }
+
+        /// <summary>
+        /// Trim only cuts spaces and dashes from the ends, so an empty section turns "Grade 7 - " into
+        /// "Grade 7". The "Grade" prefix itself is never removed.
+        /// </summary>
+        public string GradeSection => $"Grade {GradeLevel} - {SectionName}".Trim(' ', '-');
+        /// <summary>
+        /// Month names and the AM/PM marker follow the user's current culture.
+        /// </summary>
+        public string UpdatedAtText => UpdatedAt.ToString("MMM d, yyyy h:mm tt", System.Globalization.CultureInfo.CurrentCulture);
+    }
 }
