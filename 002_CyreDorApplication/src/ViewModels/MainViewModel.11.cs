@@ -21,11 +21,9 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using CyreDor.Application.Collections;
 using CyreDor.Core.Interfaces;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 using IndexedColors = DocumentFormat.OpenXml.Spreadsheet.IndexedColors;
-using ColorScheme = DocumentFormat.OpenXml.Spreadsheet.ColorScheme;
 
 namespace CyreDor.Application.ViewModels
 {
@@ -181,7 +179,7 @@ namespace CyreDor.Application.ViewModels
                 sourceGradedRow,
                 sourceWeightValues,
                 templateComponentPercentages,
-                firstTermRow: 12,
+                startRow: 12,
                 endRow: ClassRecordTemplateMaleEndRow);
             var femalePage1Count = WriteClassRecordTemplateStudentSection(
                 worksheet,
@@ -192,7 +190,7 @@ namespace CyreDor.Application.ViewModels
                 sourceGradedRow,
                 sourceWeightValues,
                 templateComponentPercentages,
-                firstTermRow: 63,
+                startRow: 63,
                 endRow: ClassRecordTemplateFemaleEndRow);
 
             ApplyClassRecordTemplateColumnVisibility(worksheet, exportLayout);

@@ -7,11 +7,7 @@ using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Application.Collections;
-using CyreDor.Core.Compute;
-using CyreDor.Core.Extraction;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
-using CyreDor.Core.Validation;
 using Microsoft.Win32;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
@@ -36,7 +32,6 @@ using NonVisualPictureDrawingProperties = DocumentFormat.OpenXml.Drawing.Spreads
 using BlipFill = DocumentFormat.OpenXml.Drawing.Spreadsheet.BlipFill;
 using Stretch = DocumentFormat.OpenXml.Drawing.Stretch;
 using Path = System.IO.Path;
-using LetterGradeBands = CyreDor.Core.Models.LetterGradeBands;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
@@ -206,7 +201,7 @@ public partial class MainViewModel : ObservableObject
     {
         // Row 10 holds the highest possible scores. Rows 12 to the male end row and 63 to the
         // female end row hold student scores. Row 11, the weight labels, stays locked.
-        ApplyClassRecordEditableScoreStyles(workbookPart, worksheet, styleCache, rowNumber: 10);
+        ApplyClassRecordEditableScoreStyles(workbookPart, worksheet, styleCache, row: 10);
 
         for (var row = 12; row <= ClassRecordTemplateMaleEndRow; row++)
         {

@@ -5,8 +5,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using CyreDor.Application.Collections;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
-using CyreDor.Core.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,11 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CyreDor.Application.Configuration;
 using CyreDor.Application.Collections;
 using CyreDor.Application.Services;
 using CyreDor.Core.Interfaces;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Net.Http;
@@ -42,8 +40,8 @@ public partial class MainViewModel
         var shiftedEntries = _classRecordHpsHoverLabels
             .Select(pair => (
                 ClassIndex: GetShiftedClassRecordIndexAfterRemoval(pair.Key.ClassIndex, removedIndex),
-                Key: pair.Key.Key,
-                ItemIndex: pair.Key.ItemIndex,
+                Key: pair.Key.QuarterPrefix,
+                ItemIndex: pair.Key.AbsoluteIndex,
                 Label: pair.Value))
             .Where(item => item.ClassIndex >= 0)
             .ToList();

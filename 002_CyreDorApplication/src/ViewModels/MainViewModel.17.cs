@@ -13,10 +13,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using CyreDor.Application.Commands;
-using CyreDor.Application.Exporting;
 using CyreDor.Core.Models;
-using CyreDor.Core.Validation;
 
 namespace CyreDor.Application.ViewModels;
 

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Xml.Linq;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CyreDor.Application.Helpers;
 using CyreDor.Core.Models;
 using CyreDor.Application.Services;
 using ClosedXML.Excel;

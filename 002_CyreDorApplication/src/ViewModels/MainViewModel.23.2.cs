@@ -11,9 +11,7 @@ using System.Security.Cryptography;
 using System.Windows;
 using CyreDor.Application.Collections;
 using CyreDor.Core.Models;
-using CyreDor.Core.Parsers;
 using Brushes = System.Windows.Media.Brushes;
-using CyreDor.Application.UpdateServices;
 
 namespace CyreDor.Application.ViewModels;
 

@@ -7,23 +7,8 @@ using System.Windows.Threading;
 using System.IO.Compression;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CyreDor.Application.Helpers;
 using CyreDor.Application.Services;
-using CyreDor.Application.Services.Excel;
-using CyreDor.Application.Services.Export;
-using CyreDor.Application.Services.Grading;
-using CyreDor.Application.Services.Import;
-using CyreDor.Application.Services.Migration;
-using CyreDor.Application.Services.Notifications;
-using CyreDor.Application.Services.Shell;
-using CyreDor.Application.Services.Updates;
-using CyreDor.Application.Services.Validation;
-using CyreDor.Application.Utilities;
-using CyreDor.Core.Presentation;
-using CyreDor.Application.Views;
 using CyreDor.Core.Models;
-using CyreDor.Core.Parsing;
-using CyreDor.Core.Utilities;
 using Microsoft.Win32;
 
 namespace CyreDor.Application.ViewModels

@@ -6,7 +6,6 @@ using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Core.Models;
-using CyreDor.Core.Services;
 
 namespace CyreDor.Application.ViewModels;
 

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CyreDor.Application.Collections;
-using CyreDor.Application.Common;
 using CyreDor.Application.Services;
 using CyreDor.Core.Interfaces;
 using CyreDor.Core.Models;
@@ -13,7 +12,6 @@ using XForegroundColor = ClosedXML.Excel.XLColor;
 using XWorkbook = ClosedXML.Excel.XLWorkbook;
 using XWorksheet = ClosedXML.Excel.IXLWorksheet;
 using XCell = ClosedXML.Excel.IXLCell;
-using XRangeBorders = ClosedXML.Excel.IXLBorders;
 using WinColor = System.Windows.Media.Color;
 
 namespace CyreDor.Application.ViewModels
@@ -43,15 +41,15 @@ namespace CyreDor.Application.ViewModels
         /// </summary>
         private readonly Dictionary<int, BulkObservableCollection<Student>> _classRecordStudentsByIndex = new();
         /// <summary>
-        /// Keyed by student index and column name. A null value is a stored entry, distinct from a
+        /// Keyed by class index and quarter prefix. A null value is a stored entry, distinct from a
         /// missing key.
         /// </summary>
-        private readonly Dictionary<(int indexNumber, string columnName), double?> _classRecordAdditionalGrades = new();
+        private readonly Dictionary<(int ClassIndex, string Key), double?> _classRecordAdditionalGrades = new();
         /// <summary>
-        /// Keyed by student index, component name and sub-component position. One component can
+        /// Keyed by class index, quarter prefix and absolute HPS column. One class can
         /// hold several labels.
         /// </summary>
-        private readonly Dictionary<(int indexNumber, string componentName, int subComponentIndex), string> _classRecordHpsHoverLabels = new();
+        private readonly Dictionary<(int ClassIndex, string QuarterPrefix, int AbsoluteIndex), string> _classRecordHpsHoverLabels = new();
         private readonly List<TaggingStatusDefinitionInfo> _taggingStatusDefinitions = new();
         /// <summary>
         /// Case-insensitive, so student names that differ only in letter case share one selection

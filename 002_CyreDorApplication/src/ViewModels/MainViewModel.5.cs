@@ -21,7 +21,6 @@ using CyreDor.Core.Interfaces;
 using CyreDor.Application.Collections;
 using CyreDor.Application.Services;
 using CyreDor.Core.Models;
-using CyreDor.Application.Views;
 
 namespace CyreDor.Application.ViewModels;
 

@@ -30,12 +30,9 @@ using CommunityToolkit.Mvvm.Input;
 using DocumentFormat.OpenXml.Spreadsheet;
 using CyreDor.Application.Collections;
 using CyreDor.Application.Services;
-using CyreDor.Core.Enums;
 using CyreDor.Core.Models;
 using Microsoft.Win32;
-using FloatingToolWindow = CyreDor.Application.Views.FloatingToolWindow;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using NamePickerIncludeEvaluation = CyreDor.Application.ViewModels.StudentNamePickerItemViewModel.NamePickerIncludeEvaluation;
 using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace CyreDor.Application.ViewModels;
@@ -479,14 +476,14 @@ public partial class MainViewModel
             ClassRecordGradesheetExportOptions.Add(new ClassRecordGradesheetExportOption(
                 "All Classes",
                 "Export one Excel gradesheet workbook per class.",
-                isAllClasses: true,
-                classIndices: classChoices.Select(item => item.Index).ToList()));
+                IsAllClasses: true,
+                ClassIndices: classChoices.Select(item => item.Index).ToList()));
 
             ClassRecordGradesheetExportOptions.Add(new ClassRecordGradesheetExportOption(
                 "Two-Subject Summary",
                 "Average the Term 1, Term 2, and Term 3 final grades from two selected subject tabs.",
-                isTwoSubjectSummary: true,
-                classIndices: Array.Empty<int>()));
+                IsAllClasses: false, IsTwoSubjectSummary: true,
+                ClassIndices: Array.Empty<int>()));
         }
 
         foreach (var item in classChoices)
@@ -495,7 +492,7 @@ public partial class MainViewModel
             ClassRecordGradesheetExportOptions.Add(new ClassRecordGradesheetExportOption(
                 label,
                 $"{item.LearnerCount} learner(s)",
-                classIndices: new[] { item.Index }));
+                IsAllClasses: false, ClassIndices: new[] { item.Index }));
         }
 
         // With more than one class, the default option is All Classes. With no classes, the

@@ -475,10 +475,10 @@ public partial class MainViewModel : ObservableObject
             WriteClassRecordGradesheetNumber(
                 worksheet.Cell(row, 6 + quarterIndex),
                 termGrades[quarterIndex],
-                isTermColumn: true);
+                forceWholeNumber: true);
         }
 
-        WriteClassRecordGradesheetNumber(worksheet.Cell(row, 9), finalGrade, isTermColumn: false);
+        WriteClassRecordGradesheetNumber(worksheet.Cell(row, 9), finalGrade, forceWholeNumber: false);
         SetClassRecordGradesheetTextCell(worksheet, row, 10, loadedFinalDescriptor?.DescriptorName ?? string.Empty);
         // Without a matching descriptor, a null color is passed on.
         worksheet.Cell(row, 10).Style.Font.FontColor = GetClassRecordDescriptorExportColor(loadedFinalDescriptor?.TextColor);

@@ -1,10 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Application.Services;
-using CyreDor.Application.State;
 using CyreDor.Core;
-using CyreDor.Core.ExcelApi;
-using CyreDor.Core.Presentation;
 using Microsoft.Win32;
 using System;
 using System.Collections.ObjectModel;

@@ -27,10 +27,8 @@ using OpenXmlXDR = DocumentFormat.OpenXml.Drawing.Spreadsheet;
 using WpfDataGridCellInfo = System.Windows.Controls.DataGridCellInfo;
 using Point = System.Windows.Point;
 using System.Threading.Tasks;
-using CyreDor.Core.Enums;
 using CyreDor.Core.Models;
 using CyreDor.Application.Services;
-using SubjectCatalog = CyreDor.Core.Services.SubjectCatalog;
 
 namespace CyreDor.Application.ViewModels
 {

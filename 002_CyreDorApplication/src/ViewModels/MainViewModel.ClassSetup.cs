@@ -1,15 +1,8 @@
-using CyreDor.Application.ValidationRules;
-using CyreDor.Application.Helpers;
 using CyreDor.Application.Services;
-using CyreDor.Application.Import;
-using CyreDor.Application.Export;
-using CyreDor.Application.Calculations;
-using CyreDor.Application.Logic;
 using CommunityToolkit.Mvvm.Input;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using CyreDor.Core.Enums;
 using CyreDor.Core.Models;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media;
 using CyreDor.Application.Collections;
 using CyreDor.Application.Services;
-using CyreDor.Core.Helpers;
 using CyreDor.Core.Models;
 
 namespace CyreDor.Application.ViewModels;
