@@ -24,7 +24,6 @@ using CyreDor.Core.Models;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 using IndexedColors = DocumentFormat.OpenXml.Spreadsheet.IndexedColors;
-using ColorScheme = DocumentFormat.OpenXml.Spreadsheet.ColorScheme;
 
 namespace CyreDor.Application.ViewModels
 {
@@ -180,7 +179,7 @@ namespace CyreDor.Application.ViewModels
                 sourceGradedRow,
                 sourceWeightValues,
                 templateComponentPercentages,
-                firstTermRow: 12,
+                startRow: 12,
                 endRow: ClassRecordTemplateMaleEndRow);
             var femalePage1Count = WriteClassRecordTemplateStudentSection(
                 worksheet,
@@ -191,7 +190,7 @@ namespace CyreDor.Application.ViewModels
                 sourceGradedRow,
                 sourceWeightValues,
                 templateComponentPercentages,
-                firstTermRow: 63,
+                startRow: 63,
                 endRow: ClassRecordTemplateFemaleEndRow);
 
             ApplyClassRecordTemplateColumnVisibility(worksheet, exportLayout);

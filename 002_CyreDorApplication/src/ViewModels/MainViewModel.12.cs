@@ -117,7 +117,7 @@ public partial class MainViewModel : ObservableObject
         worksheetDrawing.Save();
     }
 
-    private static bool TryGetClassRecordImagePartType(string imagePath, out ImagePartType imagePartType)
+    private static bool TryGetClassRecordImagePartType(string imagePath, out PartTypeInfo imagePartType)
     {
         // The out value must be assigned even when the extension is rejected. Png is then only a
         // placeholder and is not used.
@@ -201,7 +201,7 @@ public partial class MainViewModel : ObservableObject
     {
         // Row 10 holds the highest possible scores. Rows 12 to the male end row and 63 to the
         // female end row hold student scores. Row 11, the weight labels, stays locked.
-        ApplyClassRecordEditableScoreStyles(workbookPart, worksheet, styleCache, rowNumber: 10);
+        ApplyClassRecordEditableScoreStyles(workbookPart, worksheet, styleCache, row: 10);
 
         for (var row = 12; row <= ClassRecordTemplateMaleEndRow; row++)
         {

@@ -13,8 +13,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using CyreDor.Application.Commands;
-using CyreDor.Application.Exporting;
 using CyreDor.Core.Models;
 
 namespace CyreDor.Application.ViewModels;

@@ -12,24 +12,11 @@ using System.Windows;
 using CyreDor.Application.Collections;
 using CyreDor.Core.Models;
 using Brushes = System.Windows.Media.Brushes;
-using CyreDor.Application.UpdateServices;
 
 namespace CyreDor.Application.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private string subject17TeacherName = "None";
-
-    [ObservableProperty]
-    private string subject18TeacherName = "None";
-
-    [ObservableProperty]
-    private string subject19TeacherName = "None";
-
-    [ObservableProperty]
-    private string subject20TeacherName = "None";
-
     partial void OnCurrentClassRecordStudentsChanged(
         BulkObservableCollection<Student>? oldValue,
         BulkObservableCollection<Student> newValue)

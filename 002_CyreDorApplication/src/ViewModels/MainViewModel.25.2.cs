@@ -7,19 +7,7 @@ using System.Windows.Threading;
 using System.IO.Compression;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CyreDor.Application.Helpers;
 using CyreDor.Application.Services;
-using CyreDor.Application.Services.Excel;
-using CyreDor.Application.Services.Export;
-using CyreDor.Application.Services.Grading;
-using CyreDor.Application.Services.Import;
-using CyreDor.Application.Services.Migration;
-using CyreDor.Application.Services.Notifications;
-using CyreDor.Application.Services.Shell;
-using CyreDor.Application.Services.Updates;
-using CyreDor.Application.Services.Validation;
-using CyreDor.Application.Utilities;
-using CyreDor.Application.Views;
 using CyreDor.Core.Models;
 using Microsoft.Win32;
 
@@ -27,6 +15,26 @@ namespace CyreDor.Application.ViewModels
 {
     public partial class MainViewModel : ObservableObject
     {
+        /// <summary>
+        /// Ties a score, by its position in the source list, to the worksheet column it is written
+        /// to.
+        /// </summary>
+        private sealed record ClassRecordTemplateScoreColumn(
+            int SourceIndex,
+            int TargetColumn,
+            string Label);
+
+        /// <summary>
+        /// Column positions for one grade component, holding its score columns, its total column
+        /// and the PS and WS columns.
+        /// </summary>
+        private sealed partial record ClassRecordTemplateComponentLayout(
+            IReadOnlyList<ClassRecordTemplateScoreColumn> ScoreColumns,
+            IReadOnlyList<int> AllScoreColumns,
+            int TotalColumn,
+            int PsColumn,
+            int WsColumn);
+
         private sealed partial record ClassRecordTemplateComponentLayout
         {
         }

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyreDor.Application.Services;
-using CyreDor.Application.State;
 using CyreDor.Core;
 using Microsoft.Win32;
 using System;

@@ -1,10 +1,4 @@
-using CyreDor.Application.ValidationRules;
-using CyreDor.Application.Helpers;
 using CyreDor.Application.Services;
-using CyreDor.Application.Import;
-using CyreDor.Application.Export;
-using CyreDor.Application.Calculations;
-using CyreDor.Application.Logic;
 using CommunityToolkit.Mvvm.Input;
 using System.Windows;
 using System.Windows.Controls;
