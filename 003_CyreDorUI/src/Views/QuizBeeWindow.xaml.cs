@@ -275,9 +275,7 @@ public partial class QuizBeeWindow
                     }
                     catch (Exception)
                     {
-                        frame = JsonSerializer.SerializeToUtf8Bytes(new QuizBeeReply(
-                            team.Answer, current.IsOpen, current.Points, current.Scores,
-                            error: "The host could not process that request.", ended: current.IsEnded));
+                        frame = JsonSerializer.SerializeToUtf8Bytes(current.Reply(team, "The host could not process that request."));
                     }
                     await QuizBeeProtocol.WriteBytesAsync(output, frame, deadline.Token);
                 }

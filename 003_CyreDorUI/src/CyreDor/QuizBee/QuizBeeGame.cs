@@ -22,6 +22,17 @@ internal sealed class QuizBeeGame
         : null;
     internal bool IsPastDeadline => deadline is { } d && Environment.TickCount64 >= d;
 
+    /// <summary>
+    /// Teams start as "Team 1" to "Team n"; a phone renames its team after joining.
+    /// </summary>
+    internal QuizBeeGame(int teamCount, string code)
+    {
+        Teams = Enumerable.Range(1, teamCount).Select(number => new Team($"Team {number}")).ToArray();
+        Code = code;
+        Question = string.Empty;
+        Choices = [];
+    }
+
     internal string? Join(QuizBeeRequest request, ulong device)
     {
         if (request.Action != "join" || request.Code != Code ||

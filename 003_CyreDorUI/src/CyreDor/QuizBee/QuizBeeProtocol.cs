@@ -34,7 +34,11 @@ internal static class QuizBeeProtocol
 
     internal static async Task WriteAsync<T>(Stream output, T message, CancellationToken token)
     {
-        var payload = JsonSerializer.SerializeToUtf8Bytes(message, MessageType<T>());
+        await WriteBytesAsync(output, JsonSerializer.SerializeToUtf8Bytes(message, MessageType<T>()), token);
+    }
+
+    internal static async Task WriteBytesAsync(Stream output, byte[] payload, CancellationToken token)
+    {
         // The writer enforces the same limit so the peer will never reject our frames.
         if (payload.Length is < 1 or > MaximumFrameBytes) throw new InvalidDataException("Invalid Quiz Bee message size.");
         var header = new byte[4];
