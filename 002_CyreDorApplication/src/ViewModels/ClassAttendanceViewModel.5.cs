@@ -184,7 +184,7 @@ namespace CyreDor.Application.ViewModels;
 						            XDocument document;
 						            using (var reader = new StreamReader(entry.Open()))
 						            {
-						                document = XDocument.Load(reader, LoadOptions.PreserveWhitespace);
+						                document = XDocument.Load(reader, System.Xml.Linq.LoadOptions.PreserveWhitespace);
 						            }
 
 						            // Matching is by local name only and ignores case, so the
@@ -214,7 +214,7 @@ namespace CyreDor.Application.ViewModels;
 						            entry.Delete();
 						            using var writer = new StreamWriter(
 						                archive.CreateEntry(entryName, CompressionLevel.Optimal).Open());
-						            document.Save(writer, SaveOptions.DisableFormatting);
+						            document.Save(writer, System.Xml.Linq.SaveOptions.DisableFormatting);
 						        }
 
 				        private static string GetForm2TemplatePath()

@@ -207,8 +207,8 @@ public partial class ClassAttendanceViewModel : ObservableObject
         var adaSummary = GetAverageDailyAttendanceSummary(dayCount);
         var registered = GetRegisteredLearnersSummary(SelectedMonth);
         return (
-            CalculatePercentage(adaSummary.Male, registered.Male),
-            CalculatePercentage(adaSummary.Female, registered.Female),
+            CalculatePercentage(adaSummary.Male, registered.MaleCount),
+            CalculatePercentage(adaSummary.Female, registered.FemaleCount),
             CalculatePercentage(adaSummary.Total, registered.Total));
     }
 

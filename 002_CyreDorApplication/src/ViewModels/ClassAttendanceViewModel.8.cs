@@ -353,16 +353,16 @@ public partial class ClassAttendanceViewModel : ObservableObject
             .ToArray());
     }
 
-    private void RebuildRows(bool rebuildFromExistingRows = true)
+    private void RebuildRows(bool resetDays = true)
     {
         // Snapshots are queued per key, so learners sharing an ID or a name key each take a
         // separate saved row in order instead of all reusing the first.
-        var monthsByStudentId = rebuildFromExistingRows
+        var monthsByStudentId = resetDays
             ? AttendanceRows.Where(row => row.StudentId > 0).GroupBy(row => row.StudentId).ToDictionary(group => group.Key, group => new Queue<ClassAttendanceMonthSnapshot>(group.Select(row => row.GetMonthSnapshot())))
             : new Dictionary<int, Queue<ClassAttendanceMonthSnapshot>>();
         // The name key includes the sex flag, so same-named learners of different sex are kept
         // apart.
-        var monthsByStudentName = rebuildFromExistingRows
+        var monthsByStudentName = resetDays
             ? AttendanceRows.GroupBy(row => GetAttendanceStudentNameKey(row.StudentName, row.IsFemale), StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => new Queue<ClassAttendanceMonthSnapshot>(group.Select(row => row.GetMonthSnapshot())), StringComparer.OrdinalIgnoreCase)
             : new Dictionary<string, Queue<ClassAttendanceMonthSnapshot>>(StringComparer.OrdinalIgnoreCase);
         // A null store row list is treated as empty.

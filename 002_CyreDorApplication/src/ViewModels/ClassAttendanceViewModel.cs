@@ -235,7 +235,7 @@ namespace CyreDor.Application.ViewModels
                 if (shouldLoadAttendance)
                 {
                     // A null selection still loads, using the empty-class context key.
-                    QueueTeacherClassLoad(value?.ContextKey ?? EmptyTeacherClassAttendanceContextKey, rebuild: false);
+                    QueueTeacherClassLoad(value?.ContextKey ?? EmptyTeacherClassAttendanceContextKey, showLoadingImmediately: false);
                 }
             }
         }
@@ -530,7 +530,7 @@ namespace CyreDor.Application.ViewModels
             IsTeacherClassSelectionVisible = false;
             ShowRfidActions = true;
             SubscribeToStudentsCollection(_mainViewModel.Students);
-            LoadAttendanceContext(contextKey: null, rebuild: false);
+            LoadAttendanceContext(contextToken: null, rebuildFromExistingRows: false);
         }
 
         public void UseTeacherClassSelection()
@@ -541,7 +541,7 @@ namespace CyreDor.Application.ViewModels
             // queued below, with rebuild set to true.
             RefreshTeacherClassOptions(preferTeacherProgramSchedule: true, suppressSelectionLoad: true);
             var contextKey = SelectedTeacherClass?.ContextKey ?? EmptyTeacherClassAttendanceContextKey;
-            QueueTeacherClassLoad(contextKey, rebuild: true);
+            QueueTeacherClassLoad(contextKey, showLoadingImmediately: true);
             // Made visible last. While the picker is hidden the setter never loads, so setting the
             // selection earlier cannot start a second load.
             IsTeacherClassSelectionVisible = true;

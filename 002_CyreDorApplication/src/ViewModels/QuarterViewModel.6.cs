@@ -18,6 +18,7 @@ using CyreDor.Core.Entities;
 using CyreDor.Core.Interfaces;
 using CyreDor.Core.Models;
 using Picture = DocumentFormat.OpenXml.Drawing.Spreadsheet.Picture;
+using FromMarker = DocumentFormat.OpenXml.Drawing.Spreadsheet.FromMarker;
 
 namespace CyreDor.Application.ViewModels;
 
@@ -339,7 +340,7 @@ public partial class QuarterViewModel : ObservableObject
             shapeProperties);
     }
 
-    private static bool TryGetImagePartType(string imagePath, out ImagePartType imagePartType)
+    private static bool TryGetImagePartType(string imagePath, out PartTypeInfo imagePartType)
     {
         // On false the out value is still Png, so callers must check the return value.
         imagePartType = ImagePartType.Png;

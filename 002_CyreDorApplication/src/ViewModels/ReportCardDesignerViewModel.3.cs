@@ -585,7 +585,7 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
             return designPath;
         }
 
-        return await RenderPdfPageAsync(designPath, pageIndex);
+        return await RenderPdfPageToTemplateAssetAsync(designPath, pageIndex);
     }
 
     private string StoreUploadedDesignFile(string sourcePath)

@@ -102,7 +102,7 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
 		{
 			// Passing replaceExisting: true means a changed logo path rebuilds the built-in
 			// template design for the current profile.
-			RefreshBuiltInTemplateDesignForCurrentProfile(replaceExisting: true);
+			RefreshBuiltInTemplateDesignForCurrentProfile(saveLayout: true);
 		}
 		// Field text is refreshed on every profile property change, not only the two handled
 		// above.

@@ -606,25 +606,5 @@ namespace CyreDor.Application.ViewModels
             "CyreDor",
             modeOptions.AppDataFolderName,
             "uploaded-design-layout.json");
-
-        [ObservableProperty]
-        private string? templateImagePath;
-
-        [ObservableProperty]
-        private string? templateSourcePath;
-
-        /// <summary>
-        /// The default design size is in device-independent pixels; elements placed on the template
-        /// are measured against it.
-        /// </summary>
-        [ObservableProperty]
-        private double designWidth = 1698d;
-
-        [ObservableProperty]
-        private double designHeight = 1064d;
-
-        [ObservableProperty]
-        private double designZoomScale = 1d;
-
     }
 }

@@ -358,5 +358,20 @@ namespace CyreDor.Application.ViewModels
 
             return assetFile.Path;
         }
+
+        /// <summary>
+        /// Rendered PDF pages are kept under %LocalAppData%\CyreDor\ReportCardDesigner\TemplateAssets.
+        /// The folder is created when missing, because the Storage API only opens existing folders.
+        /// </summary>
+        private static StorageFolder GetTemplateAssetFolder()
+        {
+            var folderPath = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "CyreDor",
+                "ReportCardDesigner",
+                "TemplateAssets");
+            Directory.CreateDirectory(folderPath);
+            return StorageFolder.GetFolderFromPathAsync(folderPath).AsTask().GetAwaiter().GetResult();
+        }
     }
 }

@@ -331,7 +331,7 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
         RefreshAttendanceMonthOptions();
         // Attendance months depend on the profile, so they are rebuilt before the built-in
         // template is refreshed and field text is redrawn.
-        RefreshBuiltInTemplateDesignForCurrentProfile(useExistingDesign: true);
+        RefreshBuiltInTemplateDesignForCurrentProfile(saveLayout: true);
         RefreshAllFieldText();
     }
 
