@@ -11,12 +11,8 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Win32;
-using CyreDor.Application.Commands;
 using CyreDor.Application.Services;
-using CyreDor.Application.Settings;
-using CyreDor.Application.UpdateManagement;
 using CyreDor.Application.ViewModels;
-using CyreDor.Application.ViewModels.Educators;
 using CyreDor.Core.Models;
 using CyreDor.Core.Services;
 

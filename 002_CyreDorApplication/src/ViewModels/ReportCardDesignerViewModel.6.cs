@@ -10,7 +10,6 @@ using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CyreDor.Application.Interfaces;
 using CyreDor.Application.Services;
 using CyreDor.Core.Models;
 using CyreDor.Core.Services;
