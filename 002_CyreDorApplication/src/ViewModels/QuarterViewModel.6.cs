@@ -16,6 +16,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using CyreDor.Core.Interfaces;
 using CyreDor.Core.Models;
 using Picture = DocumentFormat.OpenXml.Drawing.Spreadsheet.Picture;
+using FromMarker = DocumentFormat.OpenXml.Drawing.Spreadsheet.FromMarker;
 
 namespace CyreDor.Application.ViewModels;
 
@@ -337,7 +338,7 @@ public partial class QuarterViewModel : ObservableObject
             shapeProperties);
     }
 
-    private static bool TryGetImagePartType(string imagePath, out ImagePartType imagePartType)
+    private static bool TryGetImagePartType(string imagePath, out PartTypeInfo imagePartType)
     {
         // On false the out value is still Png, so callers must check the return value.
         imagePartType = ImagePartType.Png;

@@ -10,7 +10,6 @@ using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CyreDor.Application.Interfaces;
 using CyreDor.Application.Services;
 using CyreDor.Core.Models;
 using FontFamily = System.Windows.Media.FontFamily;
@@ -605,25 +604,5 @@ namespace CyreDor.Application.ViewModels
             "CyreDor",
             modeOptions.AppDataFolderName,
             "uploaded-design-layout.json");
-
-        [ObservableProperty]
-        private string? templateImagePath;
-
-        [ObservableProperty]
-        private string? templateSourcePath;
-
-        /// <summary>
-        /// The default design size is in device-independent pixels; elements placed on the template
-        /// are measured against it.
-        /// </summary>
-        [ObservableProperty]
-        private double designWidth = 1698d;
-
-        [ObservableProperty]
-        private double designHeight = 1064d;
-
-        [ObservableProperty]
-        private double designZoomScale = 1d;
-
     }
 }
