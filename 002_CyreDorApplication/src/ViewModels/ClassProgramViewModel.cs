@@ -1248,10 +1248,12 @@ namespace CyreDor.Application.ViewModels
         private ProgramWordExportContext BuildDefaultWordExportContext()
         {
             return new ProgramWordExportContext(
-                ProgramTitle: "CLASS PROGRAM",
-                GradeAndSection: BuildGradeAndSectionText(_mainViewModel.GradeLevel, _mainViewModel.SectionName),
+                Title: "CLASS PROGRAM",
+                GradeSection: BuildGradeAndSectionText(_mainViewModel.GradeLevel, _mainViewModel.SectionName),
+                SchoolYear: string.Empty,
                 AdviserName: string.Empty,
-                AdviserRole: "Adviser");
+                DepartmentHeadName: string.Empty,
+                PrincipalName: string.Empty);
         }
 
         private static string GetClassProgramTemplatePath()

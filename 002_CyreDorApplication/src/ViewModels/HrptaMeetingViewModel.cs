@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Security.Cryptography;
@@ -109,6 +110,24 @@ public sealed partial class HrptaMeetingViewModel : ObservableObject
         try { if (File.Exists(StorePath)) File.Delete(StorePath); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { SaveStatus = "Meeting records could not be cleared."; }
         Refresh();
+    }
+
+    /// <summary>
+    /// A ticked or cleared term is saved at once under the current class key; rebuilding the list
+    /// saves nothing.
+    /// </summary>
+    private void OnAttendanceChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (refreshing) return;
+        forms[contextKey] = Learners.ToList();
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
+            File.WriteAllText(StorePath, JsonSerializer.Serialize(forms));
+            SaveStatus = string.Empty;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { SaveStatus = "Meeting records could not be saved."; }
+        NotifyTermCounts();
     }
 
     private void NotifyTermCounts()

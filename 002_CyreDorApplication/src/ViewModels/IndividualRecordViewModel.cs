@@ -1133,12 +1133,12 @@ public sealed partial class IndividualRecordViewModel : ObservableObject
                     StudentCount = students.Count,
                     MaleStudents = students.Count(student => !string.Equals(student.Gender, "Female", StringComparison.OrdinalIgnoreCase)),
                     FemaleStudents = students.Count(student => string.Equals(student.Gender, "Female", StringComparison.OrdinalIgnoreCase)),
-                    Components =
-                    [
+                    Components = new[]
+                    {
                         new ExternalClassRecordComponent { Name = item.Entry.Component1Name.Trim(), Percentage = item.Entry.Component1Percentage.Trim() },
                         new ExternalClassRecordComponent { Name = item.Entry.Component2Name.Trim(), Percentage = item.Entry.Component2Percentage.Trim() },
                         new ExternalClassRecordComponent { Name = item.Entry.Component3Name.Trim(), Percentage = item.Entry.Component3Percentage.Trim() }
-                    ]
+                    }
                         .Where(component => !string.IsNullOrWhiteSpace(component.Name))
                         .ToList(),
                     Students = students

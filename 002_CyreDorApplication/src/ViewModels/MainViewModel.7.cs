@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DocumentFormat.OpenXml;

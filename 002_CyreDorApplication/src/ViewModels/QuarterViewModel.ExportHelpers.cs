@@ -14,12 +14,6 @@ public partial class QuarterViewModel : ObservableObject
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
-    /// A parsed cell reference. Column keeps its own $ marker; IsAbsoluteRow records the $ before
-    /// the row.
-    /// </summary>
-    private readonly record struct CellReferenceParts(string Column, bool IsAbsoluteRow, int Row);
-
-    /// <summary>
     /// Cache key for the cell formats appended to the gradesheet: the cell's original style plus
     /// the number format and protection applied on top of it.
     /// </summary>
