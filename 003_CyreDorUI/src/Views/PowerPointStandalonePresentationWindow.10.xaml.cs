@@ -20,20 +20,6 @@ namespace CyreDor.UI.Views;
 
 public partial class PowerPointStandalonePresentationWindow : Window
 {
-    private sealed class GroupPickerSelectionContext
-    {
-        public required string ClassName { get; init; }
-        public required string TermKey { get; init; }
-
-        /// <summary>
-        /// Class and term are matched without regard to case, the same comparison
-        /// SyncBingoController uses to pick the class.
-        /// </summary>
-        public bool Matches(string className, string termKey)
-            => string.Equals(ClassName, className, StringComparison.OrdinalIgnoreCase)
-               && string.Equals(TermKey, termKey, StringComparison.OrdinalIgnoreCase);
-    }
-
     private readonly bool startFullScreen;
     private readonly bool openCompanionDisplay;
     private readonly bool isCompanionDisplay;
@@ -76,7 +62,7 @@ public partial class PowerPointStandalonePresentationWindow : Window
     private bool useGroupPicker;
     private string? selectedGroupPickerTermKey;
     private GroupPickerSelectionContext? controlledGroupSelection;
-    private (string name, string detail)? pendingGroupPick;
+    private (string HistoryKey, string Student)? pendingGroupPick;
     private PowerPointNotesFullscreenWindow? activeNotesFullscreenWindow;
 
     private Guid remoteSessionId;
@@ -122,14 +108,6 @@ public partial class PowerPointStandalonePresentationWindow : Window
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool GetWindowRect(IntPtr windowHandle, out NativeRect rect);
-
-    [Flags]
-    private enum ExecutionState : uint
-    {
-        EsSystemRequired = 0x00000001,
-        EsDisplayRequired = 0x00000002,
-        EsContinuous = 0x80000000
-    }
 
     [DllImport("kernel32.dll")]
     private static extern ExecutionState SetThreadExecutionState(ExecutionState esFlags);
@@ -256,20 +234,6 @@ public partial class PowerPointStandalonePresentationWindow : Window
         Focus();
     }
 
-    private static readonly BingoPatternOption[] BingoPatternOptions =
-    [
-        new(BingoPattern.Line, "Line"),
-        new(BingoPattern.FourCorners, "4 corners"),
-        new(BingoPattern.FourCornersCenter, "4 corners + center"),
-        new(BingoPattern.BlackOut, "Blackout")
-    ];
-
-    private static readonly IReadOnlyList<string> PointSlideshowTermOptions =
-    [
-        AttendanceGradeService.MidtermKey,
-        AttendanceGradeService.FinalsKey
-    ];
-
     private void OnBingoWindowClosed(object? sender, EventArgs e)
     {
         // Only clear the reference if it still points at this window. A late Closed event from an
@@ -298,7 +262,7 @@ public partial class PowerPointStandalonePresentationWindow : Window
         {
             // A monitor whose info cannot be read is skipped. Returning true lets the enumeration
             // continue.
-            var monitorInfo = new NativeMonitorInfo { cbSize = (uint)Marshal.SizeOf<NativeMonitorInfo>() };
+            var monitorInfo = new NativeMonitorInfo { Size = Marshal.SizeOf<NativeMonitorInfo>() };
             if (!GetMonitorInfo(monitorHandle, ref monitorInfo))
             {
                 return true;
@@ -311,12 +275,12 @@ public partial class PowerPointStandalonePresentationWindow : Window
             // values stay unscaled.
             var matrix = source?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity;
             var topLeft = matrix.Transform(new Point(
-                checked((int)monitorInfo.rcMonitor.Left),
-                checked((int)monitorInfo.rcMonitor.Top)));
+                checked((int)monitorInfo.Monitor.Left),
+                checked((int)monitorInfo.Monitor.Top)));
             var bottomRight = matrix.Transform(new Point(
-                checked((int)monitorInfo.rcMonitor.Right),
-                checked((int)monitorInfo.rcMonitor.Bottom)));
-            monitors.Add((new Rect(topLeft, bottomRight), (monitorInfo.dwFlags & MonitorInfoPrimary) == MonitorInfoPrimary));
+                checked((int)monitorInfo.Monitor.Right),
+                checked((int)monitorInfo.Monitor.Bottom)));
+            monitors.Add((new Rect(topLeft, bottomRight), (monitorInfo.Flags & MonitorInfoPrimary) == MonitorInfoPrimary));
             return true;
         };
         EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, callback, IntPtr.Zero);

@@ -205,7 +205,7 @@ public partial class PowerPointStandalonePresentationWindow : Window
             selectedClass.ClassName,
             selectedClass.SubjectName,
             isGroupSelection: true,
-            objectColors: groupColors);
+            groupColors: groupColors);
         AttachRandomStudentController(overlay);
         controlledGroupSelection = new GroupPickerSelectionContext(historyKey, termKey);
         pendingGroupPick = (historyKey, selectedGroup);

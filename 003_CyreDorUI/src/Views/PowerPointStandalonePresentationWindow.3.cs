@@ -21,7 +21,6 @@ namespace CyreDor.UI.Views;
 public partial class PowerPointStandalonePresentationWindow : Window
 {
     public sealed record PresentationGroupDisplayItem(string Name, string ColorHex);
-    private sealed partial record GroupPickerSelectionContext(string HistoryKey, string TermKey);
     /// <summary>
     /// Records compare by value, so two monitors with the same bounds and primary flag count as
     /// equal.

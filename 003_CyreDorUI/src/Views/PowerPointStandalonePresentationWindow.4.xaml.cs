@@ -12,13 +12,11 @@ namespace CyreDor.UI.Views;
 
 public partial class PowerPointStandalonePresentationWindow
 {
-    private readonly List<System.Windows.Controls.Button> bingoControllerCells = [];
     private readonly object bluetoothGate = new();
     private string bluetoothUsername = string.Empty;
     private readonly Dictionary<string, int> randomPickerCycleStartNumbers = new(StringComparer.CurrentCultureIgnoreCase);
     private string remoteUsername = string.Empty;
     private readonly List<PresentationRemoteAcknowledgement> remoteAcknowledgements = [];
-    private string remoteBingoKey = Guid.NewGuid().ToString("N");
     private string remoteTreasureKey = Guid.NewGuid().ToString("N");
     /// <summary>
     /// Positions match tile number minus one, as relied on in SyncTreasureController.

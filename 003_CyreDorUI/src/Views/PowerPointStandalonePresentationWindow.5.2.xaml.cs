@@ -56,13 +56,13 @@ public partial class PowerPointStandalonePresentationWindow : Window
     /// </summary>
     private static readonly BingoPatternOption[] BingoPatternOptions =
     [
-        new(BingoPattern.AnyLine, "Line - any direction"),
-        new(BingoPattern.HorizontalLine, "Horizontal line"),
-        new(BingoPattern.VerticalLine, "Vertical line"),
-        new(BingoPattern.DiagonalLine, "Diagonal line"),
+        new(BingoPattern.Line, "Line - any direction"),
+        new(BingoPattern.Horizontal, "Horizontal line"),
+        new(BingoPattern.Vertical, "Vertical line"),
+        new(BingoPattern.Diagonal, "Diagonal line"),
         new(BingoPattern.FourCorners, "Four corners"),
         new(BingoPattern.Border, "Border"),
-        new(BingoPattern.FullGrid, "Full grid")
+        new(BingoPattern.Full, "Full grid")
     ];
     /// <summary>
     /// These brushes are static, so every window instance uses the same brush objects.

@@ -529,9 +529,9 @@ public partial class PowerPointStandalonePresentationWindow : Window
         pendingGroupPick = null;
         var overlayWindow = companionDisplayWindow.StartRandomStudentSelectionOnThisDisplay(
             selection.Value.StudentNames,
-            selection.Value.SelectedStudent,
-            selection.Value.SelectedOption.ClassName,
-            selection.Value.SelectedOption.SubjectName);
+            selection.Value.SelectedStudentName,
+            selection.Value.SelectedClassOption.ClassName,
+            selection.Value.SelectedClassOption.SubjectName);
         AttachRandomStudentController(overlayWindow);
         return true;
     }

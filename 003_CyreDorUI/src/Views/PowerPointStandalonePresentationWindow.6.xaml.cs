@@ -699,22 +699,13 @@ public partial class PowerPointStandalonePresentationWindow : Window
             var monitorInfo = new NativeMonitorInfo { Size = Marshal.SizeOf<NativeMonitorInfo>() };
             var hasMonitorInfo = GetMonitorInfo(monitor, ref monitorInfo);
             var source = hasMonitorInfo ? monitorInfo.Monitor : rect;
-            var workingArea = hasMonitorInfo ? monitorInfo.WorkingArea : rect;
-            var minAreaPoint = hasMonitorInfo ? monitorInfo.Monitor : rect;
-            var shcoreResult = GetDpiForMonitor(monitor, 0, out var dpiX, out _);
-            // If the first DPI query does not return 0, the single-argument overload supplies the
-            // DPI.
-            var effectiveDpi = shcoreResult == 0 ? (int)dpiX : GetDpiForMonitor(monitor);
 
             monitors.Add(new DisplayMonitorBounds(
                 source.Left,
                 source.Top,
                 Math.Max(1, source.Right - source.Left),
                 Math.Max(1, source.Bottom - source.Top),
-                workingArea.Top,
-                minAreaPoint.Left,
-                (monitorInfo.Flags & 1) == 1,
-                effectiveDpi));
+                (monitorInfo.Flags & 1) == 1));
             return true;
         }
 
@@ -854,7 +845,7 @@ public partial class PowerPointStandalonePresentationWindow : Window
             return false;
         }
 
-        OpenCompanionDisplayIfReady(force: true);
+        OpenCompanionDisplayIfReady(focusDisplay: true);
         return true;
     }
 }

@@ -9,7 +9,7 @@ namespace CyreDor.UI.Views;
 
 public partial class PowerPointStandalonePresentationWindow
 {
-    private void OpenCompanionDisplayIfReady(bool focusDisplay)
+    private void OpenCompanionDisplayIfReady(bool focusDisplay = false)
     {
         // Only a loaded controller window with at least one slide opens a companion display.
         if (!openCompanionDisplay ||
@@ -140,13 +140,13 @@ public partial class PowerPointStandalonePresentationWindow
         if (activeTreasureWindow is { IsVisible: true } treasureWindow)
         {
             _ = Dispatcher.BeginInvoke(
-                new Action(() => BringPresentationOverlayToFront(treasureWindow, bounds, focusOverlay: false)),
+                new Action(() => BringPresentationOverlayToFront(treasureWindow, bounds, activate: false)),
                 System.Windows.Threading.DispatcherPriority.Render);
         }
         else if (activeBingoWindow is { IsVisible: true } bingoWindow)
         {
             _ = Dispatcher.BeginInvoke(
-                new Action(() => BringPresentationOverlayToFront(bingoWindow, bounds, focusOverlay: false)),
+                new Action(() => BringPresentationOverlayToFront(bingoWindow, bounds, activate: false)),
                 System.Windows.Threading.DispatcherPriority.Render);
         }
         else if (activeOralRecitationWindow is { IsVisible: true } recitationWindow)
@@ -157,7 +157,7 @@ public partial class PowerPointStandalonePresentationWindow
                 new Action(() => BringPresentationOverlayToFront(
                     recitationWindow,
                     bounds,
-                    focusOverlay: !recitationWindow.UsesExternalPresentationPickerControls)),
+                    activate: !recitationWindow.UsesExternalPresentationPickerControls)),
                 System.Windows.Threading.DispatcherPriority.Render);
         }
         else if (activeRandomStudentOverlayWindow is { IsVisible: true } randomStudentOverlayWindow)
@@ -175,13 +175,13 @@ public partial class PowerPointStandalonePresentationWindow
         else if (activePointSlideshowWindow is { IsVisible: true } slideshowWindow)
         {
             _ = Dispatcher.BeginInvoke(
-                new Action(() => BringPresentationOverlayToFront(slideshowWindow, bounds, focusOverlay: true)),
+                new Action(() => BringPresentationOverlayToFront(slideshowWindow, bounds, activate: true)),
                 System.Windows.Threading.DispatcherPriority.Loaded);
         }
         else if (activeNotesFullscreenWindow is { IsVisible: true } notesWindow)
         {
             _ = Dispatcher.BeginInvoke(
-                new Action(() => BringPresentationOverlayToFront(notesWindow, bounds, focusOverlay: true)),
+                new Action(() => BringPresentationOverlayToFront(notesWindow, bounds, activate: true)),
                 System.Windows.Threading.DispatcherPriority.Loaded);
         }
     }

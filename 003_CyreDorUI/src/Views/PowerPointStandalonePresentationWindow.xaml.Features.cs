@@ -250,7 +250,7 @@ public partial class PowerPointStandalonePresentationWindow
         }
 
         // candidateNames must be non-empty. Next(0) returns 0, and indexing an empty list throws.
-        var candidateNames = GetRandomPickerCandidates(selectedClassOption.ClassName, studentNames, allowCycleReset: true);
+        var candidateNames = GetRandomPickerCandidates(selectedClassOption.ClassName, studentNames, startNewCycle: true);
         var selectedStudentName = candidateNames[randomStudentSelector.Next(candidateNames.Count)];
         AddRandomPickerHistory(selectedClassOption.ClassName, selectedStudentName);
         return (selectedClassOption, studentNames, selectedStudentName);

@@ -25,65 +25,6 @@ namespace CyreDor.UI.Views;
 
 public partial class PowerPointStandalonePresentationWindow
 {
-    private void SyncBingoController(BingoPresentationState state)
-    {
-        // While this flag is set, the selection handlers return early, so filling the combo boxes
-        // here does not send the same values back to the controlled Bingo window. The finally
-        // block clears it even if a step throws.
-        isSyncingBingoControls = true;
-        try
-        {
-            BingoControllerClassComboBox.ItemsSource = randomPickerClassOptions;
-            BingoControllerClassComboBox.SelectedItem = randomPickerClassOptions.FirstOrDefault(option =>
-                string.Equals(option.ClassName, state.ClassName, StringComparison.OrdinalIgnoreCase));
-            BingoControllerTermComboBox.ItemsSource = PointSlideshowTermOptions;
-            BingoControllerTermComboBox.SelectedItem = state.TermKey;
-            BingoControllerPatternComboBox.ItemsSource = BingoPatternOptions;
-            // First throws if the state's pattern is not in BingoPatternOptions.
-            BingoControllerPatternComboBox.SelectedItem = BingoPatternOptions.First(option =>
-                option.Pattern == state.Pattern);
-            // Line lengths run from 3 to the shorter side of the grid. A 5 × 7 grid gives Range(3,
-            // 3), which is 3, 4, 5, and a 3 × N grid gives only 3. A side under 2 would make the
-            // count negative and throw.
-            var lineLengths = Enumerable.Range(3, Math.Min(state.Rows, state.Columns) - 2).ToArray();
-            BingoControllerLineLengthComboBox.ItemsSource = lineLengths;
-            BingoControllerLineLengthComboBox.SelectedItem = state.LineLength;
-            // This depends on the enum order: only patterns declared at or before OptionalColumn
-            // show the line-length picker. Reordering BingoPresentationPattern changes which
-            // patterns show it.
-            BingoControllerLineLengthPanel.Visibility = state.Pattern <= BingoPresentationPattern.OptionalColumn
-                ? Visibility.Visible
-                : Visibility.Collapsed;
-            var sizes = Enumerable.Range(3, 18).ToArray();
-            BingoControllerRowsComboBox.ItemsSource = sizes;
-            BingoControllerColumnsComboBox.ItemsSource = sizes;
-            BingoControllerRowsComboBox.SelectedItem = state.Rows;
-            BingoControllerColumnsComboBox.SelectedItem = state.Columns;
-            BingoControllerGroupsList.ItemsSource = state.Groups;
-            // More than four groups switch from the list to a dropdown.
-            var useDropdownGroups = state.Groups.Count > 4;
-            BingoControllerGroupsList.Visibility = useDropdownGroups
-                ? Visibility.Collapsed
-                : Visibility.Visible;
-            BingoControllerGroupsComboBox.Visibility = useDropdownGroups
-                ? Visibility.Visible
-                : Visibility.Collapsed;
-            BingoControllerGroupsComboBox.ItemsSource = state.Groups;
-            BingoControllerGroupsComboBox.SelectedItem = state.Groups.FirstOrDefault(group => group.IsSelected);
-            BingoControllerGridCountText.Text = $"{state.Rows} × {state.Columns} | {state.Cells.Count(cell => cell.OwnerName != null)}/{state.Cells.Count} claimed";
-            BingoControllerStatusText.Text = state.Status;
-            BingoControllerUndoButton.IsEnabled = state.CanUndo;
-            BingoControllerRedoButton.IsEnabled = state.CanRedo;
-            // Reset is enabled only when groups exist.
-            BingoControllerResetButton.IsEnabled = state.Groups.Count > 0;
-            SyncBingoControllerCells(state);
-        }
-        finally
-        {
-            isSyncingBingoControls = false;
-        }
-    }
-
     private void SyncBingoControllerCells(BingoPresentationState state)
     {
         // Buttons are rebuilt only when the cell count or the column count changes. A 4 × 6 grid
@@ -510,7 +451,7 @@ partial class PowerPointStandalonePresentationWindow
         }
         if (companionDisplayWindow == null)
         {
-            OpenCompanionDisplayIfReady(focus: false);
+            OpenCompanionDisplayIfReady(focusDisplay: false);
         }
         return companionDisplayWindow;
     }
@@ -537,7 +478,7 @@ partial class PowerPointStandalonePresentationWindow
             existingWindow.SetPresentationPickerControls(useExternalPicker);
             BringPresentationOverlayToFront(existingWindow,
                 GetPresentationDisplayBounds(),
-                activateWindow: !useExternalPicker);
+                activate: !useExternalPicker);
             return existingWindow;
         }
         var recitationWindow = CreateOralRecitationWindow(className);
@@ -559,12 +500,12 @@ partial class PowerPointStandalonePresentationWindow
         }
         recitationWindow.Show();
         BringPresentationOverlayToFront(recitationWindow, displayBounds,
-            activateWindow: !useExternalPicker);
+            activate: !useExternalPicker);
         // A second bring-to-front at ContextIdle runs after layout and activation settle. It
         // rereads the picker mode in case that changed meanwhile.
         Dispatcher.BeginInvoke(() => BringPresentationOverlayToFront(
             recitationWindow, GetPresentationDisplayBounds(),
-            activateWindow: !recitationWindow.UsesExternalPresentationPickerControls),
+            activate: !recitationWindow.UsesExternalPresentationPickerControls),
             DispatcherPriority.ContextIdle);
         return recitationWindow;
     }
