@@ -1,5 +1,4 @@
 using CyreDor.Application.Services;
-using CyreDor.Application.Services.PowerPointIntegration;
 using CyreDor.Application.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -195,7 +194,7 @@ public partial class PowerPointStandalonePresentationWindow : Window
         var selectedClassName = selectedRandomPickerClass?.ClassName
                                 ?? selectedPointSlideshowClass?.ClassName
                                 ?? GetPreferredClassName();
-        var bingo = new BingoGameWindow(randomPickerClassOptions, selectedClassName, startPreview: true)
+        var bingo = new BingoGameWindow(randomPickerClassOptions, selectedClassName, presentationDisplayMode: true)
         {
             Owner = displayOwner,
             WindowStartupLocation = WindowStartupLocation.Manual,

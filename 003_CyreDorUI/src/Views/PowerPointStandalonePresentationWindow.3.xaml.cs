@@ -13,8 +13,6 @@ using System.Windows.Threading;
 using WpfVisualTreeHelper = System.Windows.Media.VisualTreeHelper;
 using CyreDor.Application.Services;
 using CyreDor.Application.ViewModels;
-using CyreDor.Infrastructure.Services;
-using CyreDor.UI.Behavior;
 using CyreDor.UI.Services;
 using Microsoft.Win32;
 

@@ -285,6 +285,8 @@ public partial class PowerPointStandalonePresentationWindow : Window
         TimerButton = CreateButton("Timer", OnTimerClick);
         PointSlideshowButton = CreateButton("Points", OnPointSlideshowClick);
         BingoButton = CreateButton("Bingo", OnBingoClick);
+        var treasureButton = CreateButton("Treasure hunt", OnTreasureHuntClick);
+        var quizMakerButton = CreateButton("Quiz maker", OnQuizMakerClick);
         var closeButton = CreateButton("Close", OnCloseClick);
 
         // The button panel is docked right and added before the title. With LastChildFill, the
@@ -292,7 +294,8 @@ public partial class PowerPointStandalonePresentationWindow : Window
         // buttons instead.
         var headerButtons = CreatePanel(Orientation.Horizontal,
             ChooseSlideButton, RandomPickerOptionsButton, RandomPickerOptionsPopup,
-            OralRecitationButton, TimerButton, PointSlideshowButton, BingoButton, closeButton);
+            OralRecitationButton, TimerButton, PointSlideshowButton, BingoButton, treasureButton, quizMakerButton,
+            closeButton);
         var headerContent = new DockPanel();
         DockPanel.SetDock(headerButtons, Dock.Right);
         headerContent.Children.Add(headerButtons);
@@ -417,6 +420,7 @@ public partial class PowerPointStandalonePresentationWindow : Window
         // bars to it and would fail on a null host if they ran first.
         BuildBingoControlBar();
         BuildOralRecitationControlBar();
+        BuildTreasureControlBar();
     }
 
     private void BuildBingoControlBar()

@@ -18,7 +18,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using CyreDor.Application.Services;
 using CyreDor.Application.ViewModels;
-using CyreDor.UI.Utilities;
 using Microsoft.Win32;
 using MediaBrush = System.Windows.Media.Brush;
 using Timer = System.Timers.Timer;

@@ -29,7 +29,6 @@ using WpfComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using WpfControl = System.Windows.Controls.Control;
 using WpfComponentConnector = System.Windows.Markup.IComponentConnector;
 using WpfCursors = System.Windows.Input.Cursors;
-using WpfEventHandler = System.Windows.EventHandler;
 using WpfFontFamily = System.Windows.Media.FontFamily;
 using WpfFrameworkElement = System.Windows.FrameworkElement;
 using WpfGlyphTypeface = System.Windows.Media.GlyphTypeface;

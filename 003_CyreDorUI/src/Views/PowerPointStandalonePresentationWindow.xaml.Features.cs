@@ -346,7 +346,7 @@ public partial class PowerPointStandalonePresentationWindow
         }
 
         // Unlike the picker overlay, the timer takes focus when shown.
-        var timerWindow = new ClassroomTimerWindow(isPresentationOverlay: true)
+        var timerWindow = new ClassroomTimerWindow(usePresentationOverlay: true)
         {
             Owner = this,
             WindowStartupLocation = WindowStartupLocation.Manual,
