@@ -233,9 +233,9 @@ public partial class PowerPointPresentationWindow : Window
             var presentationWindow = new PowerPointStandalonePresentationWindow(
                 preparationTask,
                 Path.GetFileName(fullPath),
-                allowSourceReady: false,
-                showLoading: true,
-                showLoadingProgressDetails: false,
+                startOnPresentationDisplay: false,
+                openCompanionDisplay: true,
+                isCompanionDisplay: false,
                 randomPickerClassOptions,
                 GetPreferredClassName(),
                 preferredClassNameProvider)
