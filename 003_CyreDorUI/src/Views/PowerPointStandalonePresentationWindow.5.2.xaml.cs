@@ -56,13 +56,13 @@ public partial class PowerPointStandalonePresentationWindow : Window
     /// </summary>
     private static readonly BingoPatternOption[] BingoPatternOptions =
     [
-        new(BingoPattern.AnyLine, "Line - any direction"),
-        new(BingoPattern.HorizontalLine, "Horizontal line"),
-        new(BingoPattern.VerticalLine, "Vertical line"),
-        new(BingoPattern.DiagonalLine, "Diagonal line"),
+        new(BingoPattern.Line, "Line - any direction"),
+        new(BingoPattern.Horizontal, "Horizontal line"),
+        new(BingoPattern.Vertical, "Vertical line"),
+        new(BingoPattern.Diagonal, "Diagonal line"),
         new(BingoPattern.FourCorners, "Four corners"),
         new(BingoPattern.Border, "Border"),
-        new(BingoPattern.FullGrid, "Full grid")
+        new(BingoPattern.Full, "Full grid")
     ];
     /// <summary>
     /// These brushes are static, so every window instance uses the same brush objects.
@@ -285,6 +285,8 @@ public partial class PowerPointStandalonePresentationWindow : Window
         TimerButton = CreateButton("Timer", OnTimerClick);
         PointSlideshowButton = CreateButton("Points", OnPointSlideshowClick);
         BingoButton = CreateButton("Bingo", OnBingoClick);
+        var treasureButton = CreateButton("Treasure hunt", OnTreasureHuntClick);
+        var quizMakerButton = CreateButton("Quiz maker", OnQuizMakerClick);
         var closeButton = CreateButton("Close", OnCloseClick);
 
         // The button panel is docked right and added before the title. With LastChildFill, the
@@ -292,7 +294,8 @@ public partial class PowerPointStandalonePresentationWindow : Window
         // buttons instead.
         var headerButtons = CreatePanel(Orientation.Horizontal,
             ChooseSlideButton, RandomPickerOptionsButton, RandomPickerOptionsPopup,
-            OralRecitationButton, TimerButton, PointSlideshowButton, BingoButton, closeButton);
+            OralRecitationButton, TimerButton, PointSlideshowButton, BingoButton, treasureButton, quizMakerButton,
+            closeButton);
         var headerContent = new DockPanel();
         DockPanel.SetDock(headerButtons, Dock.Right);
         headerContent.Children.Add(headerButtons);
@@ -417,6 +420,7 @@ public partial class PowerPointStandalonePresentationWindow : Window
         // bars to it and would fail on a null host if they ran first.
         BuildBingoControlBar();
         BuildOralRecitationControlBar();
+        BuildTreasureControlBar();
     }
 
     private void BuildBingoControlBar()

@@ -18,7 +18,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using CyreDor.Application.Services;
 using CyreDor.Application.ViewModels;
-using CyreDor.UI.Utilities;
 using Microsoft.Win32;
 using MediaBrush = System.Windows.Media.Brush;
 using Timer = System.Timers.Timer;
@@ -529,9 +528,9 @@ public partial class PowerPointStandalonePresentationWindow : Window
         pendingGroupPick = null;
         var overlayWindow = companionDisplayWindow.StartRandomStudentSelectionOnThisDisplay(
             selection.Value.StudentNames,
-            selection.Value.SelectedStudent,
-            selection.Value.SelectedOption.ClassName,
-            selection.Value.SelectedOption.SubjectName);
+            selection.Value.SelectedStudentName,
+            selection.Value.SelectedClassOption.ClassName,
+            selection.Value.SelectedClassOption.SubjectName);
         AttachRandomStudentController(overlayWindow);
         return true;
     }

@@ -29,7 +29,6 @@ using WpfComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using WpfControl = System.Windows.Controls.Control;
 using WpfComponentConnector = System.Windows.Markup.IComponentConnector;
 using WpfCursors = System.Windows.Input.Cursors;
-using WpfEventHandler = System.Windows.EventHandler;
 using WpfFontFamily = System.Windows.Media.FontFamily;
 using WpfFrameworkElement = System.Windows.FrameworkElement;
 using WpfGlyphTypeface = System.Windows.Media.GlyphTypeface;
@@ -699,22 +698,13 @@ public partial class PowerPointStandalonePresentationWindow : Window
             var monitorInfo = new NativeMonitorInfo { Size = Marshal.SizeOf<NativeMonitorInfo>() };
             var hasMonitorInfo = GetMonitorInfo(monitor, ref monitorInfo);
             var source = hasMonitorInfo ? monitorInfo.Monitor : rect;
-            var workingArea = hasMonitorInfo ? monitorInfo.WorkingArea : rect;
-            var minAreaPoint = hasMonitorInfo ? monitorInfo.Monitor : rect;
-            var shcoreResult = GetDpiForMonitor(monitor, 0, out var dpiX, out _);
-            // If the first DPI query does not return 0, the single-argument overload supplies the
-            // DPI.
-            var effectiveDpi = shcoreResult == 0 ? (int)dpiX : GetDpiForMonitor(monitor);
 
             monitors.Add(new DisplayMonitorBounds(
                 source.Left,
                 source.Top,
                 Math.Max(1, source.Right - source.Left),
                 Math.Max(1, source.Bottom - source.Top),
-                workingArea.Top,
-                minAreaPoint.Left,
-                (monitorInfo.Flags & 1) == 1,
-                effectiveDpi));
+                (monitorInfo.Flags & 1) == 1));
             return true;
         }
 
@@ -854,7 +844,7 @@ public partial class PowerPointStandalonePresentationWindow : Window
             return false;
         }
 
-        OpenCompanionDisplayIfReady(force: true);
+        OpenCompanionDisplayIfReady(focusDisplay: true);
         return true;
     }
 }

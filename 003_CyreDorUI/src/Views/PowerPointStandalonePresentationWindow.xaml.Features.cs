@@ -250,7 +250,7 @@ public partial class PowerPointStandalonePresentationWindow
         }
 
         // candidateNames must be non-empty. Next(0) returns 0, and indexing an empty list throws.
-        var candidateNames = GetRandomPickerCandidates(selectedClassOption.ClassName, studentNames, allowCycleReset: true);
+        var candidateNames = GetRandomPickerCandidates(selectedClassOption.ClassName, studentNames, startNewCycle: true);
         var selectedStudentName = candidateNames[randomStudentSelector.Next(candidateNames.Count)];
         AddRandomPickerHistory(selectedClassOption.ClassName, selectedStudentName);
         return (selectedClassOption, studentNames, selectedStudentName);
@@ -346,7 +346,7 @@ public partial class PowerPointStandalonePresentationWindow
         }
 
         // Unlike the picker overlay, the timer takes focus when shown.
-        var timerWindow = new ClassroomTimerWindow(isPresentationOverlay: true)
+        var timerWindow = new ClassroomTimerWindow(usePresentationOverlay: true)
         {
             Owner = this,
             WindowStartupLocation = WindowStartupLocation.Manual,
