@@ -93,7 +93,7 @@ public partial class CertificateMakerWindow : Window
         var signatories = new Grid { Margin = new Thickness(0, 56, 0, 0) };
         signatories.ColumnDefinitions.Add(new ColumnDefinition());
         signatories.ColumnDefinitions.Add(new ColumnDefinition());
-        AddSignatory(signatories, 0, profile?.TeacherName ?? string.Empty, "Class Adviser");
+        AddSignatory(signatories, 0, $"{profile?.FirstName} {profile?.MiddleInitial} {profile?.LastName}".Trim(), "Class Adviser");
         AddSignatory(signatories, 1, profile?.SchoolPrincipalName ?? string.Empty, "School Head");
         panel.Children.Add(signatories);
 

@@ -1504,7 +1504,7 @@ public partial class ClassPointSystemWindow
                 // learner removes them from every group's list.
                 foreach (var learner in learnerRows.Where(learner => !assignedLearnerNames.Contains(learner.Name)))
                 {
-                    var choice = new PointGroupMemberChoice(group, learner);
+                    var choice = new PointGroupMemberChoice(group, learner, false);
                     choice.PropertyChanged += OnGroupMemberChoicePropertyChanged;
                     group.MemberChoices.Add(choice);
                 }

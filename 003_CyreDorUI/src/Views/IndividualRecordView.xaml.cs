@@ -4,6 +4,7 @@ using CyreDor.Core.Models;
 using CyreDor.UI.Views;
 using Microsoft.Win32;
 using iText.IO.Font;
+using iText.IO.Font.Constants;
 using iText.Kernel.Colors;
 using iText.Kernel.Geom;
 using iText.Kernel.Font;
