@@ -1,0 +1,54 @@
+using CyreDor.Application.Services;
+using CyreDor.Application.ViewModels;
+using Xunit;
+
+namespace CyreDor.Tests;
+
+public sealed class JobRuleTests
+{
+    private static readonly Func<int, bool> AllColumns = _ => true;
+
+    [Fact]
+    public void Class_record_sub_components_weigh_their_scores_and_must_share_out_the_parent_weight()
+    {
+        List<ClassRecordSubComponent> groups = [new() { Name = "Quiz", ScoreColumnCount = 1, Percentage = "40" }, new() { Name = "Essay", ScoreColumnCount = 1, Percentage = "60" }];
+
+        Assert.Equal(77, ClassRecordSubComponentWeighting.CalculatePercentageScore([8, 15], [10, 20], 0, groups, AllColumns)!.Value, 6);
+        Assert.Null(ClassRecordSubComponentWeighting.CalculatePercentageScore([8, 15], [10, null], 0, groups, AllColumns));
+        Assert.Equal((45d, 90d, 27d), ClassRecordSubComponentWeighting.CalculateGroupMetrics([20, 25], [20, 30], 0, 2, 30, AllColumns));
+
+        Assert.True(ClassRecordSubComponentWeighting.IsValidConfiguration(groups, 2, 100));
+        Assert.False(ClassRecordSubComponentWeighting.IsValidConfiguration(groups, 2, 90));
+        groups[1].Name = " quiz";
+        Assert.False(ClassRecordSubComponentWeighting.IsValidConfiguration(groups, 2, 100));
+    }
+
+    [Fact]
+    public void Item_mastery_is_75_percent_for_mastered_and_51_for_near_mastery()
+    {
+        Assert.Equal("Mastered", new ItemAnalysisRow(1, "A", "", 3, 1, 0, 4).DescriptionText);
+        Assert.Equal("Near Mastery", new ItemAnalysisRow(2, "B", "", 2, 1, 0, 3).DescriptionText);
+        Assert.Equal("Below Mastery", new ItemAnalysisRow(3, "C", "", 1, 1, 0, 2).DescriptionText);
+        Assert.Equal(("Below Mastery", "0%"), (new ItemAnalysisRow(4, "D", "", 0, 0, 5, 0).DescriptionText, new ItemAnalysisRow(4, "D", "", 0, 0, 5, 0).CorrectPercentText));
+    }
+
+    [Fact]
+    public void School_details_are_title_cased_with_codes_numerals_and_degrees_kept()
+    {
+        Assert.Equal("Rizal National High School - STEM", TitleCaseFormatter.ToTitleCaseTrimmed("  rizal NATIONAL high school - stem "));
+        Assert.Equal("Grade XI, Juan Dela Cruz, MAEd", TitleCaseFormatter.ToTitleCase("grade xi, juan dela cruz, MAED"));
+        Assert.Equal("M", TitleCaseFormatter.ToInitial("ma."));
+    }
+
+    [Fact]
+    public void A_premium_licence_marks_the_account_with_the_same_email_or_name()
+    {
+        var keys = PremiumAccountMatchService.BuildPremiumIdentityKeys([
+            new ActivationLicenseRow { Email = " Ana@Example.com" },
+            new ActivationLicenseRow { FirstName = "Juan", LastName = "De la Cruz", MiddleInitial = "P." }]);
+
+        Assert.True(PremiumAccountMatchService.IsPremiumAccount(new OnlineUserAccountRow { Email = "ana@example.com" }, keys));
+        Assert.True(PremiumAccountMatchService.IsPremiumAccount(new OnlineUserAccountRow { FirstName = "JUAN", LastName = "Dela Cruz" }, keys));
+        Assert.False(PremiumAccountMatchService.IsPremiumAccount(new OnlineUserAccountRow { Email = "juan@example.com", FirstName = "Juan", LastName = "Cruz" }, keys));
+    }
+}
