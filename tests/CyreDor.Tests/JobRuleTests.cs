@@ -51,4 +51,40 @@ public sealed class JobRuleTests
         Assert.True(PremiumAccountMatchService.IsPremiumAccount(new OnlineUserAccountRow { FirstName = "JUAN", LastName = "Dela Cruz" }, keys));
         Assert.False(PremiumAccountMatchService.IsPremiumAccount(new OnlineUserAccountRow { Email = "juan@example.com", FirstName = "Juan", LastName = "Cruz" }, keys));
     }
+
+    [Fact]
+    public void Point_system_groups_of_a_class_and_term_keep_their_colours_and_each_is_picked_once()
+    {
+        var store = new ClassPointSystemStore
+        {
+            Classes = [new() { ClassName = "Rose", TermKey = "Term 2", Groups = [
+                new() { GroupName = "Eagles", ColorHex = "#ff237ab5" },
+                new() { GroupName = " eagles ", ColorHex = "#000000" },
+                new() { GroupName = "Hawks", ColorHex = "red" }] }]
+        };
+
+        Assert.Equal(["Eagles", "Hawks"], PresentationGroupPickerService.GetSavedGroupNames(store, " rose", "term 2"));
+        Assert.Empty(PresentationGroupPickerService.GetSavedGroupNames(store, "Rose", "Term 1"));
+        var colors = PresentationGroupPickerService.GetSavedGroupColors(store, "Rose", "Term 2");
+        Assert.Equal(("#237AB5", "#C13C55"), (colors["Eagles"], colors["Hawks"]));
+
+        Assert.Equal(["Hawks"], PresentationGroupPickerService.GetCandidates(["Eagles", "Hawks"], ["eagles"], allowRepeat: false));
+        Assert.Empty(PresentationGroupPickerService.GetCandidates(["Eagles", "Hawks"], ["Hawks", "Eagles"], allowRepeat: false));
+    }
+
+    [Fact]
+    public void Tag_columns_keep_their_ticks_when_columns_are_added_or_removed()
+    {
+        var row = new TaggingRow();
+        row["s1"] = true;
+        var snapshot = row.SnapshotAdditionalStatuses();
+
+        row.SyncAdditionalStatuses([new StatusColumnDefinition { ColumnKey = "s1" }, new StatusColumnDefinition { ColumnKey = "s2" }]);
+        Assert.Equal((true, false), (row["s1"], row["s2"]));
+        row.SyncAdditionalStatuses([new StatusColumnDefinition { ColumnKey = "s2" }]);
+        Assert.DoesNotContain("s1", row.SnapshotAdditionalStatuses().Keys);
+
+        row.RestoreAdditionalStatuses([new StatusColumnDefinition { ColumnKey = "s1" }, new StatusColumnDefinition { ColumnKey = " " }], snapshot);
+        Assert.Equal(new Dictionary<string, bool> { ["s1"] = true }, row.SnapshotAdditionalStatuses());
+    }
 }

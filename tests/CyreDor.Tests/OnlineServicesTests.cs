@@ -24,6 +24,8 @@ public sealed class OnlineServicesFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // GetFolderPath gives an empty path (the working folder) while .config does not exist.
+        Directory.CreateDirectory(Path.Combine(_home, ".config"));
         Environment.SetEnvironmentVariable("HOME", _home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         _app = StubServerApp.Build(["--urls", "http://127.0.0.1:0", $"--SyncServer:Secret={SyncSecret}"]);
@@ -179,5 +181,20 @@ public sealed class OnlineServicesTests(OnlineServicesFixture stub)
         Assert.Equal(stub.BaseUrl + StubServerApp.SyncPath, status.EndpointUrl);
         Assert.False(result.IsSuccess);
         Assert.Contains("ExternalSyncSecret", result.Message);
+    }
+
+    [Fact]
+    public async Task Accepted_reseller_rules_are_kept_on_this_computer_and_sent_online_once()
+    {
+        stub.WriteConfig(FullConfig());
+        Assert.True(LoginSecurityService.VerifyPassword(LoginSecurityService.Username, "cyredor"));
+        Assert.False(ResellerRegistrationService.HasAcceptedCurrentRules());
+
+        var accepted = await ResellerRegistrationService.AcceptCurrentRulesAsync();
+        var again = await ResellerRegistrationService.TrySyncCurrentUserAcceptanceAsync();
+
+        Assert.Equal((true, "Reseller registration saved."), (accepted.IsSuccess, accepted.Message));
+        Assert.True(ResellerRegistrationService.HasAcceptedCurrentRules());
+        Assert.Equal("Reseller registration is already saved online.", again.Message);
     }
 }
