@@ -49,8 +49,13 @@ public sealed class AccountTests(AppDataFolder appData)
         LoginSecurityService.SaveRememberedLogin("", usePinMode: false);
         Assert.Equal(LoginRememberPreference.Empty, LoginSecurityService.LoadRememberedLogin());
 
+        // Stores are kept per signed-in user: the teacher's program is not the admin's.
+        TeacherProgramStoreService.SaveForCurrentUser(new TeacherProgramStore { MorningStartTime = "7:30 AM" });
+
         // The other tests of this folder write the shared "admin" files: sign in as the built-in admin again.
         Assert.True(LoginSecurityService.VerifyPassword(LoginSecurityService.Username, "cyredor"));
+        Assert.NotEqual("7:30 AM", TeacherProgramStoreService.LoadForCurrentUser().MorningStartTime);
+        Assert.True(File.Exists(Path.Combine(appData.CyreDorFolder, "teacher-program-anareyes.json")));
     }
 
     [Fact]
