@@ -87,4 +87,15 @@ public sealed class JobRuleTests
         row.RestoreAdditionalStatuses([new StatusColumnDefinition { ColumnKey = "s1" }, new StatusColumnDefinition { ColumnKey = " " }], snapshot);
         Assert.Equal(new Dictionary<string, bool> { ["s1"] = true }, row.SnapshotAdditionalStatuses());
     }
+
+    [Fact]
+    public void Phil_iri_reading_levels_split_at_80_and_59_percent_and_count_by_sex()
+    {
+        PhilIriStudentRow Row(bool isFemale, int literal, int inferential) => new(1, "k", "L", isFemale, null) { LiteralCorrect = literal, InferentialCorrect = inferential };
+        List<PhilIriStudentRow> rows = [Row(true, 7, 7), Row(false, 6, 6), Row(true, 6, 5), Row(false, 7, 4), new(5, "k5", "L", true, null)];
+        rows[0].CriticalCorrect = 2;
+
+        Assert.Equal([PhilIriReadingLevel.Independent, PhilIriReadingLevel.Instructional, PhilIriReadingLevel.Frustration, PhilIriReadingLevel.Frustration, PhilIriReadingLevel.NotAssessable], rows.Select(row => row.ReadingLevel));
+        Assert.Equal((2, 1, 0), (PhilIriStudentRow.CountReadingLevel(rows, PhilIriReadingLevel.Frustration), PhilIriStudentRow.CountReadingLevel(rows, PhilIriReadingLevel.Frustration, isFemale: true), PhilIriStudentRow.CountReadingLevel(rows, PhilIriReadingLevel.Instructional, isFemale: true)));
+    }
 }

@@ -413,6 +413,7 @@ public sealed partial class PhilIriViewModel : ObservableObject
         OnPropertyChanged(nameof(HasStudents));
         OnPropertyChanged(nameof(EmptyStateVisibilityHint));
         OnPropertyChanged(nameof(GridVisibilityHint));
+        RefreshLevelLegends();
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
 using CyreDor.Application.ViewModels;
+using MaterialDesignThemes.Wpf;
 
 namespace CyreDor.UI.Views;
 
@@ -12,6 +13,8 @@ public partial class PhilIriView : UserControl
     public PhilIriView()
     {
         InitializeComponent();
+        // The view model's status messages (load, save, export) show in the snackbar.
+        StatusSnackbar.MessageQueue = new SnackbarMessageQueue();
         DataContextChanged += OnDataContextChanged;
 
         // Close the assessment-date calendar when the view is hidden or unloaded.
@@ -42,6 +45,12 @@ public partial class PhilIriView : UserControl
             && DataContext is PhilIriViewModel vm && !vm.IsSettingsPopupOpen)
         {
             CloseOpenCalendar();
+        }
+
+        if (e.PropertyName == nameof(PhilIriViewModel.StatusText)
+            && DataContext is PhilIriViewModel statusVm && !string.IsNullOrWhiteSpace(statusVm.StatusText))
+        {
+            StatusSnackbar.MessageQueue?.Enqueue(statusVm.StatusText);
         }
     }
 
