@@ -26,7 +26,7 @@ public partial class App : System.Windows.Application
     /// activation offer while the licence is not active, the login, and only then the data and the
     /// per-user ViewModels, because MainViewModel and ShellViewModel read the signed-in user.
     /// </summary>
-    protected override void OnStartup(StartupEventArgs e)
+    protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
 
@@ -42,6 +42,8 @@ public partial class App : System.Windows.Application
             InstallerAccessNoticeService.MarkAcknowledged();
         }
 
+        // A licence activated in an earlier session counts only once the licence server confirms it.
+        await OnlineActivationService.EnsureStoredActivationCheckedAsync();
         if (!OnlineActivationService.IsActivated)
         {
             splash.Hide();

@@ -23,7 +23,9 @@ public partial class LoginWindow : Window
 
         if (!LoginSecurityService.HasTeacherAccounts())
         {
+            // Enter creates the first account; the built-in admin can still sign in by clicking.
             FirstRunPanel.Visibility = Visibility.Visible;
+            SignInButton.IsDefault = false;
         }
     }
 
@@ -38,6 +40,7 @@ public partial class LoginWindow : Window
 
     private async void OnSignInClick(object sender, RoutedEventArgs e)
     {
+        StatusText.Text = string.Empty;
         var username = UsernameTextBox.Text.Trim();
         var secret = PasswordBox.Password;
         var signedIn = IsPinMode
@@ -72,7 +75,6 @@ public partial class LoginWindow : Window
 
     private async Task<bool> TrySignInOnlineAccountAsync(string username, string password)
     {
-        StatusText.Text = string.Empty;
         var response = await LicenseAdminService.SignInOnlineAccountAsync(username, password, LoginSecurityService.GetCurrentDeviceBindingId());
         if (!response.IsSuccess || response.UserAccount is null)
         {

@@ -1,11 +1,29 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Windows.Shapes;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Media.Animation;
+using Microsoft.Win32;
+using System.Windows.Threading;
+using CyreDor.Application.Services;
+using CyreDor.Application.ViewModels;
+using System.Security.Cryptography;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using DocumentFormat.OpenXml.Vml;
+using DocumentFormat.OpenXml.Vml.Office;
+using ClosedXML.Excel;
+using CyreDor.Core.Models;
+using Path = System.IO.Path;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CyreDor.Application.Services;
-using CyreDor.Core.Models;
 
 namespace CyreDor.Application.ViewModels
 {
