@@ -167,7 +167,6 @@ public static class ProgramWordExportService
             new TableProperties(
                 new TableWidth { Type = TableWidthUnitValues.Dxa, Width = 10169.ToString(CultureInfo.InvariantCulture) },
                 new TableJustification { Val = TableRowAlignmentValues.Center },
-                new TableLayout { Type = TableLayoutValues.Fixed },
                 new TableBorders(
                     new TopBorder { Val = BorderValues.Nil },
                     new LeftBorder { Val = BorderValues.Nil },
@@ -175,6 +174,7 @@ public static class ProgramWordExportService
                     new RightBorder { Val = BorderValues.Nil },
                     new InsideHorizontalBorder { Val = BorderValues.Nil },
                     new InsideVerticalBorder { Val = BorderValues.Nil }),
+                new TableLayout { Type = TableLayoutValues.Fixed },
                 new TableCellMarginDefault(
                     new TopMargin { Width = "0", Type = TableWidthUnitValues.Dxa },
                     new TableCellLeftMargin { Width = 80, Type = TableWidthValues.Dxa },
@@ -199,8 +199,8 @@ public static class ProgramWordExportService
         var cell = CreateHeaderCell(width, JustificationValues.Center);
         var paragraph = new Paragraph(
             new ParagraphProperties(
-                new Justification { Val = JustificationValues.Center },
-                new SpacingBetweenLines { Before = "0", After = "0" }));
+                new SpacingBetweenLines { Before = "0", After = "0" },
+                new Justification { Val = JustificationValues.Center }));
         var drawing = TryCreateLogoDrawing(mainPart, imagePath);
 
         paragraph.Append(drawing is null ? new Run() : new Run(drawing));
@@ -230,8 +230,8 @@ public static class ProgramWordExportService
     private static Paragraph CreateHeaderTextParagraph(string text, int fontSize, bool isBold)
     {
         var paragraphProperties = new ParagraphProperties(
-            new Justification { Val = JustificationValues.Center },
-            new SpacingBetweenLines { Before = "0", After = "0", Line = "240", LineRule = LineSpacingRuleValues.Auto });
+            new SpacingBetweenLines { Before = "0", After = "0", Line = "240", LineRule = LineSpacingRuleValues.Auto },
+            new Justification { Val = JustificationValues.Center });
 
         var runProperties = new RunProperties(
             new RunFonts { Ascii = "Inter", HighAnsi = "Inter", ComplexScript = "Inter" },
@@ -240,7 +240,7 @@ public static class ProgramWordExportService
 
         if (isBold)
         {
-            runProperties.Append(new Bold());
+            runProperties.InsertAfter(new Bold(), runProperties.GetFirstChild<RunFonts>());
         }
 
         return new Paragraph(
@@ -1009,7 +1009,7 @@ public static class ProgramWordExportService
 
         if (isBold)
         {
-            runProperties.Append(new Bold());
+            runProperties.InsertAfter(new Bold(), runProperties.GetFirstChild<RunFonts>());
         }
 
         var run = new Run(runProperties);
