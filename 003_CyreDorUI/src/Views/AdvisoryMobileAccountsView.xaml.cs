@@ -8,7 +8,7 @@ namespace CyreDor.UI.Views;
 public partial class AdvisoryMobileAccountsView : UserControl
 {
     /// <summary>
-    /// This view only loads its XAML, and the markup declares no content.
+    /// This view only loads its XAML; the markup binds AdvisoryMobileAccountsViewModel.
     /// </summary>
     public AdvisoryMobileAccountsView()
     {
