@@ -14,6 +14,7 @@ public partial class ReferralSystemViewModel : ObservableObject
     private int referralCredits;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(PremiumAccountStatusText), nameof(PremiumAccountButtonText), nameof(CanUnlockPremiumAccount))]
     private bool isPremiumAccountUnlocked;
 
     public string PageTitle => "Refer a Friend";
