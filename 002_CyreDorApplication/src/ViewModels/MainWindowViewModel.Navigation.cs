@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.Input;
-using CyreDor.Application.Views;
 
 namespace CyreDor.Application.ViewModels;
 
