@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 
 namespace unvell.ReoGrid;
 
@@ -44,6 +45,7 @@ public class ReoGridControl : Control
     private readonly Grid cellGrid = new() { Background = Brushes.White };
     private readonly Dictionary<CellPosition, TextBox> cellBoxes = [];
     private Worksheet currentWorksheet;
+    private DispatcherOperation? pendingRebuild;
 
     public ReoGridControl()
     {
@@ -104,14 +106,25 @@ public class ReoGridControl : Control
 
     private void Attach(Worksheet sheet)
     {
-        sheet.StructureChanged += Rebuild;
+        sheet.StructureChanged += QueueRebuild;
         sheet.CellChanged += RefreshCell;
     }
 
     private void Detach(Worksheet sheet)
     {
-        sheet.StructureChanged -= Rebuild;
+        sheet.StructureChanged -= QueueRebuild;
         sheet.CellChanged -= RefreshCell;
+    }
+
+    /// <summary>
+    /// A burst of header, size or clear changes asks for one rebuild: it runs on the dispatcher
+    /// once the burst is over, and later changes join the rebuild still waiting.
+    /// </summary>
+    private void QueueRebuild()
+    {
+        if (pendingRebuild?.Status == DispatcherOperationStatus.Pending)
+            return;
+        pendingRebuild = Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(Rebuild));
     }
 
     private void Rebuild()
