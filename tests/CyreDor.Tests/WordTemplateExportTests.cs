@@ -1,6 +1,7 @@
 using CyreDor.Application.Services;
 using CyreDor.Application.ViewModels;
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using Xunit;
 
 namespace CyreDor.Tests;
@@ -25,6 +26,13 @@ public sealed class WordTemplateExportTests : IDisposable
         return document.MainDocumentPart!.Document.Body!.InnerText;
     }
 
+    private static string LineAboveAdviser(string path)
+    {
+        using var document = WordprocessingDocument.Open(path, false);
+        var paragraphs = document.MainDocumentPart!.Document.Body!.Elements<Paragraph>().Select(paragraph => paragraph.InnerText).ToList();
+        return paragraphs[paragraphs.IndexOf("Adviser") - 1];
+    }
+
     [Fact]
     public void Official_list_fills_the_template_with_the_learners()
     {
@@ -35,7 +43,8 @@ public sealed class WordTemplateExportTests : IDisposable
         var text = BodyText(path);
         Assert.Contains("SANTOSBENM.", text);
         Assert.Contains("REYESANAM.", text);
-        Assert.Contains("MS. CRUZ", text);
+        Assert.Contains("SY: 2026-2027", text);
+        Assert.Equal("MS. CRUZ", LineAboveAdviser(path));
     }
 
     [Fact]
@@ -49,6 +58,7 @@ public sealed class WordTemplateExportTests : IDisposable
         Assert.Contains("2ND TERM HRPTA MEETING", text);
         Assert.Contains("MALESANTOSBEN", text);
         Assert.Contains("FEMALEREYESANA", text);
+        Assert.Equal("MS. CRUZ", LineAboveAdviser(path));
     }
 
     [Fact]

@@ -115,8 +115,13 @@ namespace CyreDor.Application.ViewModels
             KpiCard5Value = _eventsViewModel.TodayEvents.Count.ToString(CultureInfo.InvariantCulture);
             KpiCard6Value = _eventsViewModel.UpcomingMonthEvents.Count.ToString(CultureInfo.InvariantCulture);
 
-            RefreshKpiStudents(learners);
-            BreakdownSlices = BuildBreakdownSlices(learners);
+            // Class Ranking computes the finals in the final view's rows; Student.Final is only
+            // read back from the saved file.
+            var finals = _mainViewModel.FinalView.DisplayedStudents
+                .Where(row => row.SourceStudent is not null && row.Final > 0)
+                .ToDictionary(row => row.SourceStudent!, row => row.Final!.Value);
+            RefreshKpiStudents(learners, finals);
+            BreakdownSlices = BuildBreakdownSlices(learners, finals);
             RefreshCurrentEvents();
         }
 
@@ -137,17 +142,17 @@ namespace CyreDor.Application.ViewModels
         /// With final grades, the top five learners by final grade; before any grade, the first
         /// five learners of the roster.
         /// </summary>
-        private void RefreshKpiStudents(IReadOnlyList<Student> learners)
+        private void RefreshKpiStudents(IReadOnlyList<Student> learners, IReadOnlyDictionary<Student, double> finals)
         {
-            var graded = learners.Where(student => student.Final > 0).ToList();
+            var graded = learners.Where(finals.ContainsKey).ToList();
             IEnumerable<(Student Student, string Detail)> rows;
             if (graded.Count > 0)
             {
                 DynamicKpiTitle = "Top Learners";
                 rows = graded
-                    .OrderByDescending(student => student.Final)
+                    .OrderByDescending(student => finals[student])
                     .ThenBy(student => student.Name, StringComparer.CurrentCultureIgnoreCase)
-                    .Select(student => (student, student.Final.ToString("0.00", CultureInfo.InvariantCulture)));
+                    .Select(student => (student, finals[student].ToString("0.00", CultureInfo.InvariantCulture)));
             }
             else
             {
@@ -173,7 +178,7 @@ namespace CyreDor.Application.ViewModels
         /// Learners with a final grade, counted by the grade bands of the progress chart. Each
         /// slice carries its share of the graded learners.
         /// </summary>
-        private static IReadOnlyList<DashboardPieSlice> BuildBreakdownSlices(IReadOnlyList<Student> learners)
+        private static IReadOnlyList<DashboardPieSlice> BuildBreakdownSlices(IReadOnlyList<Student> learners, IReadOnlyDictionary<Student, double> finals)
         {
             var bands = new (string Label, double Min, double Max, string Fill)[]
             {
@@ -183,8 +188,8 @@ namespace CyreDor.Application.ViewModels
                 ("60-74", 60, 74.99, "#8F3B4A")
             };
             var grades = learners
-                .Where(student => student.Final > 0)
-                .Select(student => Math.Round(student.Final, 2))
+                .Where(finals.ContainsKey)
+                .Select(student => Math.Round(finals[student], 2))
                 .ToList();
             var total = grades.Count;
 
