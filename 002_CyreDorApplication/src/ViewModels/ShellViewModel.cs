@@ -503,7 +503,7 @@ namespace CyreDor.Application.ViewModels
             // payload when its builder returns null.
             _settingsVM.BluetoothSnapshotProvider = () => new
             {
-                SchemaVersion = 1,
+                Version = 1,
                 Username = LoginSecurityService.CurrentUser?.Username ?? string.Empty,
                 ExportedAt = DateTimeOffset.UtcNow,
                 OfficialList = _classAdvisoryVM.BuildBluetoothSyncPayload() ?? new ExternalOfficialListSyncPayload(),
