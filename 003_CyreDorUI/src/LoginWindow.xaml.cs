@@ -70,6 +70,32 @@ public partial class LoginWindow : Window
             LoginSecurityService.ClearRememberedLogin();
         }
 
+        // An account given a temporary password (created or reset by an admin) sets its own
+        // before the shell opens.
+        if (LoginSecurityService.CurrentUser?.MustChangePassword == true)
+        {
+            SignInPanel.Visibility = Visibility.Collapsed;
+            FirstRunPanel.Visibility = Visibility.Collapsed;
+            ChangePasswordPanel.Visibility = Visibility.Visible;
+            SignInButton.IsDefault = false;
+            TemporaryPasswordBox.Password = IsPinMode ? string.Empty : secret;
+            ChangedPasswordBox.Focus();
+            return;
+        }
+
+        DialogResult = true;
+    }
+
+    private void OnChangePasswordClick(object sender, RoutedEventArgs e)
+    {
+        var result = LoginSecurityService.ChangePassword(
+            TemporaryPasswordBox.Password, ChangedPasswordBox.Password, ConfirmChangedPasswordBox.Password);
+        if (!result.IsSuccess)
+        {
+            StatusText.Text = result.Message;
+            return;
+        }
+
         DialogResult = true;
     }
 
@@ -87,7 +113,7 @@ public partial class LoginWindow : Window
         return result.IsSuccess;
     }
 
-    private void OnCreateAccountClick(object sender, RoutedEventArgs e)
+    private async void OnCreateAccountClick(object sender, RoutedEventArgs e)
     {
         var validation = LoginSecurityService.ValidateFirstRunUser(
             FirstNameTextBox.Text, LastNameTextBox.Text, MiddleInitialTextBox.Text, EmailTextBox.Text,
@@ -110,6 +136,17 @@ public partial class LoginWindow : Window
         {
             StatusText.Text = result.Message;
             return;
+        }
+
+        // The online account is asked for once the terms are accepted; the local account stays
+        // whatever the server answers.
+        if (LicenseAdminService.GetStatus().AdminEndpointUrl is { Length: > 0 })
+        {
+            var online = await LicenseAdminService.CreateOnlineAccountAsync(
+                FirstNameTextBox.Text, LastNameTextBox.Text, MiddleInitialTextBox.Text, EmailTextBox.Text,
+                NewUsernameTextBox.Text, NewPasswordBox.Password, LoginSecurityService.GetCurrentDeviceBindingId(),
+                string.Empty, termsAccepted: true, privacyPolicyAccepted: true);
+            AppMessageBox.Show(online.Message, "Online Account", online.IsSuccess ? MessageBoxImage.Information : MessageBoxImage.Warning);
         }
 
         DialogResult = true;
