@@ -1,4 +1,8 @@
+using System.Windows;
 using System.Windows.Controls;
+using CyreDor.Application.Services;
+using CyreDor.Application.ViewModels;
+using Microsoft.Win32;
 
 namespace CyreDor.UI.Views;
 
@@ -10,5 +14,21 @@ public partial class ContactView : UserControl
     public ContactView()
     {
         InitializeComponent();
+    }
+
+    private void OnInsertPhotoClick(object sender, RoutedEventArgs e)
+    {
+        var fileDialog = new OpenFileDialog
+        {
+            Title = "Select Photo",
+            Filter = "Image Files (*.jpg;*.jpeg;*.png;*.bmp;*.gif;*.webp)|*.jpg;*.jpeg;*.png;*.bmp;*.gif;*.webp"
+        };
+
+        if (fileDialog.ShowDialog() == true &&
+            DataContext is ContactViewModel viewModel &&
+            !viewModel.TrySetSelectedPhoto(fileDialog.FileName, out var errorMessage))
+        {
+            AppMessageBox.Show(errorMessage, "Insert Photo", MessageBoxImage.Warning);
+        }
     }
 }
