@@ -76,7 +76,7 @@ public partial class App : System.Windows.Application
 
         var shellWindow = new ShellWindow { DataContext = _shell };
         _shell.PremiumAccountRequested += (_, _) => OpenPremiumAccount(shellWindow);
-        _shell.SendSupportRequested += (_, _) => _shell.ShowContactCommand.Execute(null);
+        _shell.SendSupportRequested += (_, _) => new SupportWindow { Owner = shellWindow }.ShowDialog();
         _shell.InputDataSavedConfirmationClosed += (_, _) => OfferDeveloperTip();
         SyncySettingsService.VisibilityChanged += (_, _) => UpdateSyncyOverlay();
 

@@ -1,5 +1,5 @@
 // Stands in for the billing servers: the payment proof inbox (PaymentProofEndpointUrl,
-// /payment-proof) and the PayMongo premium and reseller backend (PremiumPaymentVerifyEndpointUrl,
+// /payment-proof) and the PayMongo premium, support and reseller backend (PremiumPaymentVerifyEndpointUrl,
 // /premium-payment, one POST whose "action" picks the work). No money moves here, so every
 // payment reads as unpaid: proofs are not accepted, checkout sessions open a page that takes no
 // payment and stay unpaid, and a reseller has no paid commission.
@@ -40,6 +40,7 @@ public static class BillingStub
         switch (action)
         {
             case "create_premium_checkout":
+            case "create_support_checkout":
             {
                 var sessionId = "cs_stub_" + Guid.NewGuid().ToString("N");
                 CheckoutSessions[sessionId] = DateTimeOffset.UtcNow;
@@ -55,6 +56,7 @@ public static class BillingStub
 
             case "verify_premium_checkout":
             case "verify_premium_payment":
+            case "verify_support_checkout":
                 return Results.Json(new JsonObject
                 {
                     ["success"] = false,
