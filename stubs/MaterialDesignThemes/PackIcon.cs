@@ -77,7 +77,7 @@ public class PackIcon : Control
 
     private void UpdateData()
     {
-        var kind = Enum.Parse<MaterialIconKind>(Kind.ToString());
+        var kind = Kind == PackIconKind.NumericBox ? MaterialIconKind.Numeric : Enum.Parse<MaterialIconKind>(Kind.ToString());
         path.Data = Geometry.Parse(MaterialIconDataProvider.GetData(kind));
     }
 }
