@@ -62,6 +62,9 @@ public partial class ReportCardDesignerView : UserControl
 
     private ReportCardDesignerViewModel? ViewModel => DataContext as ReportCardDesignerViewModel;
 
+    // The standalone Close of a mode that runs in its own window (the Certificate Maker).
+    private void OnCloseDesignerClick(object sender, RoutedEventArgs e) => Window.GetWindow(this)?.Close();
+
     private async void OnExportReportCardPdfClick(object sender, RoutedEventArgs e)
     {
         if (ViewModel is null)
@@ -74,7 +77,7 @@ public partial class ReportCardDesignerView : UserControl
         if (!ViewModel.HasTemplateImage)
         {
             AppMessageBox.Show(
-                "Upload a report card design before exporting to PDF.",
+                $"Upload a {ViewModel.ExportDocumentSingular} design before exporting to PDF.",
                 "Nothing To Export",
                 MessageBoxImage.Warning);
             return;
@@ -93,7 +96,7 @@ public partial class ReportCardDesignerView : UserControl
         if (learners.Count == 0)
         {
             AppMessageBox.Show(
-                "Add learners before exporting report cards.",
+                $"Add learners before exporting {ViewModel.ExportDocumentPlural}.",
                 "No Learners Found",
                 MessageBoxImage.Warning);
             return;
@@ -102,7 +105,7 @@ public partial class ReportCardDesignerView : UserControl
         var originalStudent = ViewModel.SelectedStudent;
         var destinationDialog = new OpenFolderDialog
         {
-            Title = "Choose Destination for Report Card PDFs",
+            Title = $"Choose Destination for {ViewModel.ExportDocumentSingular} PDFs",
             Multiselect = false,
             InitialDirectory = GetDefaultReportCardExportDestination()
         };
@@ -115,13 +118,13 @@ public partial class ReportCardDesignerView : UserControl
         try
         {
             ViewModel.IsExportingPdf = true;
-            ViewModel.ExportStatusText = $"Preparing {learners.Count} report card PDF{(learners.Count == 1 ? string.Empty : "s")}...";
+            ViewModel.ExportStatusText = $"Preparing {learners.Count} {ViewModel.ExportDocumentSingular} PDF{(learners.Count == 1 ? string.Empty : "s")}...";
             // An empty delegate awaited at Render priority gives the dispatcher one layout and
             // render pass, so the busy state and status text appear before the synchronous PDF
             // work blocks the UI thread.
             await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Render);
 
-            var exportFolder = CreateReportCardExportFolder(destinationDialog.FolderName);
+            var exportFolder = CreateReportCardExportFolder(destinationDialog.FolderName, ViewModel.ExportFolderPrefix);
             // File names are compared ignoring case because Windows file names ignore case, so
             // "Smith, Ann.pdf" and "SMITH, ANN.pdf" would overwrite each other in one folder.
             var reservedFileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -150,7 +153,7 @@ public partial class ReportCardDesignerView : UserControl
             ViewModel.IsExportingPdf = false;
 
             AppMessageBox.Show(
-                $"Exported {learners.Count} report card PDF{(learners.Count == 1 ? string.Empty : "s")} to:{Environment.NewLine}{exportFolder}",
+                $"Exported {learners.Count} {ViewModel.ExportDocumentSingular} PDF{(learners.Count == 1 ? string.Empty : "s")} to:{Environment.NewLine}{exportFolder}",
                 "PDF Exported",
                 MessageBoxImage.Information,
                 exportFolder);
@@ -159,14 +162,14 @@ public partial class ReportCardDesignerView : UserControl
         {
             ViewModel.IsExportingPdf = false;
             AppMessageBox.Show(
-                "Unable to export the report cards because CyreDor cannot access the export folder or report card design file. " + exception.Message,
+                $"Unable to export the {ViewModel.ExportDocumentPlural} because CyreDor cannot access the export folder or {ViewModel.ExportDocumentSingular} design file. " + exception.Message,
                 "Export to PDF Failed",
                 MessageBoxImage.Error);
         }
         catch (Exception exception)
         {
             ViewModel.IsExportingPdf = false;
-            AppMessageBox.Show("Unable to export the report cards to PDF: " + exception.Message,
+            AppMessageBox.Show($"Unable to export the {ViewModel.ExportDocumentPlural} to PDF: " + exception.Message,
                 "Export to PDF Failed",
                 MessageBoxImage.Error);
         }
@@ -708,24 +711,24 @@ public partial class ReportCardDesignerView : UserControl
         return new SolidColorBrush(System.Windows.Media.Color.FromRgb(18, 52, 59));
     }
 
-    private static string CreateReportCardExportFolder(string parentFolder)
+    private static string CreateReportCardExportFolder(string parentFolder, string folderPrefix)
     {
         if (string.IsNullOrWhiteSpace(parentFolder))
         {
             throw new InvalidOperationException("Choose a destination folder before exporting report cards.");
         }
 
-        return CreateUniqueReportCardExportFolder(parentFolder);
+        return CreateUniqueReportCardExportFolder(parentFolder, folderPrefix);
     }
 
-    private static string CreateUniqueReportCardExportFolder(string parentFolder)
+    private static string CreateUniqueReportCardExportFolder(string parentFolder, string folderPrefix)
     {
         Directory.CreateDirectory(parentFolder);
 
         // The folder name carries the time to the second; when a folder with that name already
         // exists, " (2)", " (3)" and so on are added, so every export writes into a new folder and
         // never overwrites an earlier one.
-        var baseName = $"Report Cards {DateTime.Now:yyyy-MM-dd HH-mm-ss}";
+        var baseName = $"{folderPrefix} {DateTime.Now:yyyy-MM-dd HH-mm-ss}";
         var exportFolder = Path.Combine(parentFolder, baseName);
         var suffix = 2;
         while (Directory.Exists(exportFolder))
