@@ -50,6 +50,8 @@ public partial class ToolsViewModel : ObservableObject
 
     private readonly MainViewModel? classRecordViewModel;
 
+    private ReportCardDesignerViewModel? certificateDesigner;
+
     private string searchText = string.Empty;
 
 
@@ -478,6 +480,22 @@ public partial class ToolsViewModel : ObservableObject
     {
 
         return mainViewModel?.PageSubtitle ?? "Advisory Class";
+
+    }
+
+
+
+    /// <summary>
+    /// The Certificate Maker: the designer in certificate mode over the advisory class. It is made
+    /// once and kept, so its handlers on the class are added only once.
+    /// </summary>
+    public ReportCardDesignerViewModel? GetCertificateDesigner()
+
+    {
+
+        return mainViewModel is null
+            ? null
+            : certificateDesigner ??= new ReportCardDesignerViewModel(mainViewModel, null, ReportCardDesignerModeOptions.CertificateMaker);
 
     }
 

@@ -13,7 +13,14 @@ public partial class PowerPointNotesFullscreenWindow : Window
     {
         InitializeComponent();
         SetNotes(title, notes, true);
-        PreviewKeyDown += (_, e) => e.Handled = HandleClickerKey(e.Key);
+        // The notes hold the focus, so the keys they do not use go on to the presenter that owns
+        // them; the clicker then still moves the slides.
+        PreviewKeyDown += (_, e) =>
+        {
+            e.Handled = HandleClickerKey(e.Key);
+            if (!e.Handled)
+                (Owner as PowerPointStandalonePresentationWindow)?.OnWindowKeyDown(this, e);
+        };
     }
 
     /// <summary>
@@ -35,7 +42,7 @@ public partial class PowerPointNotesFullscreenWindow : Window
 
     /// <summary>
     /// Escape closes the notes and the arrow keys scroll them; any other key is left to the
-    /// presenter, so the clicker still moves the slides.
+    /// presenter's key handler.
     /// </summary>
     public bool HandleClickerKey(Key key)
     {

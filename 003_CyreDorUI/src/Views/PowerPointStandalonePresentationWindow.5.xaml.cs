@@ -240,9 +240,10 @@ public partial class PowerPointStandalonePresentationWindow : Window
     /// <summary>
     /// Checks run in priority order: treasure, bingo, oral recitation, picker options, fullscreen
     /// notes, then slide navigation. While a game window is visible, navigation keys are swallowed
-    /// so a clicker press does not change the slide behind it.
+    /// so a clicker press does not change the slide behind it. The full-screen notes window hands
+    /// on the keys it does not use.
     /// </summary>
-    private void OnWindowKeyDown(object sender, KeyEventArgs e)
+    internal void OnWindowKeyDown(object sender, KeyEventArgs e)
     {
         if (controlledTreasureWindow?.IsVisible == true)
         {
