@@ -464,6 +464,7 @@ public partial class MainViewModel : ObservableObject
             ClearCellValue(GetOrCreateCell(worksheet, rowNumber, 2));
             ClearClassRecordTemplateInputCells(worksheet, rowNumber);
             ClearClassRecordTemplateComputedCells(worksheet, rowNumber, layout);
+            ClearCellValue(GetOrCreateCell(worksheet, rowNumber, 27));
         }
 
         for (var index = 0; index < visibleCount; index++)
@@ -491,6 +492,8 @@ public partial class MainViewModel : ObservableObject
                 student,
                 quarterPrefix,
                 layout);
+            // Column 27 (AA) is the TERM GRADE: the transmuted grade the gradesheet also shows.
+            WriteNullableClassRecordTemplateValue(GetOrCreateCell(worksheet, rowNumber, 27), GetClassRecordGradesheetTermGrade(student, quarterIndex));
         }
 
         // This is the number of students that did not fit, or 0 when all fit.

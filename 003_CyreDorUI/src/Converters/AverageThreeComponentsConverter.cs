@@ -1,12 +1,14 @@
 using System.Globalization;
+using CyreDor.Application.ViewModels;
 
 namespace CyreDor.UI.Converters;
 
 /// <summary>
 /// Gives a class record row's term grade from the row's component slots (values[0..31], in slot
-/// order): the weighted scores of the three components (slots 12, 25 and 31) are added, blanks
-/// skipped, and the total is shown rounded half away from zero to a whole grade, so WS values of
-/// 28.4, 39.35 and 17.9 show as "86". No component score at all shows nothing.
+/// order): the initial grade is the sum of the weighted scores of the three components (slots 12,
+/// 25 and 31), blanks skipped, and needs the TE score (slot 28), as the class record's own
+/// calculation does; it is shown transmuted by the rules of the class record on screen, as the
+/// descriptor beside it and the exports are. No grade, or no class record on screen, shows nothing.
 /// </summary>
 public class AverageThreeComponentsConverter : System.Windows.Data.IMultiValueConverter
 {
@@ -14,6 +16,9 @@ public class AverageThreeComponentsConverter : System.Windows.Data.IMultiValueCo
 
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
     {
+        if (values.Length <= 28 || !TryConvertToDouble(values[28], out _))
+            return string.Empty;
+
         var hasScore = false;
         double total = 0;
         foreach (var index in WeightedScoreIndices)
@@ -25,10 +30,12 @@ public class AverageThreeComponentsConverter : System.Windows.Data.IMultiValueCo
             }
         }
 
-        if (!hasScore)
+        if (!hasScore
+            || System.Windows.Application.Current?.MainWindow?.DataContext is not ShellViewModel { CurrentView: MainViewModel viewModel })
             return string.Empty;
 
-        return Math.Round(Math.Clamp(total, 0, 100), 0, MidpointRounding.AwayFromZero).ToString("0", culture);
+        var initialGrade = Math.Round(total, 2, MidpointRounding.AwayFromZero);
+        return viewModel.ResolveClassRecordTransmutedGrade(initialGrade)?.ToString("0", culture) ?? string.Empty;
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

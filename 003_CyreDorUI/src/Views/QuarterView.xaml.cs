@@ -397,6 +397,8 @@ public partial class QuarterView : UserControl
         // command cannot run, the row is still selected.
         if (mainViewModel?.ToggleEditModeCommand.CanExecute(null) == true)
         {
+            // With edit mode on, the toggle opens the editor for the row selected above.
+            mainViewModel.IsEditModeActive = true;
             mainViewModel.ToggleEditModeCommand.Execute(null);
         }
 
