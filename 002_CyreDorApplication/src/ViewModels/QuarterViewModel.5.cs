@@ -429,7 +429,7 @@ public partial class QuarterViewModel : ObservableObject
             formula = $"IF(AND({gradeExpression}>={FormatFormulaNumber(rule.MinGrade)},{gradeExpression}<={FormatFormulaNumber(rule.MaxGrade)}),\"{EscapeFormulaText(rule.DescriptorName)}\",{formula})";
         }
 
-        return $"IF(R{rowIndex}=\"\",\"\",{formula})";
+        return $"IF({GetCellReference(9, rowIndex)}=\"\",\"\",{formula})";
     }
 
     private static string FormatFormulaNumber(double value)
