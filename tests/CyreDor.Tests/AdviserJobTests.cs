@@ -1,0 +1,148 @@
+using CyreDor.Application.Services;
+using CyreDor.Application.ViewModels;
+using Xunit;
+
+namespace CyreDor.Tests;
+
+/// <summary>
+/// The Advisers Hub screens and Student Entry, opened from the shell on the advisory class of a
+/// teacher whose Input Data is complete. A free account sees the premium screens behind the
+/// premium offer; the tests work on the screen the shell showed there.
+/// </summary>
+public sealed class AdviserJobTests : ShellTestBase
+{
+    [Fact]
+    public void Class_Profile_pastes_LRN_and_age_as_digits_and_saves_them_with_the_roster()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        var profile = ShownBehindPremiumOffer<ClassProfileViewModel>(shell, shell.ShowClassProfileCommand);
+
+        profile.PasteProfileData("1234-5678-9012\t13\n98765\t12 yrs\n", 0, 0);
+
+        Assert.Equal(["Reyes, Ana 123456789012 13", "Cruz, Ben 98765 12"], profile.Rows.Select(row => $"{row.Name} {row.Lrn} {row.Age}"));
+        Assert.Contains("\"Lrn\": \"98765\"", File.ReadAllText(Path.Combine(AppDataFolder, "input-data.json")));
+    }
+
+    [Fact]
+    public void Student_Entry_refuses_a_learner_without_a_first_name_and_adds_one_to_the_class()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        shell.ShowStudentEntryCommand.Execute(null);
+        var entry = Assert.IsType<StudentEntryViewModel>(shell.CurrentView);
+
+        entry.OpenAddStudentPopupCommand.Execute(null);
+        entry.NewStudentLastName = "Santos";
+        entry.SaveNewStudentCommand.Execute(null);
+        AssertShown("last name and first name");
+        entry.NewStudentFirstName = "Dan";
+        entry.SaveNewStudentCommand.Execute(null);
+
+        Assert.False(entry.IsAddStudentPopupOpen);
+        Assert.Equal(["CRUZ", "SANTOS"], entry.MaleStudentRows.Select(row => row.LastName));
+        Assert.Equal(["REYES"], entry.FemaleStudentRows.Select(row => row.LastName));
+    }
+
+    [Fact]
+    public void Class_Officers_are_chosen_from_the_roster_and_saved()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        var officers = ShownBehindPremiumOffer<ClassOfficersViewModel>(shell, shell.ShowClassOfficersCommand);
+
+        Assert.Equal(["CRUZ, BEN", "REYES, ANA"], officers.StudentOptions.Select(option => option.Name).Where(name => name.Length > 0));
+        officers.ClassOfficerFields[0].OfficerName = "REYES, ANA";
+        officers.ClassOfficerFields[1].OfficerName = "CRUZ, BEN";
+        officers.SaveChangesCommand.Execute(null);
+        AssertShown("Class Officers and HRPTA Officers were saved successfully.");
+
+        var saved = ClassOfficersStoreService.LoadForCurrentUser().ClassOfficers;
+        Assert.Equal(["REYES, ANA", "CRUZ, BEN"], officers.ClassOfficerFields.Take(2).Select(field => saved[field.Key]));
+    }
+
+    [Fact]
+    public void Individual_Record_steps_through_the_advisory_learners()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        var record = ShownBehindPremiumOffer<IndividualRecordViewModel>(shell, shell.ShowIndividualRecordCommand);
+
+        record.SelectedStudent = record.StudentOptions[0];
+        Assert.False(record.SelectPreviousLearnerCommand.CanExecute(null));
+        record.SelectNextLearnerCommand.Execute(null);
+
+        Assert.Equal(2, record.StudentOptions.Count);
+        Assert.Equal(record.StudentOptions[1], record.SelectedStudent);
+        Assert.Contains("BEN", record.NameLine, StringComparison.OrdinalIgnoreCase);
+        Assert.False(record.SelectNextLearnerCommand.CanExecute(null));
+    }
+
+    [Fact]
+    public void Class_Checklist_refuses_an_unnamed_item_and_saves_each_learners_ticks()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        shell.ShowChecklistCommand.Execute(null);
+        var checklist = Assert.IsType<ClassChecklistViewModel>(shell.CurrentView);
+
+        checklist.InsertChecklistItemCommand.Execute(null);
+        AssertShown("enter the item name");
+        foreach (var name in new[] { "Form 137", "Report Card" })
+        {
+            checklist.OpenInsertItemPopupCommand.Execute(null);
+            checklist.NewChecklistItemName = name;
+            checklist.InsertChecklistItemCommand.Execute(null);
+        }
+
+        var form137 = checklist.ChecklistItems.Single(item => item.Name == "Form 137");
+        checklist.Students[1].Cells[checklist.ChecklistItems.IndexOf(form137)].IsChecked = true;
+
+        Assert.Equal(["Form 137 1/2", "Report Card 0/2"], checklist.ChecklistItems.TakeLast(2).Select(item => $"{item.Name} {item.CountText}"));
+        var saved = ClassChecklistStoreService.LoadForCurrentUser();
+        var savedItem = saved.Items.Single(item => item.Name == "Form 137");
+        Assert.Contains(saved.Items, item => item.Name == "Report Card");
+        Assert.True(saved.Students.Single(student => student.StudentName == checklist.Students[1].Name).CheckedByItemId[savedItem.Id]);
+    }
+
+    [Fact]
+    public void Print_Hub_fills_four_cards_a_page_with_the_learners()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"), Learner("Lim, Cara", isFemale: true), Learner("Diaz, Dan"), Learner("Tan, Eva", isFemale: true));
+        var printHub = ShownBehindPremiumOffer<PrintHubViewModel>(shell, shell.ShowPrintHubCommand);
+
+        Assert.Equal(["Reyes, Ana", "Cruz, Ben", "Lim, Cara", "Diaz, Dan"], printHub.Cards.Select(card => card.StudentName));
+        printHub.ShowNextStudentsCommand.Execute(null);
+
+        Assert.Equal(("2 of 2", "Tan, Eva"), (printHub.StudentPageLabel, printHub.Cards[0].StudentName));
+        Assert.Equal(["Math", "Science", "English"], printHub.Cards[0].GradeRows.Select(row => row.SubjectName).Take(3));
+    }
+
+    [Fact]
+    public void Report_Card_Designer_previews_each_learner_with_the_class_subjects()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        var designer = ShownBehindPremiumOffer<ReportCardDesignerViewModel>(shell, shell.ShowReportCardDesignerCommand);
+
+        designer.SelectedStudent = designer.AvailableStudents[0];
+        designer.SelectNextStudentCommand.Execute(null);
+
+        Assert.Equal(["Reyes, Ana", "Cruz, Ben"], designer.AvailableStudents.Select(student => student.Name));
+        Assert.Equal("Cruz, Ben", designer.SelectedStudentLabel);
+        Assert.Equal(["Math", "Science", "English"], designer.GradeSubjectOptions.Select(option => option.Label).Take(3));
+    }
+
+    [Fact]
+    public void Behavioral_Tracking_Sheet_needs_a_behaviour_and_saves_the_records()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        var sheet = ShownBehindPremiumOffer<BehavioralTrackingSheetViewModel>(shell, shell.ShowBehavioralTrackingSheetCommand);
+
+        (sheet.SelectedStudentName, sheet.SelectedBehavior) = ("REYES, ANA", "");
+        sheet.AddRecordCommand.Execute(null);
+        Assert.StartsWith("Select a learner and an offensive", sheet.HelperText);
+        sheet.SelectedBehavior = "Bullying";
+        sheet.AddRecordCommand.Execute(null);
+        (sheet.SelectedStudentName, sheet.SelectedBehavior) = ("CRUZ, BEN", "Cutting classes");
+        sheet.AddRecordCommand.Execute(null);
+
+        Assert.Equal(["CRUZ, BEN", "REYES, ANA"], sheet.StudentNameOptions);
+        Assert.Equal(["REYES, ANA: Bullying", "CRUZ, BEN: Cutting classes"],
+            BehavioralTrackingRecordStoreService.LoadForCurrentUser().Records.Select(record => $"{record.StudentName}: {record.Behavior}"));
+    }
+}
