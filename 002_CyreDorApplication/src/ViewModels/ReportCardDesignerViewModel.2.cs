@@ -203,7 +203,9 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
 
     private ReportCardDesignerLayout CreateBuiltInTemplateLayout()
     {
-        return CreateBuiltInReportCardTemplateLayout();
+        return modeOptions.UseCertificateBuiltInTemplate
+            ? CreateBuiltInCertificateTemplateLayout()
+            : CreateBuiltInReportCardTemplateLayout();
     }
 
     [RelayCommand(CanExecute = nameof(CanToggleTemplateDesignVisibility))]
@@ -766,7 +768,8 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
 
     private void RefreshBuiltInTemplateDesignForCurrentProfile(bool saveLayout)
     {
-        if (!IsTemplateDesignSourceSelected || !IsBuiltInTemplateLoaded())
+        // The certificate page carries no school logo, so it has nothing to redraw here.
+        if (!IsTemplateDesignSourceSelected || !IsBuiltInTemplateLoaded() || modeOptions.UseCertificateBuiltInTemplate)
         {
             return;
         }

@@ -205,7 +205,7 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
             // layout is rebuilt from scratch each time.
             if (IsTemplateDesignSourceSelected && IsBuiltInTemplateLayout(layout))
             {
-                layout = CreateBuiltInReportCardTemplateLayout();
+                layout = CreateBuiltInTemplateLayout();
             }
 
             if (IsUploadDesignSourceSelected)
@@ -471,7 +471,8 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
             || string.Equals(fileName, BuiltInTemplateFrontImageFileName, StringComparison.OrdinalIgnoreCase)
             || ((fileName?.StartsWith("sf9-g4-10-sy-26-27-front-v", StringComparison.OrdinalIgnoreCase) ?? false)
                 && string.Equals(Path.GetExtension(fileName), ".png", StringComparison.OrdinalIgnoreCase))
-            || string.Equals(fileName, BuiltInTemplateBackImageFileName, StringComparison.OrdinalIgnoreCase);
+            || string.Equals(fileName, BuiltInTemplateBackImageFileName, StringComparison.OrdinalIgnoreCase)
+            || (fileName?.StartsWith(BuiltInCertificateTemplateImageFilePrefix, StringComparison.OrdinalIgnoreCase) ?? false);
     }
 
     private bool TryGetTemplatePageImagePath(int pageIndex, out string pageImagePath)

@@ -167,6 +167,76 @@ namespace CyreDor.Application.ViewModels
             };
         }
         /// <summary>
+        /// The certificate template is one landscape page with a plain border and two signature
+        /// lines, with the learner, school and signatory fields placed over it.
+        /// </summary>
+        private ReportCardDesignerLayout CreateBuiltInCertificateTemplateLayout()
+        {
+            var templatePath = EnsureBuiltInCertificateTemplateImagePath();
+            var fields = new List<ReportCardDesignerLayoutField>();
+            AddBuiltInTemplateField(fields, "SchoolName", 180, 150, 1199, 50, 30, true, "All Caps", "Center");
+            AddBuiltInTemplateField(fields, ProfileSchoolYearLineTokenKey, 480, 215, 600, 38, 22, false, "Normal", "Center");
+            AddBuiltInTemplateField(fields, "LearnerName", 180, 460, 1199, 70, 44, true, "All Caps", "Center");
+            AddBuiltInTemplateField(fields, "AdviserName", 180, 830, 520, 42, 24, true, "All Caps", "Center");
+            AddBuiltInTemplateField(fields, "SchoolPrincipal", 859, 830, 520, 42, 24, true, "All Caps", "Center");
+
+            return new ReportCardDesignerLayout
+            {
+                TemplateImagePath = templatePath,
+                TemplateSourcePath = templatePath,
+                TemplatePageImagePaths = [templatePath],
+                DesignSourceOption = DesignSourceTemplateOption,
+                TemplatePageIndex = 0,
+                TemplatePageCount = 1,
+                DesignZoomScale = 1,
+                DesignWidth = BuiltInCertificateTemplateWidth,
+                DesignHeight = BuiltInCertificateTemplateHeight,
+                IsEditingLocked = false,
+                IsTemplateDesignVisible = true,
+                Fields = fields
+            };
+        }
+        /// <summary>
+        /// The certificate page is rendered once into the mode's own folder and then reused.
+        /// </summary>
+        private string EnsureBuiltInCertificateTemplateImagePath()
+        {
+            var templateFolderPath = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "CyreDor",
+                modeOptions.AppDataFolderName,
+                "BuiltInTemplates");
+            Directory.CreateDirectory(templateFolderPath);
+            var outputPath = Path.Combine(templateFolderPath, $"{BuiltInCertificateTemplateImageFilePrefix}.png");
+            if (File.Exists(outputPath) && new FileInfo(outputPath).Length > 0)
+            {
+                return outputPath;
+            }
+
+            var drawingVisual = new DrawingVisual();
+            using (var context = drawingVisual.RenderOpen())
+            {
+                var ink = CreateTemplateBrush(LegacyUploadedDesignDefaultForegroundHex);
+                var mutedInk = CreateTemplateBrush("#4C6470");
+                context.DrawRectangle(Brushes.White, null, new Rect(0, 0, BuiltInCertificateTemplateWidth, BuiltInCertificateTemplateHeight));
+                context.DrawRectangle(null, new Pen(CreateTemplateBrush("#6A7C84"), 6), new Rect(40, 40, BuiltInCertificateTemplateWidth - 80, BuiltInCertificateTemplateHeight - 80));
+                var signaturePen = new Pen(ink, 1.5);
+                context.DrawLine(signaturePen, new Point(180, 878), new Point(700, 878));
+                context.DrawLine(signaturePen, new Point(859, 878), new Point(1379, 878));
+                DrawTemplateText(context, "Adviser", new Rect(180, 888, 520, 28), 17, mutedInk, FontWeights.SemiBold, TextAlignment.Center);
+                DrawTemplateText(context, "School Principal", new Rect(859, 888, 520, 28), 17, mutedInk, FontWeights.SemiBold, TextAlignment.Center);
+            }
+
+            var renderTargetBitmap = new RenderTargetBitmap((int)BuiltInCertificateTemplateWidth, (int)BuiltInCertificateTemplateHeight, 96, 96, PixelFormats.Pbgra32);
+            renderTargetBitmap.Render(drawingVisual);
+
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
+            using var output = File.Create(outputPath);
+            encoder.Save(output);
+            return outputPath;
+        }
+        /// <summary>
         /// Every field uses the same near-black color. Its label comes from the token key, and it
         /// defaults to page 0 unless pageIndex is given.
         /// </summary>
