@@ -1,5 +1,6 @@
 using CyreDor.Application.Services;
 using CyreDor.Application.ViewModels;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
 using Xunit;
@@ -40,7 +41,7 @@ public sealed class OnlineJobTests(StubServerFixture stub) : ShellTestBase
     }
 
     [Fact]
-    public async Task Sync_to_Cloud_in_Settings_pushes_the_class_and_a_bad_PIN_is_refused()
+    public async Task Sync_to_Cloud_in_Settings_pushes_the_class_a_bad_PIN_is_refused_and_the_phone_snapshot_names_its_version()
     {
         var shell = BuildConfiguredShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
         shell.ShowSettingsCommand.Execute(null);
@@ -56,6 +57,9 @@ public sealed class OnlineJobTests(StubServerFixture stub) : ShellTestBase
         Assert.Equal(["CRUZ", "REYES"], ((JsonArray)officialList["students"]!).Select(student => (string?)student!["lastName"]));
         Assert.NotEmpty(stub.Sent("cyredor_events"));
         Assert.NotEmpty(stub.Sent("class_record_classes"));
+        // Serialised as the Bluetooth transfer serialises it, with the web defaults.
+        var snapshot = JsonNode.Parse(JsonSerializer.Serialize(settings.BluetoothSnapshotProvider!(), new JsonSerializerOptions(JsonSerializerDefaults.Web)))!;
+        Assert.Equal((1, "anareyes"), ((int?)snapshot["version"], (string?)snapshot["username"]));
     }
 
     [Fact]

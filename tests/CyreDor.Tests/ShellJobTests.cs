@@ -54,15 +54,25 @@ public sealed class ShellJobTests : ShellTestBase
     }
 
     [Fact]
-    public void Dashboard_counts_the_advisory_learners_and_greets_by_nickname()
+    public void Dashboard_counts_the_advisory_learners_greets_by_nickname_and_ranks_the_top_learners_by_final()
     {
-        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"), Learner("Lim, Cara", isFemale: true));
+        // Class Ranking holds each quarter's grades per subject; the same grade every quarter makes the final.
+        static CyreDor.Core.Models.Student Graded(CyreDor.Core.Models.Student learner, double grade)
+        {
+            (learner.Q1, learner.Q2, learner.Q3, learner.Q4) = ([grade, grade, grade], [grade, grade, grade], [grade, grade, grade], [grade, grade, grade]);
+            return learner;
+        }
+
+        var shell = BuildTeacherShell(Graded(Learner("Reyes, Ana", isFemale: true), 85), Graded(Learner("Cruz, Ben"), 87), Graded(Learner("Lim, Cara", isFemale: true), 81), Graded(Learner("Diaz, Dan"), 82));
 
         shell.ShowDashboardCommand.Execute(null);
 
         var dashboard = Assert.IsType<DashboardViewModel>(shell.CurrentView);
-        Assert.Equal(("3", "1", "2", "1"), (dashboard.KpiCard1Value, dashboard.KpiCard2Value, dashboard.KpiCard3Value, dashboard.KpiCard4Value));
+        Assert.Equal(("4", "2", "2", "1"), (dashboard.KpiCard1Value, dashboard.KpiCard2Value, dashboard.KpiCard3Value, dashboard.KpiCard4Value));
         Assert.Equal("Teacher Ana", dashboard.GreetingName);
+        Assert.Equal("Top Learners", dashboard.DynamicKpiTitle);
+        Assert.Equal(["Cruz, Ben 87.00", "Reyes, Ana 85.00", "Diaz, Dan 82.00", "Lim, Cara 81.00"], dashboard.KpiStudentRows.Select(row => $"{row.Name} {row.KpiDetail}"));
+        Assert.Equal(4, dashboard.BreakdownSlices.Single(slice => slice.Label == "81-89").Value);
     }
 
     [Fact]

@@ -32,6 +32,7 @@ public abstract class ShellTestBase : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         System.Windows.MessageBox.Answer = System.Windows.MessageBoxResult.OK;
         System.Windows.MessageBox.Shown.Clear();
+        Microsoft.Win32.CommonDialog.Answer = null;
     }
 
     protected static string AppDataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CyreDor");
@@ -98,6 +99,14 @@ public abstract class ShellTestBase : IDisposable
         {
             Assert.Contains(System.Windows.MessageBox.Shown, shown => shown.Contains(text));
         }
+    }
+
+    /// <summary>The file dialogs that follow answer OK and take this file of the test's home folder, whose path it returns.</summary>
+    protected static string ChooseFile(string name)
+    {
+        var path = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, name);
+        (Microsoft.Win32.CommonDialog.Answer, Microsoft.Win32.CommonDialog.ChosenFileName) = (true, path);
+        return path;
     }
 
     protected static Student Learner(string name, bool isFemale = false) => new() { Name = name, IsFemale = isFemale };

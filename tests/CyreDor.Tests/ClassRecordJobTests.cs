@@ -1,0 +1,60 @@
+using ClosedXML.Excel;
+using CyreDor.Application.ViewModels;
+using Xunit;
+
+namespace CyreDor.Tests;
+
+/// <summary>
+/// Class Ranking's gradesheets and the Class Record's E-Class Record, run from the shell for a
+/// teacher whose Input Data is complete (the Math class is the advisory section), each file
+/// passing through the file dialog.
+/// </summary>
+public sealed class ClassRecordJobTests : ShellTestBase
+{
+    [Fact]
+    public async Task Class_Ranking_takes_back_the_grades_written_into_its_downloaded_gradesheet()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        shell.ShowStudentsCommand.Execute(null);
+        var quarter = Assert.IsType<MainViewModel>(shell.CurrentView).Q1View;
+        var file = ChooseFile("gradesheet.xlsx");
+
+        quarter.OpenGradesheetDownloadPopupCommand.Execute(null);
+        quarter.SelectedGradesheetDownloadOption = quarter.GradesheetDownloadOptions.Single(option => option.Title == "Math");
+        await quarter.DownloadSelectedGradesheetOptionCommand.ExecuteAsync(null);
+        using (var workbook = new XLWorkbook(file))
+        {
+            var sheet = workbook.Worksheets.First();
+            foreach (var (name, grade) in new[] { ("Cruz, Ben", 88), ("Reyes, Ana", 91) })
+            {
+                sheet.Column("C").CellsUsed(cell => cell.GetString() == name).Single().CellRight(3).Value = grade;
+            }
+
+            workbook.Save();
+        }
+
+        quarter.UploadSubjectCommand.Execute("0");
+
+        AssertShown("Math uploaded/updated successfully!");
+        Assert.Equal(["Reyes, Ana 91", "Cruz, Ben 88"], quarter.Students.Select(learner => $"{learner.Name} {learner.Q1[0]}"));
+    }
+
+    [Fact]
+    public void E_Class_Record_export_writes_each_learners_transmuted_term_grade()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        shell.ShowClassRecordCommand.Execute(null);
+        var record = Assert.IsType<MainViewModel>(shell.CurrentView);
+        // Weighted scores of 20, 17 and 10 give an initial grade of 47.
+        var scores = record.CurrentClassRecordStudents.Single(learner => learner.Name == "Cruz, Ben").Q1;
+        (scores[12], scores[25], scores[28], scores[31]) = (20, 17, 40, 10);
+        var file = ChooseFile("class-record.xlsx");
+
+        record.ExportClassRecordCommand.Execute(null);
+
+        using var workbook = new XLWorkbook(file);
+        var sheet = workbook.Worksheet("TERM1");
+        Assert.Equal("Cruz, Ben", sheet.Cell("B12").GetString());
+        Assert.Equal("70", sheet.Cell("AA12").GetString());
+    }
+}
