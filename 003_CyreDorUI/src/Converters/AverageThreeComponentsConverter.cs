@@ -1,5 +1,4 @@
 using System.Globalization;
-using CyreDor.Application.ViewModels;
 
 namespace CyreDor.UI.Converters;
 
@@ -12,50 +11,15 @@ namespace CyreDor.UI.Converters;
 /// </summary>
 public class AverageThreeComponentsConverter : System.Windows.Data.IMultiValueConverter
 {
-    private static readonly int[] WeightedScoreIndices = [12, 25, 31];
-
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
     {
-        if (values.Length <= 28 || !TryConvertToDouble(values[28], out _))
-            return string.Empty;
-
-        var hasScore = false;
-        double total = 0;
-        foreach (var index in WeightedScoreIndices)
-        {
-            if (index < values.Length && TryConvertToDouble(values[index], out var score))
-            {
-                hasScore = true;
-                total += score;
-            }
-        }
-
-        if (!hasScore
-            || System.Windows.Application.Current?.MainWindow?.DataContext is not ShellViewModel { CurrentView: MainViewModel viewModel })
-            return string.Empty;
-
-        var initialGrade = Math.Round(total, 2, MidpointRounding.AwayFromZero);
-        return viewModel.ResolveClassRecordTransmutedGrade(initialGrade)?.ToString("0", culture) ?? string.Empty;
+        return ClassRecordDescriptorConverter.TryResolveTransmutedGrade(values, out _, out var transmutedGrade)
+            ? transmutedGrade?.ToString("0", culture) ?? string.Empty
+            : string.Empty;
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
     {
         throw new NotSupportedException();
-    }
-
-    private static bool TryConvertToDouble(object? value, out double result)
-    {
-        result = 0;
-        if (value is null || value == System.Windows.DependencyProperty.UnsetValue)
-            return false;
-        if (value is double number)
-        {
-            result = number;
-            return true;
-        }
-
-        var text = value.ToString();
-        return double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out result)
-               || double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out result);
     }
 }

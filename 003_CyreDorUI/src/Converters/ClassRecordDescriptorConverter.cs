@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using CyreDor.Application.ViewModels;
 
@@ -16,8 +17,21 @@ public class ClassRecordDescriptorConverter : System.Windows.Data.IMultiValueCon
 
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
     {
+        return TryResolveTransmutedGrade(values, out var viewModel, out var transmutedGrade)
+            ? viewModel.ResolveClassRecordDescriptor(transmutedGrade)
+            : string.Empty;
+    }
+
+    /// <summary>
+    /// The row's transmuted term grade, by the rules of the class record on screen (also shown by
+    /// AverageThreeComponentsConverter). False when there is no grade or no class record on screen.
+    /// </summary>
+    internal static bool TryResolveTransmutedGrade(object[] values, [NotNullWhen(true)] out MainViewModel? viewModel, out double? transmutedGrade)
+    {
+        viewModel = null;
+        transmutedGrade = null;
         if (values.Length <= 28 || !TryConvertToDouble(values[28], out _))
-            return string.Empty;
+            return false;
 
         var hasScore = false;
         double total = 0;
@@ -32,11 +46,13 @@ public class ClassRecordDescriptorConverter : System.Windows.Data.IMultiValueCon
 
         // The screen's MainViewModel holds the descriptor and transmutation rules the teacher set.
         if (!hasScore
-            || System.Windows.Application.Current?.MainWindow?.DataContext is not ShellViewModel { CurrentView: MainViewModel viewModel })
-            return string.Empty;
+            || System.Windows.Application.Current?.MainWindow?.DataContext is not ShellViewModel { CurrentView: MainViewModel shown })
+            return false;
 
         var initialGrade = Math.Round(total, 2, MidpointRounding.AwayFromZero);
-        return viewModel.ResolveClassRecordDescriptor(viewModel.ResolveClassRecordTransmutedGrade(initialGrade));
+        viewModel = shown;
+        transmutedGrade = shown.ResolveClassRecordTransmutedGrade(initialGrade);
+        return true;
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
