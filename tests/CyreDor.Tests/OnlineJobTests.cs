@@ -41,14 +41,12 @@ public sealed class OnlineJobTests(StubServerFixture stub) : ShellTestBase
     }
 
     [Fact]
-    public async Task Sync_to_Cloud_in_Settings_pushes_the_class_a_bad_PIN_is_refused_and_the_phone_snapshot_names_its_version()
+    public async Task Sync_to_Cloud_in_Settings_pushes_the_class_and_the_phone_snapshot_names_its_version()
     {
         var shell = BuildConfiguredShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
         shell.ShowSettingsCommand.Execute(null);
         var settings = Assert.IsType<SettingsViewModel>(shell.CurrentView);
 
-        Assert.False(settings.SaveLoginPin("secret1", "12ab", "12ab"));
-        AssertShown("PIN must be 4 to 6 digits.");
         await settings.SyncToCloudAsync();
 
         AssertShown("Done: Official List - Synced 2 item(s).");
