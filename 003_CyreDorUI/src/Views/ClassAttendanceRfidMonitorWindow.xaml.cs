@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -17,6 +18,7 @@ public partial class ClassAttendanceRfidMonitorWindow : Window
 {
     private const double AttendanceExportWidth = 1200;
     private readonly ClassAttendanceViewModel _viewModel;
+    private readonly StringBuilder _rfidScan = new();
 
     public ClassAttendanceRfidMonitorWindow(ClassAttendanceViewModel viewModel)
     {
@@ -61,6 +63,30 @@ public partial class ClassAttendanceRfidMonitorWindow : Window
             };
 
             transform.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty, slideUp);
+        }
+    }
+
+    /// <summary>
+    /// A keyboard-wedge RFID reader types the card number and presses Enter into whichever window
+    /// is in front. The monitor gathers what is typed, whichever of its controls has the focus, and
+    /// hands each scan to ProcessRfidScan as the screen's RFID box does.
+    /// </summary>
+    private void OnRfidScanTextInput(object sender, TextCompositionEventArgs e) => _rfidScan.Append(e.Text);
+
+    private void OnRfidScanKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter)
+        {
+            return;
+        }
+
+        var scan = _rfidScan.ToString();
+        _rfidScan.Clear();
+        if (!string.IsNullOrWhiteSpace(scan))
+        {
+            // Handled, so the Enter that ends a scan does not also press a focused button.
+            e.Handled = true;
+            _viewModel.ProcessRfidScan(scan);
         }
     }
 
