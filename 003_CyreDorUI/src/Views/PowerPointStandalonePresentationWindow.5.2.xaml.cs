@@ -617,11 +617,13 @@ public partial class PowerPointStandalonePresentationWindow : Window
     }
 
     /// <summary>
-    /// The popup draws nothing behind its child, so the border supplies the system control
-    /// background.
+    /// The popup draws nothing behind its child, so the border supplies the presentation panel
+    /// background, which follows the theme as the window's text colour does.
     /// </summary>
     private static Border CreatePopupBorder(UIElement content)
     {
-        return new Border { Child = content, Background = SystemColors.ControlBrush };
+        var border = new Border { Child = content };
+        border.SetResourceReference(Border.BackgroundProperty, "PptPanelBrush");
+        return border;
     }
 }
