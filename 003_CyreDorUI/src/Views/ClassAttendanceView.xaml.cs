@@ -105,7 +105,7 @@ public partial class ClassAttendanceView : UserControl
             }
             else
             {
-                var saturdayBox = new CheckBox { Content = saturday.Label, ToolTip = "Class on this Saturday" };
+                var saturdayBox = new CheckBox { Content = saturday.Label, ToolTip = "Class on this Saturday", Foreground = SystemColors.ControlTextBrush };
                 saturdayBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(SaturdayAttendanceOption.IsEnabled)) { Source = saturday });
                 header.Children.Add(saturdayBox);
             }
