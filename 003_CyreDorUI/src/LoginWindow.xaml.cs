@@ -138,13 +138,14 @@ public partial class LoginWindow : Window
             return;
         }
 
-        // The online account is asked for once the terms are accepted; the local account stays
-        // whatever the server answers.
+        // The online account is asked for once the terms are accepted, with the values the local
+        // account was created with; the local account stays whatever the server answers.
         if (LicenseAdminService.GetStatus().AdminEndpointUrl is { Length: > 0 })
         {
+            var created = LoginSecurityService.CurrentUser!;
             var online = await LicenseAdminService.CreateOnlineAccountAsync(
-                FirstNameTextBox.Text, LastNameTextBox.Text, MiddleInitialTextBox.Text, EmailTextBox.Text,
-                NewUsernameTextBox.Text, NewPasswordBox.Password, LoginSecurityService.GetCurrentDeviceBindingId(),
+                created.FirstName, created.LastName, created.MiddleInitial, created.EmailAddress,
+                created.Username, NewPasswordBox.Password, LoginSecurityService.GetCurrentDeviceBindingId(),
                 string.Empty, termsAccepted: true, privacyPolicyAccepted: true);
             AppMessageBox.Show(online.Message, "Online Account", online.IsSuccess ? MessageBoxImage.Information : MessageBoxImage.Warning);
         }

@@ -19,17 +19,19 @@ public sealed class AdminJobTests(StubServerFixture stub) : ShellTestBase
     }
 
     [Fact]
-    public async Task User_Management_adds_named_teachers_locally_and_registers_their_licences_online()
+    public async Task User_Management_adds_named_teachers_locally_with_the_Teacher_role_and_registers_their_licences_online()
     {
         var shell = BuildAdminShell();
         shell.ShowUserManagementCommand.Execute(null);
         var users = Assert.IsType<UserManagementViewModel>(shell.CurrentView);
 
         Assert.False(await users.CreateLoginUserAsync("", "Cruz", "", "ben@example.com", "bencruz", "secret1", "Teacher"));
-        Assert.True(await users.CreateLoginUserAsync("Ben", "Cruz", "", "ben@example.com", "bencruz", "secret1", "Teacher"));
+        Assert.Equal("admin", users.SelectedUser?.Username);
+        (users.FormFirstName, users.FormLastName, users.FormEmailAddress, users.FormUsername, users.FormTemporaryPassword) = ("Ben", "Cruz", "ben@example.com", "bencruz", "secret1");
+        await users.AddUserCommand.ExecuteAsync(null);
         Assert.True(await users.CreateLoginUserAsync("Cara", "Lim", "", "cara@example.com", "caralim", "secret1", "Teacher"));
 
-        Assert.Contains(users.UserAccounts, user => user.Username == "bencruz");
+        Assert.Contains(users.UserAccounts, user => user.Username == "bencruz" && user.Role == "Teacher");
         Assert.Contains(users.UserAccounts, user => user.Username == "caralim");
         Assert.Equal(["Ben", "Cara"], stub.Sent("create").Select(request => (string?)request["first_name"]));
         AssertShown("User was added locally, but CyreDor could not auto-sync");

@@ -122,7 +122,7 @@ public sealed class ShellJobTests : ShellTestBase
     }
 
     [Fact]
-    public void Help_has_questions_in_every_category_and_tutorials_in_every_section_and_filters_them()
+    public void Help_has_questions_in_every_category_and_tutorials_in_every_section_filters_them_and_opens_a_questions_tutorial()
     {
         var shell = BuildShell();
 
@@ -136,8 +136,11 @@ public sealed class ShellJobTests : ShellTestBase
         help.SelectFaqCategoryCommand.Execute("Attendance");
         Assert.Equal(help.FaqCategories.Single(chip => chip.Name == "Attendance").Count, help.FilteredFaqs.Count(faq => faq.Category == "Attendance"));
         Assert.All(help.FilteredFaqs, faq => Assert.Equal("Attendance", faq.Category));
-        help.SearchText = "no-such-words-anywhere";
-        Assert.Equal((0, "All"), (help.FilteredFaqs.Count, help.SelectedCategory));
+        help.SearchText = "random";
+        var faq = Assert.Single(help.FilteredFaqs);
+        Assert.Equal(("How do I pick a learner at random?", "All"), (faq.Question, help.SelectedCategory));
+        help.OpenRelatedTutorialCommand.Execute(faq);
+        Assert.Equal((true, "Open a classroom tool"), (help.ShowTutorials, help.SelectedTutorial?.Title));
     }
 
     [Fact]

@@ -55,6 +55,25 @@ public partial class UserManagementViewModel : ObservableObject
     [ObservableProperty]
     private string selectedSortOption = SortNameAscending;
 
+    /// <summary>
+    /// The details form: Add starts from it empty with the Teacher role; Edit fills it from the
+    /// selected row, and Save writes it to that user.
+    /// </summary>
+    [ObservableProperty]
+    private string formFirstName = string.Empty;
+    [ObservableProperty]
+    private string formLastName = string.Empty;
+    [ObservableProperty]
+    private string formMiddleInitial = string.Empty;
+    [ObservableProperty]
+    private string formEmailAddress = string.Empty;
+    [ObservableProperty]
+    private string formUsername = string.Empty;
+    [ObservableProperty]
+    private string formTemporaryPassword = string.Empty;
+    [ObservableProperty]
+    private string formRole = LoginSecurityService.TeacherRole;
+    private string editedUsername = string.Empty;
 
     public UserManagementViewModel()
     {
@@ -448,6 +467,31 @@ public partial class UserManagementViewModel : ObservableObject
 
         await DeleteUserAsync(user.Username);
     }
+
+    [RelayCommand]
+    private void NewUser()
+    {
+        (FormFirstName, FormLastName, FormMiddleInitial, FormEmailAddress, FormUsername, FormTemporaryPassword, FormRole) =
+            (string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, LoginSecurityService.TeacherRole);
+        editedUsername = string.Empty;
+    }
+
+    [RelayCommand]
+    private void EditSelectedUser()
+    {
+        if (SelectedUser is { } user)
+        {
+            (FormFirstName, FormLastName, FormMiddleInitial, FormEmailAddress, FormUsername, FormTemporaryPassword, FormRole) =
+                (user.FirstName, user.LastName, user.MiddleInitial, user.EmailAddress, user.Username, string.Empty, user.Role);
+            editedUsername = user.Username;
+        }
+    }
+
+    [RelayCommand]
+    private Task AddUser() => CreateLoginUserAsync(FormFirstName, FormLastName, FormMiddleInitial, FormEmailAddress, FormUsername, FormTemporaryPassword, FormRole);
+
+    [RelayCommand]
+    private Task SaveEditedUser() => UpdateUserProfileAsync(editedUsername, FormFirstName, FormLastName, FormMiddleInitial, FormUsername, FormEmailAddress, FormRole);
 
     [RelayCommand]
     private async Task RefreshUsers() => await RefreshOnlineUserAccountsAsync(showErrors: true);
