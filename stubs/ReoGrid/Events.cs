@@ -14,4 +14,7 @@ public class CellBeforeEditEventArgs(Cell cell) : CellEventArgs(cell)
 public class CellAfterEditEventArgs(Cell cell) : CellEventArgs(cell)
 {
     public object? NewData { get; set; }
+
+    /// <summary>Cancel refuses the edit: the cell keeps its data.</summary>
+    public EndEditReason EndReason { get; set; }
 }

@@ -6,6 +6,12 @@ namespace unvell.ReoGrid;
 
 public readonly record struct CellPosition(int Row, int Col);
 
+public enum EndEditReason
+{
+    NormalFinish,
+    Cancel
+}
+
 public sealed class Cell
 {
     private readonly Worksheet sheet;
@@ -261,7 +267,7 @@ public sealed class Worksheet
         return new CellPosition(row - 1, column - 1);
     }
 
-    /// <summary>Runs an edit typed into the grid: BeforeCellEdit may cancel it.</summary>
+    /// <summary>Runs an edit typed into the grid: BeforeCellEdit or AfterCellEdit may cancel it.</summary>
     internal bool CommitEdit(CellPosition position, string text)
     {
         var cell = Cells[position.Row, position.Col];
@@ -277,6 +283,9 @@ public sealed class Worksheet
 
         var after = new CellAfterEditEventArgs(cell) { NewData = newData };
         AfterCellEdit?.Invoke(this, after);
+        if (after.EndReason == EndEditReason.Cancel)
+            return false;
+
         SetCellData(position, after.NewData);
         return true;
     }

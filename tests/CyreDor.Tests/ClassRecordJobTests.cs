@@ -1,5 +1,7 @@
 using ClosedXML.Excel;
 using CyreDor.Application.ViewModels;
+using CyreDor.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace CyreDor.Tests;
@@ -56,5 +58,50 @@ public sealed class ClassRecordJobTests : ShellTestBase
         var sheet = workbook.Worksheet("TERM1");
         Assert.Equal("Cruz, Ben", sheet.Cell("B12").GetString());
         Assert.Equal("70", sheet.Cell("AA12").GetString());
+    }
+
+    [Fact]
+    public async Task Class_Ranking_saves_the_same_learner_twice()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true));
+        shell.ShowStudentsCommand.Execute(null);
+        var ranking = Assert.IsType<MainViewModel>(shell.CurrentView);
+        foreach (var grade in new[] { "85", "90" })
+        {
+            EnterClassRankingGrade(ranking, grade);
+            ranking.SelectedStudent = ranking.Students.Single();
+            await ranking.SaveCommand.ExecuteAsync(null);
+        }
+
+        using var database = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseSqlite(CyreDorDataPaths.DatabaseConnectionString).Options);
+        Assert.Equal(90, database.Students.Single().Q1[0]);
+    }
+
+    [Fact]
+    public void Grades_entered_in_Class_Ranking_survive_a_Student_Entry_edit()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true));
+        shell.ShowStudentsCommand.Execute(null);
+        EnterClassRankingGrade(Assert.IsType<MainViewModel>(shell.CurrentView), "85");
+        shell.ShowStudentEntryCommand.Execute(null);
+        var entry = Assert.IsType<StudentEntryViewModel>(shell.CurrentView);
+        entry.FemaleStudentRows.Single().IsSelected = true;
+        entry.ToggleEditModeCommand.Execute(null);
+        entry.ToggleEditModeCommand.Execute(null);
+        entry.Main.EditStudentName = "Reyes, Ana B.";
+        entry.Main.SaveSelectedStudentChangesCommand.Execute(null);
+
+        var restarted = BuildShell();
+        restarted.ShowStudentsCommand.Execute(null);
+        Assert.Equal(85, Assert.IsType<MainViewModel>(restarted.CurrentView).Students.Single().Q1[0]);
+    }
+
+    private static void EnterClassRankingGrade(MainViewModel ranking, string grade)
+    {
+        ranking.IsEditModeActive = true;
+        ranking.Q1View.DisplayedStudents.Single(row => row.SourceStudent is not null).IsSelected = true;
+        ranking.ToggleEditModeCommand.Execute(null);
+        (ranking.SelectedEditGradeCriterion, ranking.EditGradeValue) = ("Math", grade);
+        ranking.SaveSelectedStudentChangesCommand.Execute(null);
     }
 }

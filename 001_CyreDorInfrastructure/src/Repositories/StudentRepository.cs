@@ -30,7 +30,9 @@ public class StudentRepository : IStudentRepository
     public async Task UpdateAsync(Student student)
     {
         // Update marks every column as modified and issues an UPDATE for the whole row, not just
-        // the changed fields.
+        // the changed fields. Instances tracked by earlier calls are let go first, so a fresh copy
+        // of the same student attaches in their place.
+        _context.ChangeTracker.Clear();
         _context.Students.Update(student);
         await _context.SaveChangesAsync();
     }
@@ -39,6 +41,7 @@ public class StudentRepository : IStudentRepository
     {
         // Deleting a student cascades to parent links and quarter results, and nulls StudentId on
         // accounts and notifications.
+        _context.ChangeTracker.Clear();
         _context.Students.Remove(student);
         await _context.SaveChangesAsync();
     }

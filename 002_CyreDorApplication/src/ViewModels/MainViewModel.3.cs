@@ -18,6 +18,9 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
+        // The ranking store may have been saved by the advisory instance since this one read it.
+        // Taking it up first keeps this instance's later saves of the store from dropping it.
+        RestoreClassRankingGradeState();
         // Flag stays set for every step below so other handlers can tell a profile resync is
         // running; the finally clears it even if a step throws.
         _isSyncingClassRecordSetupFromProfile = true;

@@ -159,7 +159,7 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool isWrittenWorksComponentHidden;
     [ObservableProperty] private bool isPerformanceTasksComponentHidden;
     [ObservableProperty] private bool isQuarterlyAssessmentComponentHidden;
-    [ObservableProperty] private bool isClassRecordAdditionalGradeEnabled;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ClassRecordAdditionalGradeToggleLabel))] private bool isClassRecordAdditionalGradeEnabled;
     [ObservableProperty] private bool hasUploadedNames;
     [ObservableProperty] private bool showUploadNamesHint;
     [ObservableProperty] private bool isIntegratedSubjectPopupOpen;

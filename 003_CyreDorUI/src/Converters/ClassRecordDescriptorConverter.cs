@@ -6,10 +6,10 @@ namespace CyreDor.UI.Converters;
 
 /// <summary>
 /// Gives a class record row's descriptor from the row's component slots (values[0..31], in slot
-/// order). The initial grade is the sum of the weighted scores (slots 12, 25 and 31) and needs the
-/// TE score (slot 28), as the class record's own calculation does; it is transmuted and described
-/// by the rules of the class record on screen. No grade, or no class record on screen, shows
-/// nothing.
+/// order) and the learner's additional grade (values[32]). The initial grade is the sum of the
+/// weighted scores (slots 12, 25 and 31) and needs the TE score (slot 28), as the class record's
+/// own calculation does; it is transmuted, the additional grade added, and described by the rules
+/// of the class record on screen. No grade, or no class record on screen, shows nothing.
 /// </summary>
 public class ClassRecordDescriptorConverter : System.Windows.Data.IMultiValueConverter
 {
@@ -23,8 +23,9 @@ public class ClassRecordDescriptorConverter : System.Windows.Data.IMultiValueCon
     }
 
     /// <summary>
-    /// The row's transmuted term grade, by the rules of the class record on screen (also shown by
-    /// AverageThreeComponentsConverter). False when there is no grade or no class record on screen.
+    /// The row's transmuted term grade with its additional grade, by the rules of the class record
+    /// on screen (also shown by AverageThreeComponentsConverter). False when there is no grade or
+    /// no class record on screen.
     /// </summary>
     internal static bool TryResolveTransmutedGrade(object[] values, [NotNullWhen(true)] out MainViewModel? viewModel, out double? transmutedGrade)
     {
@@ -51,7 +52,7 @@ public class ClassRecordDescriptorConverter : System.Windows.Data.IMultiValueCon
 
         var initialGrade = Math.Round(total, 2, MidpointRounding.AwayFromZero);
         viewModel = shown;
-        transmutedGrade = shown.ResolveClassRecordTransmutedGrade(initialGrade);
+        transmutedGrade = shown.ResolveClassRecordTransmutedGrade(initialGrade, values.Length > 32 && TryConvertToDouble(values[32], out var additionalGrade) ? additionalGrade : null);
         return true;
     }
 

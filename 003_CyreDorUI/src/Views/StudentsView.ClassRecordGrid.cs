@@ -122,6 +122,7 @@ public partial class StudentsView
         switch (e.PropertyName)
         {
             case nameof(MainViewModel.CurrentClassRecordStudents) when viewModel.IsClassRecordMode:
+            case nameof(MainViewModel.IsClassRecordAdditionalGradeEnabled) when viewModel.IsClassRecordMode:
                 QueueClassRecordGridSourcesRefresh(viewModel);
                 break;
             case nameof(MainViewModel.SelectedClassRecordQuarterPrefix) when viewModel.IsClassRecordMode:
@@ -404,7 +405,8 @@ public partial class StudentsView
     /// <summary>
     /// Shows the quarter in the ReoGrid: column A the learners' names, then one column per slot;
     /// row 1 the highest possible scores, then each group of the grouped view under its label row,
-    /// in the DataGrid's order. Names, labels and the TOTAL, PS and WS cells are read-only.
+    /// in the DataGrid's order. Names, labels and the TOTAL, PS and WS cells are read-only. While the
+    /// additional grade is shown, a last column holds each learner's additional grade for the term.
     /// </summary>
     private void PopulateClassRecordReoGrid(ReoGridControl reoGrid, MainViewModel viewModel, string quarterTag)
     {
@@ -422,7 +424,8 @@ public partial class StudentsView
         var sheet = reoGrid.CurrentWorksheet;
         sheet.Name = quarterTag;
         sheet.ClearAllCells();
-        sheet.Resize(rows.Count, ClassRecordTotalComponentColumns + 1);
+        var additionalGradeColumn = viewModel.IsClassRecordAdditionalGradeEnabled ? ClassRecordTotalComponentColumns + 1 : (int?)null;
+        sheet.Resize(rows.Count, (additionalGradeColumn ?? ClassRecordTotalComponentColumns) + 1);
         sheet.SetColumnsWidth(0, 1, 220);
         // A header is taken into a local before its text is set: a header struct returned by the
         // indexer cannot be assigned in place.
@@ -432,6 +435,14 @@ public partial class StudentsView
         {
             var slotHeader = sheet.ColumnHeaders[slot + 1];
             slotHeader.Text = GetClassRecordSlotLabel(slot);
+        }
+
+        if (additionalGradeColumn is { } additionalColumn)
+        {
+            var additionalHeader = sheet.ColumnHeaders[additionalColumn];
+            additionalHeader.Text = "ADDITIONAL GRADE";
+            sheet.SetColumnsWidth(additionalColumn, 1, 120);
+            sheet.SetCellReadOnly(0, additionalColumn, true);
         }
 
         var headerRow = GetClassRecordHeaderRow(viewModel, quarterTag);
@@ -446,7 +457,7 @@ public partial class StudentsView
             var labelHeader = sheet.RowHeaders[labelRow];
             labelHeader.Text = string.Empty;
             sheet[labelRow, 0] = group.Name is true ? "FEMALE" : "MALE";
-            for (var column = 0; column <= ClassRecordTotalComponentColumns; column++)
+            for (var column = 0; column < sheet.ColumnCount; column++)
             {
                 sheet.SetCellReadOnly(labelRow, column, true);
             }
@@ -456,6 +467,11 @@ public partial class StudentsView
             {
                 var learnerHeader = sheet.RowHeaders[row];
                 learnerHeader.Text = (++numberInGroup).ToString(CultureInfo.CurrentCulture);
+                if (additionalGradeColumn is { } learnerAdditionalColumn)
+                {
+                    sheet[row, learnerAdditionalColumn] = viewModel.GetStoredClassRecordAdditionalGrade(student, quarterTag);
+                }
+
                 WriteClassRecordReoGridRow(sheet, row++, student.Name, GetClassRecordQuarterValues(student, quarterTag));
             }
         }
@@ -479,7 +495,9 @@ public partial class StudentsView
 
     /// <summary>
     /// Writes a value typed into the ReoGrid back to the learner's slot (or, on row 1, to the
-    /// highest possible scores), tells the class record so it is saved, and refreshes the grids.
+    /// highest possible scores; in the last column, to the learner's additional grade), tells the
+    /// class record so it is saved, and refreshes the grids. A learner's score above the column's
+    /// highest possible score is refused, as in the group row boxes, and the cell keeps its value.
     /// </summary>
     private void OnClassRecordReoGridCellEdited(ReoGridControl reoGrid, string quarterTag, CellAfterEditEventArgs e)
     {
@@ -491,7 +509,7 @@ public partial class StudentsView
 
         var row = e.Cell.Row;
         var slot = e.Cell.Column - 1;
-        if (row < 0 || row >= rows.Count || slot < 0 || slot >= ClassRecordTotalComponentColumns || IsClassRecordComputedSlot(slot))
+        if (row < 0 || row >= rows.Count || slot < 0 || slot > ClassRecordTotalComponentColumns || IsClassRecordComputedSlot(slot))
         {
             return;
         }
@@ -513,7 +531,24 @@ public partial class StudentsView
         }
         else if (rows[row] is { } student)
         {
-            SetClassRecordSlot(GetClassRecordQuarterValues(student, quarterTag), slot, value);
+            if (slot == ClassRecordTotalComponentColumns)
+            {
+                viewModel.SetClassRecordAdditionalGrade(student, quarterTag, value);
+                e.NewData = viewModel.GetStoredClassRecordAdditionalGrade(student, quarterTag);
+            }
+            else if (GetClassRecordHeaderRow(viewModel, quarterTag).ElementAtOrDefault(slot) is double maxAllowed && maxAllowed > 0 && value > maxAllowed)
+            {
+                // The message waits until the cell has its value back, so the focus it takes
+                // finds no edit to commit again.
+                e.EndReason = EndEditReason.Cancel;
+                Dispatcher.InvokeAsync(() => ShowGroupRowLimitMessage(maxAllowed));
+                return;
+            }
+            else
+            {
+                SetClassRecordSlot(GetClassRecordQuarterValues(student, quarterTag), slot, value);
+            }
+
             viewModel.NotifyClassRecordStudentScoresChanged();
         }
         else

@@ -521,13 +521,14 @@ public partial class StudentsView : UserControl
             Converter = FindResource("AverageThreeComponentsConverter") as AverageThreeComponentsConverter
         };
 
-        // Elements 0 through ClassRecordTotalComponentColumns − 1, in index order, are what the
-        // converter receives.
+        // Elements 0 through ClassRecordTotalComponentColumns − 1, in index order, then the
+        // additional grade, are what the converter receives.
         for (var dataIndex = 0; dataIndex < ClassRecordTotalComponentColumns; dataIndex++)
         {
             multiBinding.Bindings.Add(new Binding($"{quarterPrefix}[{dataIndex}]"));
         }
 
+        multiBinding.Bindings.Add(new Binding($"{quarterPrefix}Extra[0]"));
         textBlockFactory.SetBinding(TextBlock.TextProperty, multiBinding);
 
         return new DataGridTemplateColumn
@@ -557,6 +558,9 @@ public partial class StudentsView : UserControl
             multiBinding.Bindings.Add(new Binding($"{quarterPrefix}[{dataIndex}]"));
         }
 
+        // The learner's additional grade for the term comes last, added to the term grade as the
+        // E-Class Record export does.
+        multiBinding.Bindings.Add(new Binding($"{quarterPrefix}Extra[0]"));
         textBlockFactory.SetBinding(TextBlock.TextProperty, multiBinding);
 
         return new DataGridTemplateColumn
