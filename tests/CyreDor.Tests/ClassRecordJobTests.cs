@@ -7,9 +7,9 @@ using Xunit;
 namespace CyreDor.Tests;
 
 /// <summary>
-/// Class Ranking's gradesheets and the Class Record's E-Class Record, run from the shell for a
-/// teacher whose Input Data is complete (the Math class is the advisory section), each file
-/// passing through the file dialog.
+/// Class Ranking's gradesheets, saves and grades and the Class Record's E-Class Record, run from the
+/// shell for a teacher whose Input Data is complete (the Math class is the advisory section), each
+/// file passing through the file dialog.
 /// </summary>
 public sealed class ClassRecordJobTests : ShellTestBase
 {
@@ -93,7 +93,7 @@ public sealed class ClassRecordJobTests : ShellTestBase
 
         var restarted = BuildShell();
         restarted.ShowStudentsCommand.Execute(null);
-        Assert.Equal(85, Assert.IsType<MainViewModel>(restarted.CurrentView).Students.Single().Q1[0]);
+        Assert.Equal(85, Assert.IsType<MainViewModel>(restarted.CurrentView).Students.Single().Q1.FirstOrDefault());
     }
 
     private static void EnterClassRankingGrade(MainViewModel ranking, string grade)
