@@ -24,7 +24,7 @@ public sealed class AdviserJobTests : ShellTestBase
     }
 
     [Fact]
-    public void Student_Entry_refuses_a_learner_without_a_first_name_and_adds_one_to_the_class()
+    public void Student_Entry_refuses_a_learner_without_a_first_name_and_adds_one_of_the_chosen_gender()
     {
         var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
         shell.ShowStudentEntryCommand.Execute(null);
@@ -34,12 +34,12 @@ public sealed class AdviserJobTests : ShellTestBase
         entry.NewStudentLastName = "Santos";
         entry.SaveNewStudentCommand.Execute(null);
         AssertShown("last name and first name");
-        entry.NewStudentFirstName = "Dan";
+        (entry.NewStudentFirstName, entry.NewStudentGender) = ("Dana", entry.Main.StudentGenderOptions.Single(option => option == "Female"));
         entry.SaveNewStudentCommand.Execute(null);
 
         Assert.False(entry.IsAddStudentPopupOpen);
-        Assert.Equal(["CRUZ", "SANTOS"], entry.MaleStudentRows.Select(row => row.LastName));
-        Assert.Equal(["REYES"], entry.FemaleStudentRows.Select(row => row.LastName));
+        Assert.Equal(["CRUZ"], entry.MaleStudentRows.Select(row => row.LastName));
+        Assert.Equal(["REYES", "SANTOS"], entry.FemaleStudentRows.Select(row => row.LastName));
     }
 
     [Fact]
@@ -59,9 +59,14 @@ public sealed class AdviserJobTests : ShellTestBase
     }
 
     [Fact]
-    public void Individual_Record_steps_through_the_advisory_learners()
+    public void Individual_Record_steps_through_the_advisory_learners_and_shows_their_subject_ratings()
     {
         var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        // The Math teacher's linked record: weighted scores of 20, 17 and 10 give Ben a term rating of 70.
+        var scores = new List<double?>(new double?[32]);
+        (scores[12], scores[25], scores[28], scores[31]) = (20, 17, 40, 10);
+        SubjectTeacherRecordLinkStoreService.SaveForCurrentUser(new() { Records = [new() { SubjectName = "Math", LinkCode = "MATH7" }] });
+        SubjectTeacherRecordContentStoreService.UpsertForCurrentUser([new() { LinkCode = "MATH7", Subject = "Math", Students = [new() { FullName = "Cruz, Ben", Q1 = scores }] }]);
         var record = ShownBehindPremiumOffer<IndividualRecordViewModel>(shell, shell.ShowIndividualRecordCommand);
 
         record.SelectedStudent = record.StudentOptions[0];
@@ -72,6 +77,8 @@ public sealed class AdviserJobTests : ShellTestBase
         Assert.Equal(record.StudentOptions[1], record.SelectedStudent);
         Assert.Contains("BEN", record.NameLine, StringComparison.OrdinalIgnoreCase);
         Assert.False(record.SelectNextLearnerCommand.CanExecute(null));
+        Assert.Equal(["Math 70 (Developing)", "Science ", "English "],
+            record.FinalRatingSubjectRows.Select(row => $"{row.SubjectName} {row.PeriodValues.Single().Value}"));
     }
 
     [Fact]
@@ -114,17 +121,34 @@ public sealed class AdviserJobTests : ShellTestBase
     }
 
     [Fact]
-    public void Report_Card_Designer_previews_each_learner_with_the_class_subjects()
+    public async Task Report_Card_Designer_previews_each_learner_with_the_class_subjects()
     {
         var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
         var designer = ShownBehindPremiumOffer<ReportCardDesignerViewModel>(shell, shell.ShowReportCardDesignerCommand);
+        File.WriteAllText(ChooseFile("names.gsrct"), """{ "Fields": [{ "TokenKey": "LearnerName" }] }""");
+        await designer.UploadTemplateCommand.ExecuteAsync(null);
 
         designer.SelectedStudent = designer.AvailableStudents[0];
         designer.SelectNextStudentCommand.Execute(null);
 
         Assert.Equal(["Reyes, Ana", "Cruz, Ben"], designer.AvailableStudents.Select(student => student.Name));
-        Assert.Equal("Cruz, Ben", designer.SelectedStudentLabel);
+        Assert.Equal(("Cruz, Ben", "Cruz, Ben"), (designer.SelectedStudentLabel, designer.Fields.Single().DisplayText));
         Assert.Equal(["Math", "Science", "English"], designer.GradeSubjectOptions.Select(option => option.Label).Take(3));
+    }
+
+    [Fact]
+    public async Task Certificate_Maker_offers_only_the_learners_eligible_for_the_chosen_term()
+    {
+        var shell = BuildTeacherShell(
+            new() { Name = "Cruz, Ben", Q2 = [95, 70, 79] }, new() { Name = "Reyes, Ana", Q2 = [92, 93, 92] }, new() { Name = "Lim, Cara", Q2 = [93, 92, 93] });
+        await shell.ShowToolsCommand.ExecuteAsync(null);
+        var designer = Assert.IsType<ToolsViewModel>(shell.CurrentView).GetCertificateDesigner()!;
+
+        designer.Refresh();
+        Assert.Empty(designer.AvailableStudents);
+        designer.CertificateTermNumber = 2;
+
+        Assert.Equal(["Lim, Cara", "Reyes, Ana"], designer.AvailableStudents.Select(student => student.Name));
     }
 
     [Fact]

@@ -511,7 +511,15 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
 	{
 		var previousStudent = SelectedStudent;
 		AvailableStudents.Clear();
-		foreach (var student in mainViewModel.Students.Where(student => !string.IsNullOrWhiteSpace(student.Name)))
+		var namedStudents = mainViewModel.Students.Where(student => !string.IsNullOrWhiteSpace(student.Name)).ToList();
+		// The Certificate Maker offers the term's eligible learners, highest general average first.
+		var offeredStudents = certificateEligibleLearners is null
+			? namedStudents
+			: certificateEligibleLearners(CertificateTermNumber)
+				.Select(learner => namedStudents.FirstOrDefault(student => student.Id == learner.StudentId))
+				.OfType<Student>()
+				.ToList();
+		foreach (var student in offeredStudents)
 		{
 			AvailableStudents.Add(student);
 		}

@@ -90,6 +90,14 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
     }
 
     /// <summary>
+    /// The Certificate Maker's term decides which learners are offered and exported.
+    /// </summary>
+    partial void OnCertificateTermNumberChanged(int value)
+    {
+        RefreshAvailableStudents();
+    }
+
+    /// <summary>
     /// Changing the category drops the selected option: the filtered list is rebuilt with nothing
     /// preselected.
     /// </summary>

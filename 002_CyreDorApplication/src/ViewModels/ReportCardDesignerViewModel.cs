@@ -76,6 +76,7 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
     private readonly MainViewModel mainViewModel;
     private readonly BehavioralTrackingSheetViewModel? behavioralTrackingSheetViewModel;
     private readonly ReportCardDesignerModeOptions modeOptions;
+    private readonly Func<int, IReadOnlyList<CertificateEligibleLearner>>? certificateEligibleLearners;
     private ProfileViewModel? profileViewModel;
     private ObservableCollection<Student>? subscribedStudents;
     private ReportCardDesignerLayout? uploadedDesignLayoutBackup;
@@ -128,6 +129,9 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
     private string selectedPeriodOption = "Term 1";
 
     [ObservableProperty]
+    private int certificateTermNumber = 1;
+
+    [ObservableProperty]
     private string selectedTokenCategory = ProfileTokenCategory;
 
     [ObservableProperty]
@@ -172,6 +176,8 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
     ];
 
     public ObservableCollection<string> PeriodOptions { get; } = [];
+
+    public IReadOnlyList<int> CertificateTermNumbers { get; } = [1, 2, 3];
 
     public ObservableCollection<string> FontFamilyOptions { get; } = [];
 
@@ -285,12 +291,15 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
     public ReportCardDesignerViewModel(
         MainViewModel mainViewModel,
         BehavioralTrackingSheetViewModel? behavioralTrackingSheetViewModel = null,
-        ReportCardDesignerModeOptions? modeOptions = null)
+        ReportCardDesignerModeOptions? modeOptions = null,
+        Func<int, IReadOnlyList<CertificateEligibleLearner>>? certificateEligibleLearners = null)
     {
         this.mainViewModel = mainViewModel;
         this.behavioralTrackingSheetViewModel = behavioralTrackingSheetViewModel;
         // With no mode options given the designer runs in report card mode.
         this.modeOptions = modeOptions ?? ReportCardDesignerModeOptions.ReportCard;
+        // Given only to the Certificate Maker: it offers the chosen term's eligible learners alone.
+        this.certificateEligibleLearners = certificateEligibleLearners;
         // Option lists are built before the students collection and main view model are
         // subscribed, and the layout is loaded last, so field text is refreshed against complete
         // option lists.

@@ -486,8 +486,9 @@ public partial class ToolsViewModel : ObservableObject
 
 
     /// <summary>
-    /// The Certificate Maker: the designer in certificate mode over the advisory class. It is made
-    /// once and kept, so its handlers on the class are added only once.
+    /// The Certificate Maker: the designer in certificate mode over the advisory class's learners
+    /// eligible for the chosen term. It is made once and kept, so its handlers on the class are
+    /// added only once.
     /// </summary>
     public ReportCardDesignerViewModel? GetCertificateDesigner()
 
@@ -495,7 +496,7 @@ public partial class ToolsViewModel : ObservableObject
 
         return mainViewModel is null
             ? null
-            : certificateDesigner ??= new ReportCardDesignerViewModel(mainViewModel, null, ReportCardDesignerModeOptions.CertificateMaker);
+            : certificateDesigner ??= new ReportCardDesignerViewModel(mainViewModel, null, ReportCardDesignerModeOptions.CertificateMaker, GetCertificateEligibleLearners);
 
     }
 

@@ -5,7 +5,8 @@ namespace CyreDor.UI.Views;
 
 /// <summary>
 /// Hosts the layout designer in certificate mode: dynamic CyreDor text over an uploaded
-/// certificate design or saved template, exported as one PDF per learner of the advisory class.
+/// certificate design or saved template, exported as one PDF per learner of the advisory class
+/// eligible for the chosen term.
 /// </summary>
 public partial class CertificateMakerWindow : Window
 {
