@@ -61,18 +61,25 @@ public partial class UserManagementViewModel : ObservableObject
     /// </summary>
     [ObservableProperty]
     private string formFirstName = string.Empty;
+
     [ObservableProperty]
     private string formLastName = string.Empty;
+
     [ObservableProperty]
     private string formMiddleInitial = string.Empty;
+
     [ObservableProperty]
     private string formEmailAddress = string.Empty;
+
     [ObservableProperty]
     private string formUsername = string.Empty;
+
     [ObservableProperty]
     private string formTemporaryPassword = string.Empty;
+
     [ObservableProperty]
     private string formRole = LoginSecurityService.TeacherRole;
+
     private string editedUsername = string.Empty;
 
     public UserManagementViewModel()
