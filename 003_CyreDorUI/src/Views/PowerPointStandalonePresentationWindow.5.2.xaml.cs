@@ -618,12 +618,13 @@ public partial class PowerPointStandalonePresentationWindow : Window
 
     /// <summary>
     /// The popup draws nothing behind its child, so the border supplies the presentation panel
-    /// background, which follows the theme as the window's text colour does.
+    /// background and the presentation text colour, both following the theme.
     /// </summary>
     private static Border CreatePopupBorder(UIElement content)
     {
         var border = new Border { Child = content };
         border.SetResourceReference(Border.BackgroundProperty, "PptPanelBrush");
+        border.SetResourceReference(TextBlock.ForegroundProperty, "PptStrongTextBrush");
         return border;
     }
 }
