@@ -35,6 +35,14 @@ public sealed class AdminJobTests(StubServerFixture stub) : ShellTestBase
         Assert.Contains(users.UserAccounts, user => user.Username == "caralim");
         Assert.Equal(["Ben", "Cara"], stub.Sent("create").Select(request => (string?)request["first_name"]));
         AssertShown("User was added locally, but CyreDor could not auto-sync");
+
+        users.SelectedUser = users.UserAccounts.Single(user => user.Username == "bencruz");
+        users.EditSelectedUserCommand.Execute(null);
+        users.FormUsername = "benjcruz";
+        await users.SaveEditedUserCommand.ExecuteAsync(null);
+        users.FormMiddleInitial = "J";
+        await users.SaveEditedUserCommand.ExecuteAsync(null);
+        Assert.Contains(users.UserAccounts, user => user.Username == "benjcruz" && user.MiddleInitial == "J");
     }
 
     [Fact]

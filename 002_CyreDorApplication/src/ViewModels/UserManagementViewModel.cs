@@ -478,8 +478,13 @@ public partial class UserManagementViewModel : ObservableObject
     [RelayCommand]
     private void NewUser()
     {
-        (FormFirstName, FormLastName, FormMiddleInitial, FormEmailAddress, FormUsername, FormTemporaryPassword, FormRole) =
-            (string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, LoginSecurityService.TeacherRole);
+        FormFirstName = string.Empty;
+        FormLastName = string.Empty;
+        FormMiddleInitial = string.Empty;
+        FormEmailAddress = string.Empty;
+        FormUsername = string.Empty;
+        FormTemporaryPassword = string.Empty;
+        FormRole = LoginSecurityService.TeacherRole;
         editedUsername = string.Empty;
     }
 
@@ -488,8 +493,13 @@ public partial class UserManagementViewModel : ObservableObject
     {
         if (SelectedUser is { } user)
         {
-            (FormFirstName, FormLastName, FormMiddleInitial, FormEmailAddress, FormUsername, FormTemporaryPassword, FormRole) =
-                (user.FirstName, user.LastName, user.MiddleInitial, user.EmailAddress, user.Username, string.Empty, user.Role);
+            FormFirstName = user.FirstName;
+            FormLastName = user.LastName;
+            FormMiddleInitial = user.MiddleInitial;
+            FormEmailAddress = user.EmailAddress;
+            FormUsername = user.Username;
+            FormTemporaryPassword = string.Empty;
+            FormRole = user.Role;
             editedUsername = user.Username;
         }
     }
@@ -498,7 +508,13 @@ public partial class UserManagementViewModel : ObservableObject
     private Task AddUser() => CreateLoginUserAsync(FormFirstName, FormLastName, FormMiddleInitial, FormEmailAddress, FormUsername, FormTemporaryPassword, FormRole);
 
     [RelayCommand]
-    private Task SaveEditedUser() => UpdateUserProfileAsync(editedUsername, FormFirstName, FormLastName, FormMiddleInitial, FormUsername, FormEmailAddress, FormRole);
+    private async Task SaveEditedUser()
+    {
+        if (await UpdateUserProfileAsync(editedUsername, FormFirstName, FormLastName, FormMiddleInitial, FormUsername, FormEmailAddress, FormRole))
+        {
+            editedUsername = FormUsername;
+        }
+    }
 
     [RelayCommand]
     private async Task RefreshUsers() => await RefreshOnlineUserAccountsAsync(showErrors: true);
