@@ -140,7 +140,16 @@ public sealed class AdviserJobTests : ShellTestBase
     public async Task Certificate_Maker_offers_only_the_learners_eligible_for_the_chosen_term()
     {
         var shell = BuildTeacherShell(
-            new() { Name = "Cruz, Ben", Q2 = [95, 70, 79] }, new() { Name = "Reyes, Ana", Q2 = [92, 93, 92] }, new() { Name = "Lim, Cara", Q2 = [93, 92, 93] });
+            new() { Name = "Cruz, Ben", Q2 = [95, 70, 79] }, new() { Name = "Reyes, Ana", Q2 = [94, 95, 94] }, new() { Name = "Lim, Cara", Q2 = [91, 90, 92] });
+        shell.ShowClassAdvisoryCommand.Execute(null);
+        var main = Assert.IsType<ClassAdvisoryViewModel>(shell.CurrentView).Main;
+        foreach (var (lastName, firstName, gender) in new[] { ("Abad", "Ed", "Male"), ("Santos", "Dana", "Female") })
+        {
+            main.OpenClassAdvisoryAddStudentPopupCommand.Execute(null);
+            (main.ClassAdvisoryNewLastName, main.ClassAdvisoryNewFirstName, main.ClassAdvisoryNewGender) = (lastName, firstName, gender);
+            main.SaveClassAdvisoryNewStudentCommand.Execute(null);
+        }
+        main.Students.Single(student => student.Name == "SANTOS, DANA").Q2 = [96, 97, 96];
         await shell.ShowToolsCommand.ExecuteAsync(null);
         var designer = Assert.IsType<ToolsViewModel>(shell.CurrentView).GetCertificateDesigner()!;
 
@@ -148,7 +157,7 @@ public sealed class AdviserJobTests : ShellTestBase
         Assert.Empty(designer.AvailableStudents);
         designer.CertificateTermNumber = 2;
 
-        Assert.Equal(["Lim, Cara", "Reyes, Ana"], designer.AvailableStudents.Select(student => student.Name));
+        Assert.Equal(["SANTOS, DANA", "Reyes, Ana", "Lim, Cara"], designer.AvailableStudents.Select(student => student.Name));
     }
 
     [Fact]

@@ -516,7 +516,7 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
 		var offeredStudents = certificateEligibleLearners is null
 			? namedStudents
 			: certificateEligibleLearners(CertificateTermNumber)
-				.Select(learner => namedStudents.FirstOrDefault(student => student.Id == learner.StudentId))
+				.Select(learner => namedStudents.FirstOrDefault(student => learner.StudentId > 0 ? student.Id == learner.StudentId : student.Name.Trim() == learner.Name))
 				.OfType<Student>()
 				.ToList();
 		foreach (var student in offeredStudents)
