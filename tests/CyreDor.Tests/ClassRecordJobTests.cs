@@ -96,10 +96,32 @@ public sealed class ClassRecordJobTests : ShellTestBase
         Assert.Equal(85, Assert.IsType<MainViewModel>(restarted.CurrentView).Students.Single().Q1.FirstOrDefault());
     }
 
-    private static void EnterClassRankingGrade(MainViewModel ranking, string grade)
+    [Fact]
+    public async Task A_learner_added_in_Class_Advisory_keeps_her_Class_Ranking_grade_after_Save_of_another_learner_and_a_restart()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true));
+        shell.ShowClassAdvisoryCommand.Execute(null);
+        var main = Assert.IsType<ClassAdvisoryViewModel>(shell.CurrentView).Main;
+        main.OpenClassAdvisoryAddStudentPopupCommand.Execute(null);
+        (main.ClassAdvisoryNewLastName, main.ClassAdvisoryNewFirstName, main.ClassAdvisoryNewGender) = ("Santos", "Maria", "Female");
+        main.SaveClassAdvisoryNewStudentCommand.Execute(null);
+        shell.ShowStudentsCommand.Execute(null);
+        EnterClassRankingGrade(main, "90", "Santos, Maria");
+        main.SelectedStudent = main.Students.Single(learner => learner.Name == "Reyes, Ana");
+
+        await main.SaveCommand.ExecuteAsync(null);
+        EnterClassRankingGrade(main, "85", "Reyes, Ana");
+
+        var restarted = BuildShell();
+        restarted.ShowStudentsCommand.Execute(null);
+        var santos = Assert.IsType<MainViewModel>(restarted.CurrentView).Students.Single(learner => learner.Name == "Santos, Maria");
+        Assert.Equal(90, santos.Q1[0]);
+    }
+
+    private static void EnterClassRankingGrade(MainViewModel ranking, string grade, string? name = null)
     {
         ranking.IsEditModeActive = true;
-        ranking.Q1View.DisplayedStudents.Single(row => row.SourceStudent is not null).IsSelected = true;
+        ranking.Q1View.DisplayedStudents.Single(row => row.SourceStudent is not null && (name is null || string.Equals(row.SourceStudent.Name, name, StringComparison.OrdinalIgnoreCase))).IsSelected = true;
         ranking.ToggleEditModeCommand.Execute(null);
         (ranking.SelectedEditGradeCriterion, ranking.EditGradeValue) = ("Math", grade);
         ranking.SaveSelectedStudentChangesCommand.Execute(null);

@@ -208,8 +208,11 @@ public partial class MainViewModel : ObservableObject
     private async Task Load()
     {
         var list = await _repo.GetAllAsync();
+        // Learners added in Class Advisory or by names upload have no database row (Id 0), so they
+        // are kept beside the reloaded rows.
+        var unsaved = Students.Where(s => s.Id == 0).ToList();
         Students.Clear();
-        foreach (var s in list) Students.Add(s);
+        foreach (var s in list.Concat(unsaved)) Students.Add(s);
         // Stored ranking grades are restored first, then class-record final grades overwrite the
         // matched subject cells. Reversing these two calls would let stale stored grades win.
         RestoreClassRankingGradeState();
