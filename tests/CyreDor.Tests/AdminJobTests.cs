@@ -38,11 +38,12 @@ public sealed class AdminJobTests(StubServerFixture stub) : ShellTestBase
 
         users.SelectedUser = users.UserAccounts.Single(user => user.Username == "bencruz");
         users.EditSelectedUserCommand.Execute(null);
-        users.FormUsername = "benjcruz";
+        users.FormUsername = "Ben.JCruz";
         await users.SaveEditedUserCommand.ExecuteAsync(null);
         users.FormMiddleInitial = "J";
         await users.SaveEditedUserCommand.ExecuteAsync(null);
         Assert.Contains(users.UserAccounts, user => user.Username == "benjcruz" && user.MiddleInitial == "J");
+        Assert.Equal("benjcruz", (string?)stub.Sent("update_user_account_profile").Last()["existing_username"]);
     }
 
     [Fact]

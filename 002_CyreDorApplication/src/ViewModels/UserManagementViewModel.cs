@@ -211,6 +211,7 @@ public partial class UserManagementViewModel : ObservableObject
 
         RefreshUserAccounts();
         var updatedUsername = string.IsNullOrWhiteSpace(result.Username) ? username : result.Username;
+        FormUsername = updatedUsername;
         var updatedUser = UserAccounts.FirstOrDefault(user => string.Equals(user.Username, updatedUsername, StringComparison.OrdinalIgnoreCase));
         // If the user cannot be found after the reload, only the local result is reported and no
         // online update is tried.
