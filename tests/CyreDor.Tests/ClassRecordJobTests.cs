@@ -118,6 +118,35 @@ public sealed class ClassRecordJobTests : ShellTestBase
         Assert.Equal(90, santos.Q1[0]);
     }
 
+    [Fact]
+    public async Task Learners_uploaded_by_name_and_already_in_the_database_are_listed_once_after_Saves_and_a_restart()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true));
+        var inputData = shell.InputDataPopupViewModel;
+        var file = ChooseFile("names.xlsx");
+        inputData.DownloadStudentNamesTemplateCommand.Execute(null);
+        using (var workbook = new XLWorkbook(file))
+        {
+            var sheet = workbook.Worksheets.First();
+            (sheet.Cell("B46").Value, sheet.Cell("C46").Value, sheet.Cell("B47").Value, sheet.Cell("C47").Value) = ("Reyes", "Ana", "Santos", "Maria");
+            workbook.Save();
+        }
+
+        await inputData.UploadStudentNamesCommand.ExecuteAsync(null);
+        shell.ShowStudentsCommand.Execute(null);
+        var ranking = Assert.IsType<MainViewModel>(shell.CurrentView);
+        ranking.SelectedStudent = ranking.Students.Single(learner => learner.Name == "Santos, Maria");
+        await ranking.SaveCommand.ExecuteAsync(null);
+
+        var restarted = BuildShell();
+        restarted.ShowStudentsCommand.Execute(null);
+        ranking = Assert.IsType<MainViewModel>(restarted.CurrentView);
+        ranking.SelectedStudent = ranking.Students.Single(learner => learner.Name == "Santos, Maria");
+        await ranking.SaveCommand.ExecuteAsync(null);
+
+        Assert.Equal(["Reyes, Ana", "Santos, Maria"], ranking.Students.Select(learner => learner.Name).Order());
+    }
+
     private static void EnterClassRankingGrade(MainViewModel ranking, string grade, string? name = null)
     {
         ranking.IsEditModeActive = true;

@@ -208,9 +208,9 @@ public partial class MainViewModel : ObservableObject
     private async Task Load()
     {
         var list = await _repo.GetAllAsync();
-        // Learners added in Class Advisory or by names upload have no database row (Id 0), so they
-        // are kept beside the reloaded rows.
-        var unsaved = Students.Where(s => s.Id == 0).ToList();
+        // Learners with Id 0 (added in Class Advisory, by names upload or restored from
+        // input-data.json) are kept beside the reloaded rows unless a row has their name key.
+        var unsaved = Students.Where(s => s.Id == 0 && !list.Any(r => CreateClassRankingStudentKey(r.Name, r.IsFemale) == CreateClassRankingStudentKey(s.Name, s.IsFemale))).ToList();
         Students.Clear();
         foreach (var s in list.Concat(unsaved)) Students.Add(s);
         // Stored ranking grades are restored first, then class-record final grades overwrite the
@@ -572,6 +572,9 @@ public partial class MainViewModel : ObservableObject
     private async Task Save()
     {
         if (SelectedStudent is null) return;
+        // A learner with Id 0 takes the id of the row with her name key, so that row is updated
+        // rather than a second one inserted.
+        if (SelectedStudent.Id == 0) SelectedStudent.Id = (await _repo.GetAllAsync()).FirstOrDefault(r => CreateClassRankingStudentKey(r.Name, r.IsFemale) == CreateClassRankingStudentKey(SelectedStudent.Name, SelectedStudent.IsFemale))?.Id ?? 0;
         await _repo.UpdateAsync(SelectedStudent);
         await Load();
     }
