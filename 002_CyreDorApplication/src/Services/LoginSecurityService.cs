@@ -1633,6 +1633,11 @@ public static class LoginSecurityService
                 string json = File.ReadAllText(SettingsFilePath);
                 return JsonSerializer.Deserialize<LoginSecuritySettings>(json) ?? new LoginSecuritySettings();
             }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                // The file is there but cannot be read now: these empty settings must not be saved over it.
+                return new LoginSecuritySettings { IsUnreadable = true };
+            }
             catch
             {
                 return new LoginSecuritySettings();
@@ -1642,6 +1647,11 @@ public static class LoginSecurityService
 
     private static void SaveSettings(LoginSecuritySettings settings)
     {
+        if (settings.IsUnreadable)
+        {
+            throw new IOException("The login settings file could not be read, so it is not overwritten.");
+        }
+
         lock (SyncRoot)
         {
             Directory.CreateDirectory(SettingsDirectory);
@@ -1658,6 +1668,8 @@ public static class LoginSecurityService
         public string PinSalt { get; set; } = string.Empty;
         public string PinHash { get; set; } = string.Empty;
         public List<LoginUserAccount> Users { get; set; } = [];
+        [System.Text.Json.Serialization.JsonIgnore]
+        public bool IsUnreadable { get; set; }
     }
 
     private sealed class FirstRunUserRegistration
