@@ -46,6 +46,11 @@ public sealed partial class AdvisoryMobileAccountsViewModel : ObservableObject
    /// </summary>
    private bool externalAutoSyncPending;
    /// <summary>
+   /// Bumped on every queue request, so a tick can tell whether rows changed while its own
+   /// pushes were being awaited.
+   /// </summary>
+   private long externalAutoSyncVersion;
+   /// <summary>
    /// Guards against overlapping ticks. A sync can take longer than the 20 second interval, and a
    /// second tick would upload the same payload again.
    /// </summary>
@@ -758,10 +763,11 @@ public sealed partial class AdvisoryMobileAccountsViewModel : ObservableObject
       var result = await ExternalSyncService.SyncStudentMobileLoginAccountsAsync(payload);
       if (result.IsSuccess)
       {
-         // Both the signature and the pending flag are only updated on success. A failed manual
-         // sync leaves the timer free to retry.
+         // The signature is only updated on success, so a failed manual sync leaves the timer free
+         // to retry. The pending flag stays set: the timer still compares the other list and any
+         // change queued during the await.
          lastStudentExternalSyncSignature = BuildExternalPayloadSignature(payload);
-         externalAutoSyncPending = false;
+         externalAutoSyncPending = true;
       }
 
       return result;
@@ -811,7 +817,7 @@ public sealed partial class AdvisoryMobileAccountsViewModel : ObservableObject
       if (result.IsSuccess)
       {
          lastParentExternalSyncSignature = BuildExternalPayloadSignature(payload);
-         externalAutoSyncPending = false;
+         externalAutoSyncPending = true;
       }
 
       return result;
@@ -831,6 +837,7 @@ public sealed partial class AdvisoryMobileAccountsViewModel : ObservableObject
    private void QueueAutomaticExternalSync()
    {
       externalAutoSyncPending = true;
+      externalAutoSyncVersion++;
    }
 
    /// <summary>
@@ -869,6 +876,7 @@ public sealed partial class AdvisoryMobileAccountsViewModel : ObservableObject
           return;
       }
 
+      var observedVersion = externalAutoSyncVersion;
       var studentPayload = hasStudentLoginAccounts ? BuildStudentMobileLoginSyncPayload() : null;
       var parentPayload = hasParentLoginAccounts ? BuildParentMobileLoginSyncPayload() : null;
       // For a side that isn't being sent, the last signature is reused, so the comparison below
@@ -886,6 +894,8 @@ public sealed partial class AdvisoryMobileAccountsViewModel : ObservableObject
       }
 
       externalAutoSyncInProgress = true;
+      var studentSynced = !needsStudentSync;
+      var parentSynced = !needsParentSync;
       try
       {
           if (needsStudentSync && studentPayload != null)
@@ -894,6 +904,7 @@ public sealed partial class AdvisoryMobileAccountsViewModel : ObservableObject
               if (result.IsSuccess)
               {
                   lastStudentExternalSyncSignature = studentSignature;
+                  studentSynced = true;
               }
           }
 
@@ -903,12 +914,12 @@ public sealed partial class AdvisoryMobileAccountsViewModel : ObservableObject
               if (result.IsSuccess)
               {
                   lastParentExternalSyncSignature = parentSignature;
+                  parentSynced = true;
               }
           }
 
-          // The pending mark is cleared even if a sync result failed. Because that signature stays
-          // unchanged, the failed side is sent again at the next queued sync.
-          externalAutoSyncPending = false;
+          // Stays pending when either push failed or a change was queued during the awaits.
+          externalAutoSyncPending = !studentSynced || !parentSynced || observedVersion != externalAutoSyncVersion;
       }
       finally
       {

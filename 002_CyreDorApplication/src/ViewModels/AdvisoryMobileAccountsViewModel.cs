@@ -762,7 +762,7 @@ namespace CyreDor.Application.ViewModels
                 // Recording the signature of what was pushed lets the timer skip an identical
                 // payload later.
                 lastStudentExternalSyncSignature = BuildExternalPayloadSignature(payload);
-                externalAutoSyncPending = false;
+                externalAutoSyncPending = true;
             }
 
             return result;
@@ -810,7 +810,7 @@ namespace CyreDor.Application.ViewModels
             if (result.IsSuccess)
             {
                 lastParentExternalSyncSignature = BuildExternalPayloadSignature(payload);
-                externalAutoSyncPending = false;
+                externalAutoSyncPending = true;
             }
 
             return result;
