@@ -731,6 +731,7 @@ public partial class ClassChecklistViewModel : ObservableObject
         foreach (var row in Students)
         {
             DetachRowCellListeners(row);
+            row.Cells.Clear();
         }
 
         ChecklistItems.Clear();
