@@ -13,6 +13,7 @@ public partial class ClassOfficersViewModel : ObservableObject
 {
     private readonly MainViewModel _mainViewModel;
     private bool _isRestoring;
+    private bool _lastSaveFailed;
     /// <summary>
     /// Positions that can take extra entries, mapped to the base key used in the stored state. The
     /// dictionary ignores case, so "p.i.o." also matches "P.I.O.". Peace Officers is left out on
@@ -63,6 +64,11 @@ public partial class ClassOfficersViewModel : ObservableObject
     private void SaveChanges()
     {
         SaveState();
+        if (_lastSaveFailed)
+        {
+            return;
+        }
+
         SaveStatus = $"Officer details saved at {DateTime.Now:h:mm tt}.";
         AppMessageBox.Show(
             "Class Officers and HRPTA Officers were saved successfully.",
@@ -106,7 +112,10 @@ public partial class ClassOfficersViewModel : ObservableObject
         RefreshFieldActions();
         RefreshAssignmentHighlights();
         SaveState();
-        SaveStatus = "All changes saved.";
+        if (!_lastSaveFailed)
+        {
+            SaveStatus = "All changes saved.";
+        }
     }
 
     [RelayCommand]
@@ -125,7 +134,10 @@ public partial class ClassOfficersViewModel : ObservableObject
         RefreshFieldActions();
         RefreshAssignmentHighlights();
         SaveState();
-        SaveStatus = "All changes saved.";
+        if (!_lastSaveFailed)
+        {
+            SaveStatus = "All changes saved.";
+        }
     }
 
     private void ExportOfficers(
@@ -316,7 +328,10 @@ public partial class ClassOfficersViewModel : ObservableObject
 
         RefreshAssignmentHighlights();
         SaveState();
-        SaveStatus = "All changes saved.";
+        if (!_lastSaveFailed)
+        {
+            SaveStatus = "All changes saved.";
+        }
     }
 
     private void OnAdvisoryStudentRosterChanged(object? sender, EventArgs e)
@@ -356,9 +371,11 @@ public partial class ClassOfficersViewModel : ObservableObject
                 ClassOfficers = ToStoreDictionary(ClassOfficerFields),
                 HrptaOfficers = ToStoreDictionary(HrptaOfficerFields)
             });
+            _lastSaveFailed = false;
         }
         catch
         {
+            _lastSaveFailed = true;
             SaveStatus = "Unable to save officer details right now.";
         }
     }
