@@ -161,6 +161,23 @@ public sealed class AdviserJobTests : ShellTestBase
     }
 
     [Fact]
+    public void Class_Program_adds_a_slot_to_the_saved_schedule_without_dropping_it()
+    {
+        SignInTeacher();
+        WriteCompleteInputData();
+        ClassProgramStoreService.SaveForCurrentUser(new ClassProgramStore { EditRows = [new() { TimeFrom = "7:00 AM", TimeTo = "8:00 AM", Subject = "Math", IsMonday = true }] });
+        var shell = BuildShell();
+        shell.ShowClassProgramCommand.Execute(null);
+        var program = Assert.IsType<ClassProgramViewModel>(shell.CurrentView);
+
+        program.AddProgramSlotCommand.Execute(null);
+        (program.EditRows[^1].Subject, program.EditRows[^1].IsMonday) = ("Science", true);
+        program.SaveEditProgramSlotCommand.Execute(null);
+
+        Assert.Equal(["Math", "Science"], ClassProgramStoreService.LoadForCurrentUser().EditRows.Select(row => row.Subject));
+    }
+
+    [Fact]
     public void Behavioral_Tracking_Sheet_needs_a_behaviour_and_saves_the_records()
     {
         var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));

@@ -1105,7 +1105,7 @@ namespace CyreDor.Application.ViewModels
 
         /// <summary>
         /// Appends a Blank row placed after the last timed row. When the popup is closed, it opens
-        /// it without clearing EditRows, so the new row joins whatever rows are already there.
+        /// it with the committed rows loaded first, so the new row joins those rows.
         /// </summary>
         private void AddProgramSlot()
         {
@@ -1118,6 +1118,8 @@ namespace CyreDor.Application.ViewModels
                 return;
             }
 
+            OpenEditProgramSlot();
+            defaultTimeRange = GetNextDefaultTimeRange();
             var newRow = CreateBlankEditRow(defaultTimeRange.TimeFrom, defaultTimeRange.TimeTo);
             EditRows.Add(newRow);
             EditValidationMessage = string.Empty;
