@@ -366,10 +366,14 @@ namespace CyreDor.Application.ViewModels
                     attachmentMimeType,
                     attachmentBase64).ConfigureAwait(true);
             }
+            catch
+            {
+                response = null;
+            }
             finally
             {
-                // This runs even if the send throws. Nothing here catches that exception, so it
-                // propagates after the sending flag is cleared.
+                // This runs even if the send throws. A thrown exception leaves the response null,
+                // so the failure path below reports it after the sending flag is cleared.
                 IsSending = false;
             }
 
