@@ -664,6 +664,7 @@ namespace CyreDor.Application.ViewModels
 
             // Set before the first await so that a timer tick arriving during this request sees it
             // and backs off.
+            var revision = externalAutoSyncRevision;
             externalAutoSyncInProgress = true;
 
             try
@@ -677,9 +678,9 @@ namespace CyreDor.Application.ViewModels
                     // Recording the signature of the payload just sent lets the timer skip
                     // identical content later instead of sending it twice.
                     lastExternalSyncSignature = BuildExternalPayloadSignature(payload);
-                    // After a manual success the timer treats the queue as empty until the next
-                    // QueueAutomaticExternalSync call.
-                    externalAutoSyncPending = false;
+                    // After a manual success the timer treats the queue as empty unless a newer
+                    // revision was queued while the request was in flight.
+                    externalAutoSyncPending = revision != externalAutoSyncRevision;
                 }
 
                 return externalResult;
