@@ -600,9 +600,10 @@ namespace CyreDor.Application.ViewModels
             var first = string.Join(" ", new[] { student.FirstName, student.MiddleInitial }
                 .Where(value => !string.IsNullOrWhiteSpace(value))
                 .Select(value => value.Trim()));
+            var last = student.LastName?.Trim() ?? string.Empty;
             return string.IsNullOrWhiteSpace(first)
-                ? student.LastName.Trim()
-                : $"{student.LastName.Trim()}, {first}";
+                ? last
+                : string.IsNullOrWhiteSpace(last) ? first : $"{last}, {first}";
         }
 
         /// <summary>

@@ -571,10 +571,11 @@ public partial class MainViewModel : ObservableObject
                 new[] { student.FirstName, student.MiddleInitial }
                     .Where(value => !string.IsNullOrWhiteSpace(value))
                     .Select(value => value.Trim()));
+            var lastName = student.LastName?.Trim() ?? string.Empty;
 
             return string.IsNullOrWhiteSpace(firstNameInitial)
-                ? student.LastName.Trim()
-                : $"{student.LastName.Trim()}, {firstNameInitial}";
+                ? lastName
+                : string.IsNullOrWhiteSpace(lastName) ? firstNameInitial : $"{lastName}, {firstNameInitial}";
         }
 
         return student.Name;
