@@ -504,8 +504,13 @@ public partial class MainViewModel : ObservableObject
                 continue;
             }
 
-            // For the selected tab, results are written into its live rows directly.
-            if (classIndex != previousClassIndex)
+            // For the selected tab, its saved rows are loaded again, since an earlier group may
+            // have loaded another class's rows.
+            if (classIndex == previousClassIndex)
+            {
+                RestoreClassRecordRuntimeState(classIndex);
+            }
+            else
             {
                 if (_classRecordRuntimeSnapshots.ContainsKey(classIndex))
                 {
