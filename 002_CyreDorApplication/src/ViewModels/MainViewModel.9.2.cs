@@ -81,6 +81,9 @@ public partial class MainViewModel
         var hpnmValues = ClassRecordTestResultAnalysisColumnIndices
             .Select(index => CountClassRecordStudentsBelowPercent(index, 75d))
             .ToArray();
+        var scoreColumnIndices = ClassRecordTestResultAnalysisColumnIndices
+            .Concat(Enumerable.Repeat(-1, 3))
+            .ToArray();
 
         totalRow.St1 = totalValues.ElementAtOrDefault(0).ToString(CultureInfo.InvariantCulture);
         totalRow.St2 = totalValues.ElementAtOrDefault(1).ToString(CultureInfo.InvariantCulture);
@@ -122,51 +125,51 @@ public partial class MainViewModel
 
         if (meanScoreRow != null)
         {
-            meanScoreRow.St1 = GetClassRecordMeanScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(0));
-            meanScoreRow.St2 = GetClassRecordMeanScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(1));
-            meanScoreRow.Te = GetClassRecordMeanScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(2));
+            meanScoreRow.St1 = GetClassRecordMeanScoreText(scoreColumnIndices[0]);
+            meanScoreRow.St2 = GetClassRecordMeanScoreText(scoreColumnIndices[1]);
+            meanScoreRow.Te = GetClassRecordMeanScoreText(scoreColumnIndices[2]);
         }
 
         if (medianScoreRow != null)
         {
-            medianScoreRow.St1 = GetClassRecordMedianScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(0));
-            medianScoreRow.St2 = GetClassRecordMedianScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(1));
-            medianScoreRow.Te = GetClassRecordMedianScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(2));
+            medianScoreRow.St1 = GetClassRecordMedianScoreText(scoreColumnIndices[0]);
+            medianScoreRow.St2 = GetClassRecordMedianScoreText(scoreColumnIndices[1]);
+            medianScoreRow.Te = GetClassRecordMedianScoreText(scoreColumnIndices[2]);
         }
 
         if (standardDeviationScoreRow != null)
         {
-            standardDeviationScoreRow.St1 = GetClassRecordStandardDeviationScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(0));
-            standardDeviationScoreRow.St2 = GetClassRecordStandardDeviationScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(1));
-            standardDeviationScoreRow.Te = GetClassRecordStandardDeviationScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(2));
+            standardDeviationScoreRow.St1 = GetClassRecordStandardDeviationScoreText(scoreColumnIndices[0]);
+            standardDeviationScoreRow.St2 = GetClassRecordStandardDeviationScoreText(scoreColumnIndices[1]);
+            standardDeviationScoreRow.Te = GetClassRecordStandardDeviationScoreText(scoreColumnIndices[2]);
         }
 
         if (mpsRow != null)
         {
-            mpsRow.St1 = GetClassRecordMpsText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(0));
-            mpsRow.St2 = GetClassRecordMpsText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(1));
-            mpsRow.Te = GetClassRecordMpsText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(2));
+            mpsRow.St1 = GetClassRecordMpsText(scoreColumnIndices[0]);
+            mpsRow.St2 = GetClassRecordMpsText(scoreColumnIndices[1]);
+            mpsRow.Te = GetClassRecordMpsText(scoreColumnIndices[2]);
         }
 
         if (highestRow != null)
         {
-            highestRow.St1 = GetClassRecordHighestScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(0));
-            highestRow.St2 = GetClassRecordHighestScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(1));
-            highestRow.Te = GetClassRecordHighestScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(2));
+            highestRow.St1 = GetClassRecordHighestScoreText(scoreColumnIndices[0]);
+            highestRow.St2 = GetClassRecordHighestScoreText(scoreColumnIndices[1]);
+            highestRow.Te = GetClassRecordHighestScoreText(scoreColumnIndices[2]);
         }
 
         if (lowestRow != null)
         {
-            lowestRow.St1 = GetClassRecordLowestScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(0));
-            lowestRow.St2 = GetClassRecordLowestScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(1));
-            lowestRow.Te = GetClassRecordLowestScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(2));
+            lowestRow.St1 = GetClassRecordLowestScoreText(scoreColumnIndices[0]);
+            lowestRow.St2 = GetClassRecordLowestScoreText(scoreColumnIndices[1]);
+            lowestRow.Te = GetClassRecordLowestScoreText(scoreColumnIndices[2]);
         }
 
         if (totalScoreRow != null)
         {
-            totalScoreRow.St1 = GetClassRecordTotalScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(0));
-            totalScoreRow.St2 = GetClassRecordTotalScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(1));
-            totalScoreRow.Te = GetClassRecordTotalScoreText(ClassRecordTestResultAnalysisColumnIndices.ElementAtOrDefault(2));
+            totalScoreRow.St1 = GetClassRecordTotalScoreText(scoreColumnIndices[0]);
+            totalScoreRow.St2 = GetClassRecordTotalScoreText(scoreColumnIndices[1]);
+            totalScoreRow.Te = GetClassRecordTotalScoreText(scoreColumnIndices[2]);
         }
     }
 
