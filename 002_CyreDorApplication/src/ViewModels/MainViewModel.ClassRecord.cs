@@ -134,9 +134,9 @@ public partial class MainViewModel
             return "Class Record";
         }
 
-        return cleaned.Length <= ClassRecordLegacyComponentColumnCount
+        return cleaned.Length <= 31
             ? cleaned
-            : cleaned[..ClassRecordLegacyComponentColumnCount];
+            : cleaned[..31];
     }
 
     private static string BuildClassRecordComponentHeader(
