@@ -520,8 +520,8 @@ public sealed class ClassRecordExternalSyncCoordinator
     }
 
     /// <summary>
-    /// The signature covers teacher, class identity, counts and student rows only. Changes to
-    /// component names or percentages, school info or logos alter the payload but not the
+    /// The signature covers teacher, class identity, counts, components and student rows only.
+    /// Changes to school info or logos alter the payload but not the
     /// signature, so after a successful upload such edits alone are not re-sent automatically.
     /// </summary>
     private static string BuildExternalPayloadSignature(ExternalClassRecordSyncPayload payload)
@@ -543,6 +543,14 @@ public sealed class ClassRecordExternalSyncCoordinator
                 .Append(syncClass.Section).Append(',')
                 .Append(syncClass.StudentCount).Append(',')
                 .Append(syncClass.AssignmentCount);
+
+            foreach (var component in syncClass.Components)
+            {
+                signature
+                    .Append('#')
+                    .Append(component.Name).Append(',')
+                    .Append(component.Percentage);
+            }
 
             foreach (var student in syncClass.Students)
             {
