@@ -2,6 +2,7 @@ using ClosedXML.Excel;
 using CyreDor.Application.ViewModels;
 using CyreDor.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace CyreDor.Tests;
@@ -145,6 +146,26 @@ public sealed class ClassRecordJobTests : ShellTestBase
         await ranking.SaveCommand.ExecuteAsync(null);
 
         Assert.Equal(["Reyes, Ana", "Santos, Maria"], ranking.Students.Select(learner => learner.Name).Order());
+    }
+
+    [Fact]
+    public void Checker_results_for_another_class_leave_the_selected_class_highest_possible_score_alone()
+    {
+        BuildTeacherShell(Learner("Reyes, Ana", isFemale: true));
+        var inputDataFile = Path.Combine(AppDataFolder, "input-data.json");
+        var inputData = JsonNode.Parse(File.ReadAllText(inputDataFile))!;
+        inputData["ClassRecordEntries"]!.AsArray().Add(new JsonObject { ["SubjectName"] = "Science", ["GradeLevel"] = "7", ["SectionName"] = "Rose" });
+        File.WriteAllText(inputDataFile, inputData.ToJsonString());
+        var shell = BuildShell();
+        shell.ShowClassRecordCommand.Execute(null);
+        var record = Assert.IsType<MainViewModel>(shell.CurrentView);
+
+        var applied = record.ApplyExternalAutomaticCheckerResults([
+            new() { ResultId = "science", ClassIndex = 1, StudentNumber = "1", Score = 40, HighestPossibleScore = 50 },
+            new() { ResultId = "math", ClassIndex = 0, StudentNumber = "1", Score = 8 }]);
+
+        Assert.Equal(["science", "math"], applied);
+        Assert.Null(record.Q1HeaderExtra[26]);
     }
 
     private static void EnterClassRankingGrade(MainViewModel ranking, string grade, string? name = null)

@@ -500,6 +500,7 @@ public partial class MainViewModel
         // Stores the selected class's rows first, because the loop below overwrites the shared
         // rows and the restore after the loop brings them back.
         CaptureClassRecordRuntimeState(selectedClassIndex);
+        var loadedClassIndex = selectedClassIndex;
 
         // Negative class indexes are grouped with class 0, and indexes beyond the configured
         // classes are skipped.
@@ -514,7 +515,7 @@ public partial class MainViewModel
             // Header and score rows are shared by all classes. Before another class's results are
             // written, its rows are loaded from its stored snapshot, or cleared when it has none,
             // so values from the class loaded before don't carry over.
-            if (classIndex != selectedClassIndex)
+            if (classIndex != loadedClassIndex)
             {
                 if (_classRecordRuntimeSnapshots.ContainsKey(classIndex))
                 {
@@ -538,6 +539,7 @@ public partial class MainViewModel
 
             // Stores this class's edited rows before the next group loads different ones.
             CaptureClassRecordRuntimeState(classIndex);
+            loadedClassIndex = classIndex;
         }
 
         RestoreClassRecordRuntimeState(selectedClassIndex);
