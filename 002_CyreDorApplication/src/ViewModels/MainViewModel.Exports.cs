@@ -345,7 +345,16 @@ public partial class MainViewModel
                 CustomWidth = true,
             };
             ApplyClassRecordTemplateColumnHiddenState(newColumn, hidden);
-            columns.AppendChild(newColumn);
+            var insertBeforeColumn = columns.Elements<Column>()
+                .FirstOrDefault(candidate => (candidate.Min?.Value ?? 0) > columnIndex);
+            if (insertBeforeColumn is null)
+            {
+                columns.AppendChild(newColumn);
+            }
+            else
+            {
+                columns.InsertBefore(newColumn, insertBeforeColumn);
+            }
             return;
         }
 
