@@ -370,7 +370,17 @@ public partial class MainViewModel
                 CustomWidth = true
             };
             ApplyClassRecordTemplateColumnHiddenState(updatedColumn, hidden);
-            columns.AppendChild(updatedColumn);
+            var insertBefore = columns.Elements<Column>()
+                .FirstOrDefault(candidate => candidate.Min is not null
+                                             && candidate.Min.Value > (uint)columnIndex);
+            if (insertBefore is null)
+            {
+                columns.AppendChild(updatedColumn);
+            }
+            else
+            {
+                columns.InsertBefore(updatedColumn, insertBefore);
+            }
             return;
         }
 
