@@ -149,6 +149,23 @@ public sealed class ClassRecordJobTests : ShellTestBase
     }
 
     [Fact]
+    public void A_rejected_grade_leaves_the_learners_name_as_it_was()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true));
+        shell.ShowStudentsCommand.Execute(null);
+        var ranking = Assert.IsType<MainViewModel>(shell.CurrentView);
+        ranking.IsEditModeActive = true;
+        ranking.Q1View.DisplayedStudents.Single(row => row.SourceStudent is not null).IsSelected = true;
+        ranking.ToggleEditModeCommand.Execute(null);
+        (ranking.EditStudentName, ranking.SelectedEditGradeCriterion, ranking.EditGradeValue) = ("Reyes, Ana B.", "Math", "abc");
+
+        ranking.SaveSelectedStudentChangesCommand.Execute(null);
+
+        AssertShown("Please enter a valid numeric grade.");
+        Assert.Equal("Reyes, Ana", ranking.Students.Single().Name);
+    }
+
+    [Fact]
     public void Checker_results_for_another_class_leave_the_selected_class_highest_possible_score_alone()
     {
         BuildTeacherShell(Learner("Reyes, Ana", isFemale: true));

@@ -140,6 +140,18 @@ public partial class MainViewModel
             return;
         }
 
+        // The grade is parsed with the current culture, so the decimal separator follows the
+        // user's locale. It is checked before any student is changed.
+        var parsedGrade = 0d;
+        if (hasGradeChange && !double.TryParse(EditGradeValue, out parsedGrade))
+        {
+            AppMessageBox.Show(
+                "Please enter a valid numeric grade.",
+                "Invalid Grade",
+                System.Windows.MessageBoxImage.Warning);
+            return;
+        }
+
         // Name and its parsed parts are updated together so that sorting and export read the same
         // values. The student's class list is then re-sorted to keep alphabetical order.
         if (hasNameChange)
@@ -161,17 +173,6 @@ public partial class MainViewModel
 
         if (hasGradeChange)
         {
-            // The grade is parsed with the current culture, so the decimal separator follows the
-            // user's locale.
-            if (!double.TryParse(EditGradeValue, out var parsedGrade))
-            {
-                AppMessageBox.Show(
-                    "Please enter a valid numeric grade.",
-                    "Invalid Grade",
-                    System.Windows.MessageBoxImage.Warning);
-                return;
-            }
-
             foreach (var student in _selectedEditStudents)
             {
                 ActiveQuarterView?.TrySetGrade(student, SelectedEditGradeCriterion!, parsedGrade);
