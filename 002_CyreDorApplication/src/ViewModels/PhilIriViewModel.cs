@@ -477,19 +477,19 @@ public sealed partial class PhilIriViewModel : ObservableObject
         return item;
     }
 
-    private string GetDefaultSchoolName() => FirstText(_profileViewModel.SchoolName, "School Name");
+    private string GetDefaultSchoolName() => FirstText(_profileViewModel.SchoolName);
 
-    private string GetDefaultDivision() => FirstText(_profileViewModel.Division, "Division");
+    private string GetDefaultDivision() => FirstText(_profileViewModel.Division);
 
     private string GetDefaultTeacherName()
     {
         // Collapses the double space left when FirstName or LastName is missing. An all-blank name
-        // becomes "Teacher Name".
+        // becomes an empty string.
         var fullName = $"{_profileViewModel.FirstName} {_profileViewModel.LastName}"
             .Replace("  ", " ")
             .Trim();
 
-        return FirstText(fullName, "Teacher Name");
+        return FirstText(fullName);
     }
 
     /// <summary>
