@@ -1425,33 +1425,39 @@ public partial class ProfileViewModel : ObservableObject
 
         IsSavingProfile = true;
         SaveProfileStatus = "Saving Input Data...";
-        // The delays only pace the status text; no step waits on them. Property changes made
-        // during the save refresh completion, which replaces the "Saving Input Data..." text.
-        await Task.Delay(120);
+        try
+        {
+            // The delays only pace the status text; no step waits on them. Property changes made
+            // during the save refresh completion, which replaces the "Saving Input Data..." text.
+            await Task.Delay(120);
 
-        // The identity is re-applied before trimming, so the registered names are the ones that
-        // get saved.
-        ApplyRegisteredUserIdentity();
-        NormalizeInputDataText();
-        // The quarter option is pushed into both setups before they sync from the profile.
-        AdviserSetup.SelectedQuarterCountOption = SelectedEducationSystem;
-        ClassRecordSetup.SelectedQuarterCountOption = SelectedEducationSystem;
-        AdviserSetup.SyncClassRankingSetupFromProfile();
-        ClassRecordSetup.SyncClassRecordSetupFromProfile();
-        AdviserSetup.RefreshClassIdentityDisplay();
-        ClassRecordSetup.RefreshClassIdentityDisplay();
-        SaveInputData();
-        await Task.Delay(120);
-        // Bumped only after the file has been written.
-        AdviserSetup.StudentListVersion++;
-        RefreshProfileCompletion();
+            // The identity is re-applied before trimming, so the registered names are the ones that
+            // get saved.
+            ApplyRegisteredUserIdentity();
+            NormalizeInputDataText();
+            // The quarter option is pushed into both setups before they sync from the profile.
+            AdviserSetup.SelectedQuarterCountOption = SelectedEducationSystem;
+            ClassRecordSetup.SelectedQuarterCountOption = SelectedEducationSystem;
+            AdviserSetup.SyncClassRankingSetupFromProfile();
+            ClassRecordSetup.SyncClassRecordSetupFromProfile();
+            AdviserSetup.RefreshClassIdentityDisplay();
+            ClassRecordSetup.RefreshClassIdentityDisplay();
+            SaveInputData();
+            await Task.Delay(120);
+            // Bumped only after the file has been written.
+            AdviserSetup.StudentListVersion++;
+            RefreshProfileCompletion();
 
-        // Set after the completion refresh, which would otherwise overwrite this message.
-        SaveProfileStatus = SaveProfileProgress >= 100
-            ? "Input Data complete and saved."
-            : $"Input Data saved. Completion is {SaveProfileProgress:0}%.";
-        await Task.Delay(450);
-        IsSavingProfile = false;
+            // Set after the completion refresh, which would otherwise overwrite this message.
+            SaveProfileStatus = SaveProfileProgress >= 100
+                ? "Input Data complete and saved."
+                : $"Input Data saved. Completion is {SaveProfileProgress:0}%.";
+            await Task.Delay(450);
+        }
+        finally
+        {
+            IsSavingProfile = false;
+        }
         // Raised after IsSavingProfile is cleared.
         InputDataSaved?.Invoke(this, EventArgs.Empty);
     }
