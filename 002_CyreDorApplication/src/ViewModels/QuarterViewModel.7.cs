@@ -594,17 +594,18 @@ public partial class QuarterViewModel : ObservableObject
 
     private IEnumerable<string> GetVisibleSubjectValues(QuarterStudentRow row)
     {
-        var visibleCount = GetVisibleSubjectNames().Count;
+        var visibleColumns = GetClassRankingTemplateSubjectColumns();
         var allValues = new[]
         {
             row.S1, row.S2, row.S3, row.S4, row.S5, row.S6, row.S7, row.S8, row.S9, row.S10,
             row.S11, row.S12, row.S13, row.S14, row.S15, row.S16, row.S17, row.S18, row.S19, row.S20
         };
 
-        // Values are taken in order from S1, and as many are taken as there are non-blank subject
-        // names.
-        foreach (var value in allValues.Take(visibleCount))
+        // Values are taken by the original slot index of each non-blank subject name, so blank
+        // slots are skipped without shifting later subjects.
+        foreach (var column in visibleColumns)
         {
+            var value = allValues[column.SubjectIndex];
             yield return value?.ToString("0.##") ?? string.Empty;
         }
     }
