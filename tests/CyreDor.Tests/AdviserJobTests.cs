@@ -137,6 +137,21 @@ public sealed class AdviserJobTests : ShellTestBase
     }
 
     [Fact]
+    public async Task Report_Card_Designer_counts_absences_from_the_marked_days_and_none_in_unrecorded_months()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true));
+        var designer = ShownBehindPremiumOffer<ReportCardDesignerViewModel>(shell, shell.ShowReportCardDesignerCommand);
+        // As the Attendance screen saves it: June marked (present on 3 of its 22 school days), the absent count left at 0.
+        ClassAttendanceStoreService.SaveForCurrentUser(new ClassAttendanceStore { Rows = [new() { StudentName = "Reyes, Ana", IsFemale = true, AttendanceByMonth = { ["Jun 2026"] = [true, true, true] }, AbsentByMonth = { ["Jun 2026"] = 0 } }] });
+        File.WriteAllText(ChooseFile("absent.gsrct"), """{ "Fields": [{ "TokenKey": "AttendanceScoped:Jun 2026|AttendanceDaysAbsent" }, { "TokenKey": "AttendanceScoped:Total|AttendanceDaysAbsent" }] }""");
+        await designer.UploadTemplateCommand.ExecuteAsync(null);
+
+        designer.SelectedStudent = designer.AvailableStudents[0];
+
+        Assert.Equal(["19", "19"], designer.Fields.Select(field => field.DisplayText));
+    }
+
+    [Fact]
     public async Task Certificate_Maker_offers_only_the_learners_eligible_for_the_chosen_term()
     {
         var shell = BuildTeacherShell(

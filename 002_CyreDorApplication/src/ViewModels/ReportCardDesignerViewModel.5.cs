@@ -246,9 +246,11 @@ public sealed partial class ReportCardDesignerViewModel : ObservableObject
             return row.TardyByMonth?.TryGetValue(monthKey, out int tardyCount) == true ? tardyCount : 0;
 
         int presentCount = CountPresentForMonth(store, row, monthKey);
-        return kind == AttendanceCountKind.Present
-            ? presentCount
-            : Math.Max(0, GetSchoolDayCountForMonth(store, monthKey) - presentCount);
+        if (kind == AttendanceCountKind.Present)
+            return presentCount;
+        return row.AttendanceByMonth?.ContainsKey(monthKey) == true
+            ? Math.Max(0, GetSchoolDayCountForMonth(store, monthKey) - presentCount)
+            : 0;
     }
 
     private static int CountPresentForMonth(
