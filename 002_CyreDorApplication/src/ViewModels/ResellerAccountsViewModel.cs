@@ -153,10 +153,9 @@ namespace CyreDor.Application.ViewModels
                     var referralCode = NormalizeReferralCode(account.ReferralCode);
                     // A reseller's own account is counted if its ReferredByCode matches its own
                     // code. Both sides are normalized so case and surrounding spaces never split a
-                    // match. An empty referral code matches every account with no ReferredByCode,
-                    // so such a reseller's totals include all unreferred non-admin accounts.
+                    // match. A reseller with an empty referral code is credited with no accounts.
                     var referredAccounts = accounts
-                        .Where(referred => string.Equals(NormalizeReferralCode(referred.ReferredByCode), referralCode, StringComparison.OrdinalIgnoreCase))
+                        .Where(referred => referralCode.Length > 0 && string.Equals(NormalizeReferralCode(referred.ReferredByCode), referralCode, StringComparison.OrdinalIgnoreCase))
                         .ToList();
                     var premiumInstalls = referredAccounts.Count(referred => PremiumAccountMatchService.IsPremiumAccount(referred, premiumKeys));
                     var totalAccounts = referredAccounts.Count;
