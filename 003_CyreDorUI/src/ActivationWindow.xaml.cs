@@ -625,9 +625,9 @@ public partial class ActivationWindow : Window
 
     private static System.Windows.Media.ImageSource? LoadQrSource(string path, string method)
     {
-        // The QR image is looked up by payment method under the application folder, and the
-        // placeholder is drawn when that file cannot be read.
-        return TryLoadQrSource(GetDefaultQrPath(method)) ?? CreateQrPlaceholderSource(method);
+        // The configured QR path is tried first, then the image looked up by payment method under
+        // the application folder, and the placeholder is drawn when neither can be read.
+        return TryLoadQrSource(path) ?? TryLoadQrSource(GetDefaultQrPath(method)) ?? CreateQrPlaceholderSource(method);
     }
 
     private static string GetDefaultQrPath(string method)
