@@ -73,7 +73,7 @@ public class ClassRecordDescriptorConverter : System.Windows.Data.IMultiValueCon
         }
 
         var text = value.ToString();
-        return double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out result)
+        return double.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result)
                || double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out result);
     }
 }

@@ -59,7 +59,7 @@ public class ClassRecordInitialGradeConverter : System.Windows.Data.IMultiValueC
         // entries such as "85,5".
         return double.TryParse(
                    value.ToString(),
-                   NumberStyles.Any,
+                   NumberStyles.Any & ~NumberStyles.AllowThousands,
                    CultureInfo.InvariantCulture,
                    out result)
                || double.TryParse(
