@@ -14,6 +14,7 @@ public partial class ClassAdvisoryView : UserControl
     {
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
+        Loaded += OnLoaded;
         Unloaded += OnUnloaded;
         // Must follow InitializeComponent, which assigns the column fields; with no main view
         // model yet, columns start collapsed.
@@ -56,6 +57,21 @@ public partial class ClassAdvisoryView : UserControl
 
         MaleSelectColumn.Visibility = selectColumnVisibility;
         FemaleSelectColumn.Visibility = selectColumnVisibility;
+    }
+
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (_mainViewModel is null)
+        {
+            // Listen again when shown again after an unload, as the DataContext did not change.
+            _mainViewModel = (DataContext as ClassAdvisoryViewModel)?.Main;
+            if (_mainViewModel is not null)
+            {
+                _mainViewModel.PropertyChanged += OnMainViewModelPropertyChanged;
+            }
+        }
+
+        UpdateSelectColumnVisibility();
     }
 
     private void OnUnloaded(object sender, RoutedEventArgs e)

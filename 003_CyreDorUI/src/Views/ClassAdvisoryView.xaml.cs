@@ -13,6 +13,7 @@ public partial class ClassAdvisoryView : UserControl
     {
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
+        Loaded += OnLoaded;
         Unloaded += OnUnloaded;
         UpdateSelectColumnVisibility();
     }
@@ -49,6 +50,19 @@ public partial class ClassAdvisoryView : UserControl
         // is set from code rather than bound.
         MaleSelectColumn.Visibility   = visibility;
         FemaleSelectColumn.Visibility = visibility;
+    }
+
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (_mainViewModel is null)
+        {
+            _mainViewModel = (DataContext as ClassAdvisoryViewModel)?.Main;
+
+            if (_mainViewModel is not null)
+                _mainViewModel.PropertyChanged += OnMainViewModelPropertyChanged;
+        }
+
+        UpdateSelectColumnVisibility();
     }
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
