@@ -623,7 +623,7 @@ public partial class ClassProfileView : UserControl
 
     private static DependencyObject? GetParent(DependencyObject child)
     {
-        var parent = VisualTreeHelper.GetParent(child);
+        var parent = child is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(child) : null;
         if (parent is not null)
         {
             return parent;
