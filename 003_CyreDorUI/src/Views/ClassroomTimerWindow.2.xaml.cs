@@ -517,10 +517,12 @@ public partial class ClassroomTimerWindow : Window
 
     private void OnDurationLostFocus(object sender, RoutedEventArgs e)
     {
+        TimeSpan previousDuration = configuredDuration;
         configuredDuration = ReadDurationFromFields();
         NormalizeDurationFields(configuredDuration);
 
-        if (!isRunning)
+        if (!isRunning &&
+            (configuredDuration != previousDuration || remainingTime <= TimeSpan.Zero))
         {
             remainingTime = configuredDuration;
             UpdateDisplay("Ready");

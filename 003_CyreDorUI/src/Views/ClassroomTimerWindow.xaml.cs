@@ -419,10 +419,12 @@ public partial class ClassroomTimerWindow : Window
 
     private void OnDurationLostFocus(object sender, RoutedEventArgs e)
     {
+        var previousDuration = configuredDuration;
         configuredDuration = ReadDurationFromFields();
         NormalizeDurationFields(configuredDuration);
 
-        if (!isRunning)
+        // A paused run keeps its time left unless the duration was changed.
+        if (!isRunning && (configuredDuration != previousDuration || remainingTime <= TimeSpan.Zero))
         {
             remainingTime = configuredDuration;
             UpdateDisplay("Ready");
