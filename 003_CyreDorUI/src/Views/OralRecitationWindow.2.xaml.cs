@@ -257,6 +257,7 @@ public partial class OralRecitationWindow : Window
     private readonly List<RandomPickerClassOption> classOptions;
     private bool questionsLoaded;
     private bool questionIdsPersisted;
+    private bool canSaveQuestions = true;
     private bool? isWideRecitationHeader;
     private OralRecitationBox? selectedBox;
     private bool isAnswerVisible;
@@ -1463,8 +1464,11 @@ public partial class OralRecitationWindow : Window
         }
         catch
         {
+            // An unreadable store disables question saving for the session, so a later save
+            // cannot overwrite the other classes' questions.
             questionsByClass.Clear();
             questionIdsPersisted = false;
+            canSaveQuestions = false;
         }
     }
 
@@ -1472,6 +1476,11 @@ public partial class OralRecitationWindow : Window
     {
         try
         {
+            if (!canSaveQuestions)
+            {
+                throw new InvalidOperationException();
+            }
+
             var questions = allQuestions
                 .OrderBy(item => item.Number)
                 .Select(item => new StoredOralRecitationQuestion { Id = item.Id, Question = item.Question, Answer = item.Answer })
