@@ -29,6 +29,7 @@ public partial class OralRecitationWindow
     /// Box numbers are 1-based positions in the saved question order.
     /// </summary>
     private readonly Dictionary<string, HashSet<int>> selectedBoxNumbersByClass = new(StringComparer.OrdinalIgnoreCase);
+    private bool questionStoreLoadFailed;
 
     private void LoadCurrentClassQuestions()
     {
@@ -89,6 +90,7 @@ public partial class OralRecitationWindow
 
     private void LoadQuestions()
     {
+        questionStoreLoadFailed = false;
         if (!File.Exists(StoreFilePath))
         {
             return;
@@ -138,11 +140,18 @@ public partial class OralRecitationWindow
             // Any read or parse error starts with an empty bank instead of a partial one.
             questionsByClass.Clear();
             questionIdsPersisted = false;
+            questionStoreLoadFailed = true;
+            AppMessageBox.Show("Saved questions could not be read. The question file will not be changed in this window.", "Questions Not Loaded", MessageBoxImage.Warning);
         }
     }
 
     private bool SaveQuestions()
     {
+        if (questionStoreLoadFailed)
+        {
+            AppMessageBox.Show("Questions could not be saved because the saved question file could not be read. They are available in this window, but may be lost when it closes.", "Questions Not Saved", MessageBoxImage.Warning);
+            return false;
+        }
         try
         {
             // Saved in number order so the numbering by position at load time gives back the same
