@@ -1012,6 +1012,8 @@ public partial class PowerPointPresentationWindow : Window
         int exportHeight)
     {
         dynamic deck = presentation;
+        // Images left by a partial whole-deck export are cleared so only these per-slide files remain.
+        ResetRenderCacheDirectory(exportDirectory);
         var exportedPaths = new List<string>(slideCount);
 
         for (var slideIndex = 1; slideIndex <= slideCount; slideIndex++)
