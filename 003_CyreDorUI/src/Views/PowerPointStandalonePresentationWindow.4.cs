@@ -136,7 +136,7 @@ public partial class PowerPointStandalonePresentationWindow : Window
                         }
                         if (blocked != null)
                         {
-                            return;
+                            continue;
                         }
                     }
                 }
