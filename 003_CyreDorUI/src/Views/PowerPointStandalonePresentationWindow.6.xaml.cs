@@ -647,6 +647,20 @@ public partial class PowerPointStandalonePresentationWindow : Window
         Top = bounds.Value.Top;
         Width = bounds.Value.Width;
         Height = bounds.Value.Height;
+
+        // The bounds are in device pixels, so once a handle exists they are also applied natively.
+        var handle = new WindowInteropHelper(this).Handle;
+        if (handle != IntPtr.Zero)
+        {
+            SetWindowPos(
+                handle,
+                IntPtr.Zero,
+                (int)bounds.Value.Left,
+                (int)bounds.Value.Top,
+                (int)bounds.Value.Width,
+                (int)bounds.Value.Height,
+                SwpNoOwnerZOrder | SwpNoActivate);
+        }
     }
 
     internal static void ShowOnPresentationDisplay(Window window)

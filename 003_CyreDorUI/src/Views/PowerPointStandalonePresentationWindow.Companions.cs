@@ -114,12 +114,10 @@ public partial class PowerPointStandalonePresentationWindow
             return;
         }
 
-        const uint swpNoMove = 0x0002;
-        const uint swpNoSize = 0x0001;
         const uint swpShowWindow = 0x0040;
-        // NoMove and NoSize make SetWindowPos change only the z-order to topmost, so the
-        // coordinates passed with it are ignored.
-        var flags = swpNoMove | swpNoSize | swpShowWindow;
+        // The bounds are in device pixels, so SetWindowPos applies them natively while it raises
+        // the window to topmost.
+        var flags = swpShowWindow;
         if (!focusDisplay)
         {
             // Without NoActivate, raising the display would take focus from the controller window.
