@@ -192,8 +192,17 @@ public partial class QuizBeeWindow
         QuizBeeGame.Team? team = null;
         // Linked to the session current at connect time. With no session, only the 30-second
         // timeout applies.
-        var handshake = CancellationTokenSource.CreateLinkedTokenSource(
-            lifetime?.Token ?? CancellationToken.None);
+        CancellationTokenSource handshake;
+        try
+        {
+            handshake = CancellationTokenSource.CreateLinkedTokenSource(
+                lifetime?.Token ?? CancellationToken.None);
+        }
+        catch (ObjectDisposedException)
+        {
+            // The session was stopped while the phone connected, so the handshake starts cancelled.
+            handshake = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken(true));
+        }
         handshake.CancelAfter(TimeSpan.FromSeconds(30));
         using var socket = args.Socket;
         using var input = socket.InputStream.AsStreamForRead();
