@@ -101,7 +101,7 @@ public partial class TaskTrackerWindow : UserControl
     {
         // The sender check ignores SelectionChanged events that bubble up from nested selectors
         // such as the grid or combo box.
-        if (isRefreshingClassOptions || sender != ClassTabs)
+        if (isRefreshingClassOptions || !ReferenceEquals(e.OriginalSource, ClassTabs))
         {
             return;
         }
