@@ -59,6 +59,21 @@ public sealed class AdviserJobTests : ShellTestBase
     }
 
     [Fact]
+    public void Class_Officers_report_a_failed_save_when_their_file_cannot_be_written()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        var officers = ShownBehindPremiumOffer<ClassOfficersViewModel>(shell, shell.ShowClassOfficersCommand);
+        // A folder stands where the officer file would go, so the write fails.
+        Directory.CreateDirectory(Path.Combine(AppDataFolder, "class-officers-anareyes.json"));
+
+        officers.ClassOfficerFields[0].OfficerName = "REYES, ANA";
+        officers.SaveChangesCommand.Execute(null);
+
+        Assert.Equal("Unable to save officer details right now.", officers.SaveStatus);
+        Assert.DoesNotContain(System.Windows.MessageBox.Shown, shown => shown.Contains("saved successfully"));
+    }
+
+    [Fact]
     public void Individual_Record_steps_through_the_advisory_learners_and_shows_their_subject_ratings()
     {
         var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
