@@ -123,6 +123,23 @@ public sealed class AdviserJobTests : ShellTestBase
     }
 
     [Fact]
+    public void Class_Checklist_factory_reset_clears_every_learners_ticks()
+    {
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
+        shell.ShowChecklistCommand.Execute(null);
+        var checklist = Assert.IsType<ClassChecklistViewModel>(shell.CurrentView);
+        checklist.Students[1].Cells[0].IsChecked = true;
+        shell.ShowClassAdvisoryCommand.Execute(null);
+
+        // What the Settings factory reset raises once the class data is cleared.
+        Assert.IsType<ClassAdvisoryViewModel>(shell.CurrentView).Main.FactoryResetCompleted!.Invoke();
+
+        Assert.Equal(["NSO/ Live Birth 0/2", "Voluntary Contribution 0/2"], checklist.ChecklistItems.Select(item => $"{item.Name} {item.CountText}"));
+        Assert.DoesNotContain(checklist.Students, row => row.Cells.Any(cell => cell.IsChecked));
+        Assert.DoesNotContain(ClassChecklistStoreService.LoadForCurrentUser().Students, student => student.CheckedByItemId.ContainsValue(true));
+    }
+
+    [Fact]
     public void Print_Hub_fills_four_cards_a_page_with_the_learners()
     {
         var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"), Learner("Lim, Cara", isFemale: true), Learner("Diaz, Dan"), Learner("Tan, Eva", isFemale: true));
