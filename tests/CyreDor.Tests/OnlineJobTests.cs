@@ -3,6 +3,7 @@ using CyreDor.Application.ViewModels;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
+using System.Windows.Threading;
 using Xunit;
 
 namespace CyreDor.Tests;
@@ -58,6 +59,29 @@ public sealed class OnlineJobTests(StubServerFixture stub) : ShellTestBase
         // Serialised as the Bluetooth transfer serialises it, with the web defaults.
         var snapshot = JsonNode.Parse(JsonSerializer.Serialize(settings.BluetoothSnapshotProvider!(), new JsonSerializerOptions(JsonSerializerDefaults.Web)))!;
         Assert.Equal((1, "anareyes"), ((int?)snapshot["version"], (string?)snapshot["username"]));
+    }
+
+    [Fact]
+    public async Task A_component_percentage_changed_after_Sync_to_Cloud_reaches_the_server_at_the_next_automatic_sync()
+    {
+        var timersBefore = DispatcherTimer.All.Count;
+        var shell = BuildConfiguredShell(Learner("Reyes, Ana", isFemale: true));
+        shell.ShowSettingsCommand.Execute(null);
+        await Assert.IsType<SettingsViewModel>(shell.CurrentView).SyncToCloudAsync();
+        shell.ShowClassRecordCommand.Execute(null);
+        var record = Assert.IsType<MainViewModel>(shell.CurrentView);
+
+        record.OpenEditComponentPopupCommand.Execute(null);
+        (record.EditClassRecordComponent1Percentage, record.EditClassRecordComponent2Percentage) = ("40", "40");
+        record.SaveClassRecordComponentsAndCloseCommand.Execute(null);
+        DispatcherTimer.All.Skip(timersBefore).ToList().ForEach(timer => timer.RaiseTick());
+        for (var waits = 0; stub.Sent("class_record_classes").Count < 2 && waits < 100; waits++)
+        {
+            await Task.Delay(50);
+        }
+
+        var components = (JsonArray)stub.Sent("class_record_classes").Last()["classes"]![0]!["components"]!;
+        Assert.Equal(["40", "40", "20"], components.Select(component => (string?)component!["percentage"]));
     }
 
     [Fact]
