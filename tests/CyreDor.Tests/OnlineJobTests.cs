@@ -42,6 +42,27 @@ public sealed class OnlineJobTests(StubServerFixture stub) : ShellTestBase
     }
 
     [Fact]
+    public async Task Parent_accounts_made_before_sync_was_set_up_reach_the_server_at_the_next_automatic_sync_after_the_learner_accounts()
+    {
+        var timersBefore = DispatcherTimer.All.Count;
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true));
+        var mobile = ShownBehindPremiumOffer<AdvisoryMobileAccountsViewModel>(shell, shell.ShowAdvisoryMobileAccountsCommand);
+        await mobile.CreateParentAccountsCommand.ExecuteAsync(null);
+        AssertShown("not synced online yet");
+
+        stub.Configure();
+        await mobile.CreateAccountsCommand.ExecuteAsync(null);
+        DispatcherTimer.All.Skip(timersBefore).ToList().ForEach(timer => timer.RaiseTick());
+        for (var waits = 0; stub.Sent("parent_mobile_login_accounts").Count == 0 && waits < 100; waits++)
+        {
+            await Task.Delay(50);
+        }
+
+        var accounts = (JsonArray)Assert.Single(stub.Sent("parent_mobile_login_accounts"))["accounts"]!;
+        Assert.Equal(mobile.ParentAccounts.Select(account => account.Username), accounts.Select(account => (string?)account!["username"]));
+    }
+
+    [Fact]
     public async Task Sync_to_Cloud_in_Settings_pushes_the_class_and_the_phone_snapshot_names_its_version()
     {
         var shell = BuildConfiguredShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
