@@ -3,6 +3,7 @@ using CyreDor.Application.ViewModels;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
+using System.Windows.Threading;
 using Xunit;
 
 namespace CyreDor.Tests;
@@ -41,6 +42,27 @@ public sealed class OnlineJobTests(StubServerFixture stub) : ShellTestBase
     }
 
     [Fact]
+    public async Task Parent_accounts_made_before_sync_was_set_up_reach_the_server_at_the_next_automatic_sync_after_the_learner_accounts()
+    {
+        var timersBefore = DispatcherTimer.All.Count;
+        var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true));
+        var mobile = ShownBehindPremiumOffer<AdvisoryMobileAccountsViewModel>(shell, shell.ShowAdvisoryMobileAccountsCommand);
+        await mobile.CreateParentAccountsCommand.ExecuteAsync(null);
+        AssertShown("not synced online yet");
+
+        stub.Configure();
+        await mobile.CreateAccountsCommand.ExecuteAsync(null);
+        DispatcherTimer.All.Skip(timersBefore).ToList().ForEach(timer => timer.RaiseTick());
+        for (var waits = 0; stub.Sent("parent_mobile_login_accounts").Count == 0 && waits < 100; waits++)
+        {
+            await Task.Delay(50);
+        }
+
+        var accounts = (JsonArray)Assert.Single(stub.Sent("parent_mobile_login_accounts"))["accounts"]!;
+        Assert.Equal(mobile.ParentAccounts.Select(account => account.Username), accounts.Select(account => (string?)account!["username"]));
+    }
+
+    [Fact]
     public async Task Sync_to_Cloud_in_Settings_pushes_the_class_and_the_phone_snapshot_names_its_version()
     {
         var shell = BuildConfiguredShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));
@@ -58,6 +80,29 @@ public sealed class OnlineJobTests(StubServerFixture stub) : ShellTestBase
         // Serialised as the Bluetooth transfer serialises it, with the web defaults.
         var snapshot = JsonNode.Parse(JsonSerializer.Serialize(settings.BluetoothSnapshotProvider!(), new JsonSerializerOptions(JsonSerializerDefaults.Web)))!;
         Assert.Equal((1, "anareyes"), ((int?)snapshot["version"], (string?)snapshot["username"]));
+    }
+
+    [Fact]
+    public async Task A_component_percentage_changed_after_Sync_to_Cloud_reaches_the_server_at_the_next_automatic_sync()
+    {
+        var timersBefore = DispatcherTimer.All.Count;
+        var shell = BuildConfiguredShell(Learner("Reyes, Ana", isFemale: true));
+        shell.ShowSettingsCommand.Execute(null);
+        await Assert.IsType<SettingsViewModel>(shell.CurrentView).SyncToCloudAsync();
+        shell.ShowClassRecordCommand.Execute(null);
+        var record = Assert.IsType<MainViewModel>(shell.CurrentView);
+
+        record.OpenEditComponentPopupCommand.Execute(null);
+        (record.EditClassRecordComponent1Percentage, record.EditClassRecordComponent2Percentage) = ("40", "40");
+        record.SaveClassRecordComponentsAndCloseCommand.Execute(null);
+        DispatcherTimer.All.Skip(timersBefore).ToList().ForEach(timer => timer.RaiseTick());
+        for (var waits = 0; stub.Sent("class_record_classes").Count < 2 && waits < 100; waits++)
+        {
+            await Task.Delay(50);
+        }
+
+        var components = (JsonArray)stub.Sent("class_record_classes").Last()["classes"]![0]!["components"]!;
+        Assert.Equal(["40", "40", "20"], components.Select(component => (string?)component!["percentage"]));
     }
 
     [Fact]
