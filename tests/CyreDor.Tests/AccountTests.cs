@@ -25,6 +25,10 @@ public sealed class AccountTests(AppDataFolder appData)
         Assert.Equal("PIN must be 4 to 6 digits.", LoginSecurityService.SetPin("secret1", "12ab", "12ab").Message);
         Assert.True(LoginSecurityService.SetPin("secret1", "4321", "4321").IsSuccess);
         Assert.True(LoginSecurityService.VerifyPin("4321"));
+        // The passwords and PINs users choose are kept only as hashes.
+        var loginFile = Path.Combine(appData.CyreDorFolder, "login-security.json");
+        Assert.DoesNotContain("\"secret1\"", File.ReadAllText(loginFile));
+        Assert.DoesNotContain("\"4321\"", File.ReadAllText(loginFile));
         Assert.True(LoginSecurityService.SetAutomaticLogin(true).IsSuccess);
         Assert.True(LoginSecurityService.TryAutomaticLogin());
 
@@ -43,6 +47,7 @@ public sealed class AccountTests(AppDataFolder appData)
         Assert.Equal("Current password is incorrect.", LoginSecurityService.ChangePassword("secret2", "newpass", "newpass").Message);
         Assert.True(LoginSecurityService.ChangePassword("secret1", "newpass", "newpass").IsSuccess);
         Assert.False(LoginSecurityService.VerifyPassword("anareyes", "secret1"));
+        Assert.DoesNotContain("\"newpass\"", File.ReadAllText(loginFile));
 
         LoginSecurityService.SaveRememberedLogin(" anareyes ", usePinMode: true);
         Assert.Equal(new LoginRememberPreference(true, "anareyes", true, false), LoginSecurityService.LoadRememberedLogin());

@@ -225,6 +225,29 @@ public sealed class AdviserJobTests : ShellTestBase
     }
 
     [Fact]
+    public void Class_Program_does_not_save_over_a_schedule_file_it_could_not_read()
+    {
+        SignInTeacher();
+        WriteCompleteInputData();
+        ClassProgramStoreService.SaveForCurrentUser(new ClassProgramStore { EditRows = [new() { TimeFrom = "7:00 AM", TimeTo = "8:00 AM", Subject = "Math", IsMonday = true }] });
+        var filePath = Path.Combine(AppDataFolder, "class-program-anareyes.json");
+        ShellViewModel shell;
+        using (File.Open(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            shell = BuildShell();
+        }
+
+        shell.ShowClassProgramCommand.Execute(null);
+        var program = Assert.IsType<ClassProgramViewModel>(shell.CurrentView);
+        program.AddProgramSlotCommand.Execute(null);
+        (program.EditRows[^1].Subject, program.EditRows[^1].IsMonday) = ("Science", true);
+        program.SaveEditProgramSlotCommand.Execute(null);
+
+        AssertShown("could not save it for the next restart");
+        Assert.Equal(["Math"], ClassProgramStoreService.LoadForCurrentUser().EditRows.Select(row => row.Subject));
+    }
+
+    [Fact]
     public void Behavioral_Tracking_Sheet_needs_a_behaviour_and_saves_the_records()
     {
         var shell = BuildTeacherShell(Learner("Reyes, Ana", isFemale: true), Learner("Cruz, Ben"));

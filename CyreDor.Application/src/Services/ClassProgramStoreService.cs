@@ -17,6 +17,9 @@ public static class ClassProgramStoreService
         PropertyNameCaseInsensitive = true,
     };
 
+    // Files that could not be read this session: the empty store they gave is not saved over them.
+    private static readonly HashSet<string> UnreadableFilePaths = [];
+
     private static string SettingsDirectory =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CyreDor");
 
@@ -42,10 +45,15 @@ public static class ClassProgramStoreService
 
             return JsonSerializer.Deserialize<ClassProgramStore>(json, JsonOptions) ?? new ClassProgramStore();
         }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            // The file is there but cannot be read now: the next save must not overwrite it.
+            UnreadableFilePaths.Add(GetCurrentUserFilePath());
+            return new ClassProgramStore();
+        }
         catch
         {
-            // Missing, unreadable or malformed files load as an empty store, which the next save
-            // overwrites.
+            // Malformed files load as an empty store, which the next save overwrites.
             return new ClassProgramStore();
         }
     }
@@ -55,6 +63,11 @@ public static class ClassProgramStoreService
         // Needed before the first save; write failures, unlike load failures, reach the caller.
         Directory.CreateDirectory(SettingsDirectory);
         var filePath = GetCurrentUserFilePath();
+        if (UnreadableFilePaths.Contains(filePath))
+        {
+            throw new IOException("The class program file could not be read, so it is not overwritten.");
+        }
+
         var json = JsonSerializer.Serialize(store, JsonOptions);
         File.WriteAllText(filePath, json);
     }

@@ -402,7 +402,7 @@ public static class LoginSecurityService
         ApplySecret(newPassword, out string salt, out string hash);
         user.PasswordSalt = salt;
         user.PasswordHash = hash;
-        user.PasswordPreview = newPassword;
+        user.PasswordPreview = string.Empty;
         user.MustChangePassword = false;
         SaveSettings(settings);
         currentUser = ToSummary(user);
@@ -466,7 +466,7 @@ public static class LoginSecurityService
 
         user.PinSalt = salt;
         user.PinHash = hash;
-        user.PinPreview = pin;
+        user.PinPreview = string.Empty;
 
         SaveSettings(settings);
         currentUser = ToSummary(user);
@@ -601,7 +601,7 @@ public static class LoginSecurityService
             IsActive = true,
             CreatedAt = DateTime.UtcNow,
             MustChangePassword = false,
-            PasswordPreview = registration.Password,
+            PasswordPreview = string.Empty,
             PasswordSalt = salt,
             PasswordHash = hash
         };
@@ -686,7 +686,7 @@ public static class LoginSecurityService
         user.IsActive = true;
         user.CreatedAt = account.CreatedAt ?? user.CreatedAt ?? DateTime.UtcNow;
         user.MustChangePassword = false;
-        user.PasswordPreview = password;
+        user.PasswordPreview = string.Empty;
         user.PasswordSalt = salt;
         user.PasswordHash = hash;
         user.PinPreview = pinPreview;
